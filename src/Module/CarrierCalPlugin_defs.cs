@@ -1,0 +1,3 @@
+namespace Keysight.ModularInstruments.Core.Module
+{
+}

@@ -1,0 +1,11 @@
+namespace Keysight.ModularInstruments.Core.PxiResources
+{
+    /// <summary>
+    /// Producer is zero, so an unset role reads as Producer.
+    /// </summary>
+    public enum PxiResourceRole
+    {
+        Producer,
+        Consumer
+    };
+}
