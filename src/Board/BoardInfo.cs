@@ -176,6 +176,14 @@ namespace Keysight.ModularInstruments.Core.Board
             this.Validate();
             this.WritePendingValues();
         }
+
+        /// <summary>
+        /// Writes the "Pending" properties to the hardware without validating them first.
+        /// </summary>
+        public virtual void Write()
+        {
+            this.WritePendingValues();
+        }
         #endregion
 
         #region Properties

@@ -54,6 +54,15 @@ namespace Keysight.ModularInstruments.Core.Board
         /// Gets the board model's name
         /// </summary>
         public override string BoardModelName { get { return string.Empty; } }
+
+        /// <summary>
+        /// Writes the file through the board's plain WriteBitFileToFlash; a mezzanine has no module
+        /// or FPGA-source checks of its own, so validate adds none.
+        /// </summary>
+        public override void WriteBitFileToFlashWithValidate(string filePath, string boardTypeVersion, BitFileWriteProgressDelegate progressFunc, BitFileWriteFinishedDelegate writeFinishedFunc, bool validate)
+        {
+            this.WriteBitFileToFlash(filePath, boardTypeVersion, progressFunc, writeFinishedFunc);
+        }
         #endregion
     }
 }

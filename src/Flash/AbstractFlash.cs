@@ -234,7 +234,7 @@ namespace Keysight.ModularInstruments.Core.Flash
         /// As this is a low sampling delay issue a loop and delay 1ms only (versus 10ms)
         /// </summary>
         protected virtual void PollingDelayLoop(int sleepDelay_mS, int maxDelay_mS,
-            string exceptionString, DelayTime[] sleepArrayTimes)
+            string exceptionString, DelayTime[] sleepArrayTimes = null)
         {
             // Waits so the status register can reflect a newly set busy bit before the first
             // check.

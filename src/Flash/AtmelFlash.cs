@@ -184,6 +184,7 @@ namespace Keysight.ModularInstruments.Core.Flash
             for (int i = 0; i < 8; i++)
             {
                 hashValue[i] ^= hashValue[i + 8];
+                uniqueIdVals[i / 2] = (uniqueIdVals[i / 2] << 8) | hashValue[i];
             }
 
             id1 = (ulong)(uniqueIdVals[0]) << 48;

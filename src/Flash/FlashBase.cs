@@ -92,7 +92,11 @@ namespace Keysight.ModularInstruments.Core.Flash
 		/// <summary>
 		/// Nonvolatile file contains binary.
 		/// </summary>
-		Binary
+		Binary,
+		/// <summary>
+		/// Nonvolatile file contains text; the same value as String.
+		/// </summary>
+		Text = String
 	};
 
 	/// <summary>
@@ -174,6 +178,20 @@ namespace Keysight.ModularInstruments.Core.Flash
 		/// <param name="fileID">File identifier.</param>
 		/// <param name="dataToWrite">Binary data to write to the file.</param>
 		void WriteFile(int fileID, byte[] dataToWrite);
+
+		/// <summary>
+		/// Read the file with the specified index as a byte array.
+		/// </summary>
+		/// <param name="fileIndex">File index; its number is the file identifier.</param>
+		/// <returns>File contents as a byte array.</returns>
+		byte[] ReadFileAsBinary(NonvolatileFileIndex fileIndex) { return ReadFileAsBinary((int)fileIndex); }
+
+		/// <summary>
+		/// Write the specified byte array to the file with the specified index.
+		/// </summary>
+		/// <param name="fileIndex">File index; its number is the file identifier.</param>
+		/// <param name="dataToWrite">Binary data to write to the file.</param>
+		void WriteFile(NonvolatileFileIndex fileIndex, byte[] dataToWrite) { WriteFile((int)fileIndex, dataToWrite); }
 
 		/// <summary>
 		/// Return a catalog of the files of the specified type.

@@ -85,10 +85,10 @@ namespace Keysight.ModularInstruments.Core.Flash
             FlashCommand.Write((Int32)FlashCmd.ReadDeviceIDReg);
 
             PollingDelayLoop(
-                    deviceLocation: 0
-                   , delayMax: ReadUniqueIdTimeout
-                   , exceptionMsgUponTimeout: "Flash Device ID Read Timeout"
-                   , exceptionMsgUponReadError: null);
+                    sleepDelay_mS: 0
+                   , maxDelay_mS: ReadUniqueIdTimeout
+                   , exceptionString: "Flash Device ID Read Timeout"
+                   , sleepArrayTimes: null);
 
             Int32[] flashIdData = FlashBuffer.Read(1);
             data = flashIdData[0];

@@ -30,7 +30,7 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// Error Log for the device
         /// </param>
         public MultitoneGenerator(IErrorLog errorLog)
-            : base("Multitone", InternalModulationTypes.Multitone, errorLog)
+            : base("Multitone", InternalModulationTypes.MultiTone, errorLog)
         {
         }
 

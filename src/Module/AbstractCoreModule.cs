@@ -1146,7 +1146,7 @@ namespace Keysight.ModularInstruments.Core.Module
                 try
                 {
                     string fileName;
-                    string[] directoryEntries;
+                    string directoryEntries;
                     plugInBoard.FpgaBitFile.ReadBitFileInfoFromFlash(out fileName, out directoryEntries);
                 }
                 catch

@@ -144,7 +144,7 @@ namespace Keysight.ModularInstruments.Core.Module {
 		/// <summary>
 		/// Runs the self test and stores the results.
 		/// </summary>
-		public abstract void SelfTest(InternalTest.ITestResults testResults);
+		public abstract void SelfTest(ModularInstruments.InternalTest.ITestResults testResults);
 		#endregion SelfTest
 		#endregion Remote Interface questions
 
@@ -322,11 +322,11 @@ namespace Keysight.ModularInstruments.Core.Module {
 		/// <summary>PeerToPeer EverneedS This.</summary>
 		/// <returns>List of Available ports for this module. This returns an array of no available ports are supported.</returns>
 		// PeerToPeer (Syntonous) Streaming(Sample Triggering)/Multiple Instrument Clock Synchronization
-		public virtual PeerToPeer.IPeerToPeerPort[] AvailablePeerToPeerPorts {
+		public virtual ModularInstruments.PeerToPeer.IPeerToPeerPort[] AvailablePeerToPeerPorts {
 			get {
 				// An empty array, rather than null, means peer-to-peer is not supported, so
 				// callers can check the length without a null test.
-				return new PeerToPeer.IPeerToPeerPort[0];
+				return new ModularInstruments.PeerToPeer.IPeerToPeerPort[0];
 			}
 		}
 
@@ -336,7 +336,7 @@ namespace Keysight.ModularInstruments.Core.Module {
 		/// <returns>the selected port. This raises an ModuleException if peer to peer is not supported on this module.</returns>
 		/// <exception cref="InstrumentModule.PropertyNotSupportedException">The ModuleBase default property accessor always raises this exception.</exception>
 		// PeerToPeer (Syntonous) Streaming(Sample Triggering)
-		public virtual PeerToPeer.IPeerToPeerPort SelectedPeerToPeerPort {
+		public virtual ModularInstruments.PeerToPeer.IPeerToPeerPort SelectedPeerToPeerPort {
 			get {
 				// Both the getter and setter throw in the base. Subclasses that support
 				// peer-to-peer must override both.
@@ -356,7 +356,7 @@ namespace Keysight.ModularInstruments.Core.Module {
 		/// <returns>The streaming mode, streaming source and Trigger Source.<returns>
 		/// <exception cref="InstrumentModule.PropertyNotSupportedException">The ModuleBase default property accessor always raises this exception</exception>
 		// This is also PeerToPeer (Syntonous) Streaming(Sample Triggering)
-		public virtual Streaming.IStreaming Streaming {
+		public virtual ModularInstruments.Streaming.IStreaming Streaming {
 			get {
 				// Both accessors always throw unless overridden, so reading this property on a
 				// module without streaming fails.

@@ -149,7 +149,19 @@ namespace Keysight.ModularInstruments.Core.Module
 		/// <summary>
 		/// Index 3, the analog bus buffer.
 		/// </summary>
-		ABus			= 3
+		ABus			= 3,
+		/// <summary>
+		/// Flash readback buffer; the same buffer as Flash.
+		/// </summary>
+		FlashReadback	= Flash,
+		/// <summary>
+		/// Plug-in flash readback buffer; the same buffer as SlugFlash.
+		/// </summary>
+		PlugInReadback	= SlugFlash,
+		/// <summary>
+		/// Flash DMA read buffer; the same buffer as FlashRdDma.
+		/// </summary>
+		FlashDMA		= FlashRdDma
 	};
 
 	#endregion
@@ -1642,6 +1654,16 @@ namespace Keysight.ModularInstruments.Core.Module
 		/// JTAG TDO register.
 		/// </summary>
 		,JtagTDO			= 3
+
+		/// <summary>
+		/// First register written for a JTAG data shift (the TCK count register).
+		/// </summary>
+		,JtagWr_DataShift	= JtagTCK
+
+		/// <summary>
+		/// Last register written for a JTAG shift command (TDI); TDO is only read.
+		/// </summary>
+		,JtagCmd			= JtagTDI
 		};
 
 	/// <summary>

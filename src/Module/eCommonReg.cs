@@ -57,6 +57,8 @@ namespace Keysight.ModularInstruments.Core.Module
         PLDADma1Cntrl4,
         PLDADma1Status,
         PLDADma1Count,
-        LedControl
+        LedControl,
+        /// <summary>FPGA type register; the same register as FpgaType.</summary>
+        Type = FpgaType
     }
 }

@@ -31,9 +31,8 @@ namespace Keysight.ModularInstruments.Core.Module.PathAndCorrections
                 if (this.mCache.ContainsKey(key))
                 {
                     // Re-adding an existing key moves it to the newest end instead of listing it
-                    // twice. List.Remove uses the key type's default equality, not the byte
-                    // comparer, so an equal-bytes but distinct key object is not found here.
-                    this.mLruKeys.Remove(key);
+                    // twice; the listed key is found with the cache's byte comparer.
+                    this.mLruKeys.RemoveAll(listed => this.mCache.Comparer.Equals(listed, key));
                 }
 
                 this.mCache[key] = value;

@@ -1,0 +1,9 @@
+namespace Keysight.ModularInstruments.Core
+{
+    /// <summary>
+    /// Caching options for drivers that use them.
+    /// </summary>
+    public enum CachingLevels
+    {
+    }
+}

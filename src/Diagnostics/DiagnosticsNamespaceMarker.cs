@@ -1,0 +1,10 @@
+namespace Keysight.ModularInstruments.Core.Diagnostics
+{
+    /// <summary>
+    /// Holds no code: it only declares the namespace Keysight.ModularInstruments.Core.Diagnostics, which sources of
+    /// this library name in using lines without taking a type from it.
+    /// </summary>
+    internal static class DiagnosticsNamespaceMarker
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace Keysight.ModularInstruments.Core.PxiResources
+{
+    /// <summary>
+    /// Thrown by the PXI resource broker when a resource request cannot be met.
+    /// </summary>
+    public class PxiResourceException : Exception
+    {
+        /// <summary>
+        /// Creates the exception with its message.
+        /// </summary>
+        public PxiResourceException(string message) : base(message)
+        {
+        }
+    }
+}
