@@ -272,9 +272,9 @@ namespace Keysight.ModularInstruments.Core.Flash
         {
             uint startBlock = this.currentBlockNum;
 
-            // check to see if address is going to cross a block boundary
-            // this does NOT check to see that target is still within the flash memory region
-            if (regionAddr > this.mAddrRegion_End)
+            // the target must lie within the flash memory region (region-relative, so compared
+            // with the region's size); a block boundary crossing is reported by the return value
+            if (regionAddr > this.mAddrRegion_End - this.mAddrRegion_Start)
             {
                 throw new InternalApplicationException("specified address is outside the flash memory region.");
             }
@@ -305,7 +305,7 @@ namespace Keysight.ModularInstruments.Core.Flash
         private void ConvertRegionAddrToBlockNum(uint regionAddr)
         {
             // make sure target address lies within the Region
-            if (regionAddr > this.RegionEndAddr)
+            if (regionAddr > this.RegionEndAddr - this.RegionStartAddr)
             {
                 throw new InternalApplicationException(
                     string.Format("region address 0x{1:x} exceeds region size of 0x:{2:x}.", regionAddr, this.RegionEndAddr));
@@ -384,7 +384,7 @@ namespace Keysight.ModularInstruments.Core.Flash
         /// <param name="regionAddr">The offset address to validate.</param>
         public void ValidateRegionAddress(uint regionAddr)
         {
-            if (regionAddr > this.RegionEndAddr)
+            if (regionAddr > this.RegionEndAddr - this.RegionStartAddr)
             {
                 throw new InternalApplicationException("address exceeds flash memory region size.");
             }

@@ -122,7 +122,7 @@ namespace Keysight.ModularInstruments.Core.Memory
                 ConfigureWriteOperation(writeAddress);
                 mTimer.Start();
                 this.mMemorySession.MoveOut8(
-                    (short)this.mWindowBar, writeAddress, (int)NumberOfBytes, Data);
+                    (short)this.mWindowBar, writeAddress, (int)NumberOfBytes, Offset == 0 ? Data : Data[(int)Offset..]);
                 mTimer.Stop();
             }
         }
@@ -137,7 +137,7 @@ namespace Keysight.ModularInstruments.Core.Memory
                 ConfigureWriteOperation(resolvedAddress);
                 mTimer.Start();
                 this.mMemorySession.MoveOut16(
-                    (short)this.mWindowBar, resolvedAddress, (int)NumberOfShorts, Data);
+                    (short)this.mWindowBar, resolvedAddress, (int)NumberOfShorts, Offset == 0 ? Data : Data[(int)Offset..]);
                 mTimer.Stop();
             }
         }
@@ -152,7 +152,7 @@ namespace Keysight.ModularInstruments.Core.Memory
                 ConfigureWriteOperation(resolvedAddress);
                 mTimer.Start();
                 this.mMemorySession.MoveOut32(
-                    (short)this.mWindowBar, resolvedAddress, (int)NumberOfWords, Data);
+                    (short)this.mWindowBar, resolvedAddress, (int)NumberOfWords, Offset == 0 ? Data : Data[(int)Offset..]);
                 mTimer.Stop();
             }
         }

@@ -230,7 +230,7 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
                         this.ErrorLog.ThrowException(new InvalidParameterException(message));
                     }
 
-                    if (Rate > MAX_FM_SQUARE_RATE)
+                    if (Rate > MAX_FM_RAMP_RATE)
                     {
                         string message = string.Format("For FM with ramp, Rate must be less than {0} MHz  ", MAX_FM_RAMP_RATE / 1e6);
                         this.ErrorLog.ThrowException(new InvalidParameterException(message));
@@ -246,7 +246,7 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
                         this.ErrorLog.ThrowException(new InvalidParameterException(message));
                     }
 
-                    if (Rate > MAX_FM_SQUARE_RATE)
+                    if (Rate > MAX_FM_RAMP_RATE)
                     {
                         string message = string.Format("For FM with ramp, Rate must be less than {0} MHz  ", MAX_FM_RAMP_RATE / 1e6);
                         this.ErrorLog.ThrowException(new InvalidParameterException(message));

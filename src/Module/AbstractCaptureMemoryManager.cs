@@ -264,7 +264,9 @@ namespace Keysight.ModularInstruments.Core.Module
                 // resize always breaks the association.
                 if (mCaptureIDtoAssociateID.ContainsKey(memorySegment.CaptureID))
                 {
-                    Free(GetAssociateCaptureMemorySegment(memorySegment.CaptureID));
+                    ICaptureMemorySegment associate = GetAssociateCaptureMemorySegment(memorySegment.CaptureID);
+                    if (associate != null)
+                        Free(associate);
                     mCaptureIDtoAssociateID.Remove(memorySegment.CaptureID);
                 }
                 ulong minimumSizeTmp = ConvertWordSize(minimumSize, memorySegment.CaptureMemory.NativeWordSize);
@@ -300,8 +302,10 @@ namespace Keysight.ModularInstruments.Core.Module
                 {
                     // Freeing a segment also frees its associate, and the chain follows
                     // association links recursively. The associate's CaptureMemory must not be
-                    // null, or this throws.
-                    Free(GetAssociateCaptureMemorySegment(memorySegment.CaptureID));
+                    // null, or this throws; an associate already freed on its own is skipped.
+                    ICaptureMemorySegment associate = GetAssociateCaptureMemorySegment(memorySegment.CaptureID);
+                    if (associate != null)
+                        Free(associate);
                     mCaptureIDtoAssociateID.Remove(memorySegment.CaptureID);
                 }
             }

@@ -239,6 +239,9 @@ namespace Keysight.ModularInstruments.Core.Recording
 					// forwarding-address flag are used. The flag comes from the unshifted compare
 					// inside ParseAddress.
 					ParseAddress(cval, 0, out dataCount, out peerforwarded, out isAstall, out address, out modifyPeerForwardingAddr);
+					// An even count is followed by a padding word, read here as one more data word.
+					if ((dataCount & 1) == 0)
+						dataCount++;
                 }
                 else if (modifyPeerForwardingAddr)
                 {

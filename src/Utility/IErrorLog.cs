@@ -34,8 +34,8 @@ namespace Keysight.ModularInstruments.Core.Utility
         ErrorLogItem GetFirstItem(ErrorPriorities info);
 
         /// <summary>
-        /// Throws the exception of the item GetFirstItem would return, after clearing the log; does
-        /// nothing when there is no such item.
+        /// Throws the exception of the item GetFirstItem would return, after removing every item of at
+        /// least that priority; does nothing when there is no such item.
         /// </summary>
         void ThrowFirstItem(ErrorPriorities info);
 

@@ -141,6 +141,11 @@ namespace Keysight.ModularInstruments.Core.Utility
                     mStart();
                 }
             }
+            catch (Exception)
+            {
+                // A worker has reported its failure through its own events and error log before it
+                // rethrows; an exception that leaves a thread would end the whole process.
+            }
             finally
             {
                 mFinished.Set();

@@ -49,6 +49,18 @@ namespace Core.Tests.Flash
         }
 
         [Fact]
+        public void StreamRefusesAWritePastItsRegion()
+        {
+            var hw = new FlashHardware();
+            using (var writer = new FlashStream(hw.Flash, 1, 1, FileAccess.Write))
+            {
+                Assert.Throws<InternalApplicationException>(() => writer.Write(0xFFC0u, new byte[128]));
+                Assert.Throws<InternalApplicationException>(() => writer.Seek(0x10000, SeekOrigin.Begin));
+            }
+            Assert.All(hw.Memory, b => Assert.Equal(0xFF, b));     // nothing erased or written, in or past the region
+        }
+
+        [Fact]
         public void FileSystemKeepsTextAndBinaryFilesByIdAndListsThem()
         {
             var hw = new FlashHardware();

@@ -93,6 +93,14 @@ namespace Core.Tests.Modulation
 
             Assert.Null(manager.GetCaptureMemorySegment(waveform.CaptureID));
             Assert.Equal(4000UL, manager.FreeSpaceInBytes);
+
+            // An associate freed on its own first leaves nothing more to free.
+            acquire = manager.Allocate(100);
+            waveform = manager.Allocate(200);
+            manager.AssociateCaptureMemorySegments(acquire.CaptureID, waveform.CaptureID);
+            manager.Free(waveform);
+            manager.Free(acquire);
+            Assert.Equal(4000UL, manager.FreeSpaceInBytes);
         }
     }
 }

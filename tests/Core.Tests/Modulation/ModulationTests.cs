@@ -72,5 +72,17 @@ namespace Core.Tests.Modulation
             var fm = Create(InternalModulationTypes.FM, 600e3, 1e3);
             Assert.Throws<InvalidParameterException>(() => fm.Generate());
         }
+
+        [Fact]
+        public void FmRampIsLimitedToItsOwnMaximumRate()
+        {
+            // MaxSampleRate / 8: above the square wave's limit (/ 16), within the ramp's.
+            var fm = Create(InternalModulationTypes.FM, 125e3, 10e3);
+            fm.ModulatingWaveform = ModulatingWaveforms.RampDown;
+            Assert.True(fm.Generate());
+
+            fm.Rate = 130e3;
+            Assert.Throws<InvalidParameterException>(() => fm.Generate());
+        }
     }
 }

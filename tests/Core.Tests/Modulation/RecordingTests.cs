@@ -35,23 +35,29 @@ namespace Core.Tests.Modulation
             }
         }
 
-        [Fact]
-        public void RecordedWritesAreSavedLoadedAndPlayedToTheControlFifo()
+        private static RecordingControl Build(MockSession session, Dictionary<int, int> visaAddressMap, out RecordingMasterDriver master)
         {
-            var session = new MockSession(new ControlStreamDevice());
             var sessions = new ISession[] { session, session, session };
             var bus = new PCIeRegDriver(sessions);
             var status = new Reg32("Status", StatusOffset, null, bus);
             var progress = new Reg32("Progress", 0x3F0, null, bus);
             var controlReg = new Reg32("Control", 0x4, null, bus);
-            var master = new RecordingMasterDriver(sessions, bus, FifoSpace, new Reg32("Resume", 0x1C, null, bus),
+            master = new RecordingMasterDriver(sessions, bus, FifoSpace, new Reg32("Resume", 0x1C, null, bus),
                 new Reg32("Event", 0x460, null, bus), new Reg32("Timer", 0x54, null, bus), status, null, 0, progress, 0x224, 0x228);
-            var control = new RecordingControl(master, status, progress, null, new BitField("FromProcToCtrl", 0, 1, controlReg),
-                new BitField("ControlStreamEnable", 1, 1, controlReg), new Dictionary<int, int>());
+            return new RecordingControl(master, status, progress, null, new BitField("FromProcToCtrl", 0, 1, controlReg),
+                new BitField("ControlStreamEnable", 1, 1, controlReg), visaAddressMap);
+        }
+
+        [Fact]
+        public void RecordedWritesAreSavedLoadedAndPlayedToTheControlFifo()
+        {
+            var session = new MockSession(new ControlStreamDevice());
+            RecordingMasterDriver master;
+            var control = Build(session, new Dictionary<int, int>(), out master);
 
             control.Record = true;
-            var target = new Reg32("Target", 0x100, null, bus);
-            target.Write32(master, 0x1234);
+            var target = new Reg32("Target", 0x100, null, master);
+            target.Write32(0x1234);
             master.RegWrite(0x100, 0x0000000900005678L);
             control.Record = false;
 
@@ -76,6 +82,28 @@ namespace Core.Tests.Modulation
             int[] fifo = session.MoveIn32((short)FifoSpace, 0, 10);
             Assert.Equal(new[] { 0x40, 0x1234 }, fifo[2..4]);
             Assert.Equal(new[] { StatusOffset >> 2, streamStatus }, fifo[8..10]);
+        }
+
+        [Fact]
+        public void LoadRemapsForwardedWritesOfAMovedModuleAfterAnArrayWrite()
+        {
+            RecordingMasterDriver master;
+            var control = Build(new MockSession(), new Dictionary<int, int> { { 1, 0x5000 } }, out master);
+            var slave = new RecordingSlaveDriver(new ISession[] { new MockSession() }, AddressSpace.Bar0, 0x5000, master);
+            control.Record = true;
+            master.ArrayWrite(0x200, new[] { 1, 2 });
+            slave.RegWrite(0x10, 7);
+            control.Record = false;
+            var saved = new MemoryStream();
+            control.Save(saved);
+
+            // The module of hardware id 1 has moved from BAR 0x5000 to 0x6000.
+            var moved = Build(new MockSession(), new Dictionary<int, int> { { 1, 0x6000 } }, out master);
+            saved.Position = 0;
+            moved.Load(saved);
+
+            // Status clear, array write with its padding word, then the forwarding setup.
+            Assert.Equal(new[] { 0x89, 0x6000 }, moved.Buffer.Buffer[6..8]);
         }
     }
 }

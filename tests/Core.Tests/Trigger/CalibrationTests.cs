@@ -13,7 +13,7 @@ namespace Core.Tests.Trigger
     {
         private static string Day(int daysFromToday)
         {
-            return DateTime.Today.AddDays(daysFromToday).ToString("M/d/yyyy", CultureInfo.InvariantCulture);
+            return DateTime.Today.AddDays(daysFromToday).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
         private static string Due(int daysFromToday, int interval)
