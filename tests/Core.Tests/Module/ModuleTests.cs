@@ -8,6 +8,7 @@ using Keysight.ModularInstruments.Core;
 using Keysight.ModularInstruments.Core.ABus;
 using Keysight.ModularInstruments.Core.Events;
 using Keysight.ModularInstruments.Core.Utility;
+using SimulatedModule;
 using Xunit;
 
 namespace Core.Tests.Module
@@ -73,14 +74,14 @@ namespace Core.Tests.Module
             AssertQueue(instrument, "Armed", "Triggered");
 
             instrument.Close();
-            Assert.True(first.WasDisposed && second.WasDisposed);
+            Assert.True(first.PxiSessions == null && second.PxiSessions == null);
         }
 
         // J3 registry: the factory's Find sees the module under its UniqueId until it closes.
         [Fact]
         public void RegistryFindsInstrumentUntilClosed()
         {
-            var factory = new MockFactory();
+            var factory = new MockModuleFactory();
             var module = factory.Create("Simulated", true, "LogLevel=Info");
             Assert.Same(module, factory.Find(module.UniqueId));
             module.Close();
@@ -91,7 +92,7 @@ namespace Core.Tests.Module
         [Fact]
         public void ABusTestPointsMeasureThroughModule()
         {
-            var module = new MockModule(new CoreApiSession(), new MockSession(), null);
+            var module = new ABusModule(new CoreApiSession(), new MockSession(), null);
             module.AttachABus(new CallerABus(new Dictionary<string, double> { { "P5V", 5.02 }, { "N5V", -4.2 } }));
             var config = "# rails\nP5V, V, 5.0, 4.9, 5.1\n\n// negative rail\nN5V; V; -5.0; -5.1; -4.9; true; Check {0} in slot {1}\n";
             var points = ABusNodeTestPoint.CreateTestPoints(new MemoryStream(Encoding.ASCII.GetBytes(config))).ToList();

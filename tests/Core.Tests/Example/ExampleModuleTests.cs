@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Keysight.ModularInstruments.Common.IO;
+using Keysight.ModularInstruments.Core;
+using Keysight.ModularInstruments.Core.Module;
+using Keysight.ModularInstruments.Core.Utility;
+using SimulatedModule;
+using Xunit;
+
+namespace Core.Tests.Example
+{
+    public class ExampleModuleTests
+    {
+        private const string Resource = "PXI0::3-0.0::INSTR";
+
+        private static MockModule Open(MockModuleFactory factory, string options)
+        {
+            return (MockModule)factory.Create(Resource, true, options);
+        }
+
+        // J4: the module opened through the factory reports its model, the simulated serial
+        // number and an identification naming both; it stays registered until it closes.
+        [Fact]
+        public void FactoryOpensModuleWithItsIdentity()
+        {
+            var factory = new MockModuleFactory();
+            var module = Open(factory, "LogLevel=Info, SimulatedSerialNumbers=M0001A|MY00001234");
+            try
+            {
+                Assert.Equal("M0001A", module.ModelNumber);
+                Assert.StartsWith(module.ModelNumber + "_", ModuleNameDeviceID.M0001A_MockModule.ToString());
+                Assert.Equal("MY00001234", module.SerialNumber);
+                Assert.True(module.IsSimulated);
+                Assert.Equal(Resource, module.PxiSessionBAR0.ResourceDescriptor);
+                Assert.StartsWith("M0001A,M0001A,2,Carrier: MY00001234,", module.IdentificationInformation);
+                Assert.Same(module, factory.Find(module.UniqueId));
+
+                int code;
+                string message;
+                module.ErrorQuery(out code, out message);
+                Assert.Equal(0, code);
+            }
+            finally
+            {
+                module.Close();
+            }
+            Assert.Null(factory.Find(module.UniqueId));
+        }
+
+        // J5: registers by name, fields, peek/poke and a register script, all through the
+        // MockSession; an unknown register name raises the library's error.
+        [Fact]
+        public void RegisterAccessRoundTripsThroughTheSession()
+        {
+            var module = Open(new MockModuleFactory(), "LogLevel=Info");
+            string script = Path.GetTempFileName();
+            try
+            {
+                ISession session = module.PxiSessionBAR0;
+                short bar0 = (short)AddressSpace.PxiBar0;
+
+                module.WriteRegisterByName("Common", "Trig1Threshold", 0x1234, false);
+                Assert.Equal(0x1234L, module.ReadRegisterByName("Common", "Trig1Threshold"));
+                Assert.Equal(0x1234, session.In32(bar0, 0x20));
+                session.Out32(bar0, 0x20, 0x4321);
+                Assert.Equal(0x4321L, module.ReadRegister(0x20));
+
+                module.WriteField("Common", "Trig1Threshold", "N", 0x5A);
+                Assert.Equal(0x5AL, module.ReadField("Common", "Trig1Threshold", "N"));
+                Assert.Equal(0x405A, session.In32(bar0, 0x20));
+
+                module.Poke32(0x100, 0x0BADF00D);
+                Assert.Equal(0x0BADF00D, module.Peek32(0x100));
+                Assert.Equal(0x0BADF00D, session.In32(bar0, 0x100));
+
+                File.WriteAllText(script, "Trig2Threshold 0x77\nread Trig2Threshold\n");
+                Assert.Equal("Trig2Threshold : 0x77\r\n", module.ExecuteRegisterScript(script));
+                Assert.Equal(0x77, session.In32(bar0, 0x24));
+
+                var error = Assert.Throws<InvalidParameterException>(() => module.ReadRegisterByName("Common", "NoSuchRegister"));
+                Assert.Contains("NoSuchRegister", error.Message);
+            }
+            finally
+            {
+                File.Delete(script);
+                module.Close();
+            }
+        }
+
+        // J11: WaitForEvent returns once the session raises the module's interrupt
+        // (MockSession.RaiseInterrupt, called when the simulated device asserts an unmasked
+        // event), and times out when no event is raised.
+        [Fact]
+        public async Task WaitForEventReturnsOnInterrupt()
+        {
+            var module = Open(new MockModuleFactory(), "LogLevel=Info");
+            try
+            {
+                var waiter = Task.Run(() => module.WaitForEvent(ModuleEvent.WatchdogTimeout, 5000));
+                // The event raises the interrupt only once the waiter has unmasked it, so it is
+                // asserted until the waiter returns.
+                while (await Task.WhenAny(waiter, Task.Delay(20)) != waiter)
+                {
+                    module.GenerateEvent(ModuleEvent.WatchdogTimeout, 0);
+                }
+                Assert.True(await waiter);
+
+                var timeout = Task.Run(() => module.WaitForEvent(ModuleEvent.WatchdogTimeout, 200));
+                ((MockSession)module.PxiSessionBAR0).RaiseInterrupt();
+                Assert.False(await timeout);
+            }
+            finally
+            {
+                module.Close();
+            }
+        }
+
+        // J15: the self-test runs InterruptTest through the test manager and passes.
+        [Fact]
+        public void SelfTestRunsInterruptTestAndPasses()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "example-selftest-" + Guid.NewGuid().ToString("N"));
+            var previousFolder = Support.CommonApplicationDataFolder;
+            Support.CommonApplicationDataFolder = folder;
+            var module = Open(new MockModuleFactory(), "InterruptStormCount=1000, SimulatedSerialNumbers=M0001A|MY00001234");
+            try
+            {
+                int code;
+                string message;
+                module.SelfTest(out code, out message);
+                Assert.Equal(0, code);
+                foreach (var name in new[] { "BusError", "InternalError", "WatchdogTimeout", "WatchdogCommand", "Simulated", "Event Count" })
+                {
+                    Assert.Contains("0,N,M0001A(SN:MY00001234 MN:0000000001),[2]," + name + ",", module.SelfTestLog);
+                }
+                Assert.True(int.Parse(module.GetValue("InterruptStormResults").Split(' ')[0]) >= 1000);
+            }
+            finally
+            {
+                module.Close();
+                Support.CommonApplicationDataFolder = previousFolder;
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
+    }
+}
