@@ -140,7 +140,7 @@ namespace Keysight.ModularInstruments.Core.Utility
         {
             string root = common
                 ? CommonApplicationDataFolder
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DataSubFolder);
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModularInstruments");
             string folder = Path.Combine(root, model);
             Directory.CreateDirectory(folder);
             return Path.Combine(folder, fileName);
@@ -148,14 +148,14 @@ namespace Keysight.ModularInstruments.Core.Utility
 
         /// <summary>
         /// The machine-wide folder for the library's data files (audit files, logs): by default
-        /// Keysight/ModularInstruments under the common application data folder. It can be set.
+        /// ModularInstruments under the common application data folder. It can be set.
         /// </summary>
         public static string CommonApplicationDataFolder
         {
             get
             {
                 return mCommonApplicationDataFolder
-                    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), DataSubFolder);
+                    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ModularInstruments");
             }
             set { mCommonApplicationDataFolder = value; }
         }
@@ -176,11 +176,6 @@ namespace Keysight.ModularInstruments.Core.Utility
                 }
             }
             return null;
-        }
-
-        private static string DataSubFolder
-        {
-            get { return Path.Combine("Keysight", "ModularInstruments"); }
         }
 
         private static string StripPrefix(string prefix, string version)

@@ -242,7 +242,7 @@ namespace Keysight.ModularInstruments.Common.IO
         public void GetSessionAttribute(int attribute, out string value)
         {
             if (attribute == VI_ATTR_MANF_NAME)
-                value = "Keysight Technologies";
+                value = "Simulated device";
             else if (attribute == VI_ATTR_MODEL_NAME)
                 value = ModelName;
             else

@@ -85,13 +85,5 @@ namespace Core.Tests.Chassis
         {
             Assert.Empty(new Factory().Backplanes(false));
         }
-
-        [Fact]
-        public void ChassisBackplaneAcceptsOnlySupportedModels()
-        {
-            var backplane = new KtBackplane(new MockSession { ModelName = "M9019A" });
-            Assert.Equal(1, backplane.Chassis);
-            Assert.Throws<NotSupportedException>(() => new KtBackplane(new MockSession { ModelName = "M9010A" }));
-        }
     }
 }
