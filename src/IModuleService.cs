@@ -29,7 +29,7 @@ namespace Keysight.ModularInstruments.Core
         long ReadField(string GroupName, string RegisterName, string FieldName);
         /// <summary>Writes a bit field.</summary>
         void WriteField(string GroupName, string RegisterName, string FieldName, long Value);
-        /// <summary>Runs a register script; returns the value of the last read.</summary>
+        /// <summary>Runs a register script file; returns the values its reads report.</summary>
         string ExecuteRegisterScript(string filepath);
 
         /// <summary>Reads PXI configuration space.</summary>

@@ -19,7 +19,7 @@ namespace Keysight.ModularInstruments.Core
         T Maximum { get; }
 
         /// <summary>
-        /// Gets whether val, converted to T, lies within the limits.
+        /// Gets whether val, a value of T, lies within the limits.
         /// </summary>
         bool IsValid(object val);
 

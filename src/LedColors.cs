@@ -1,28 +1,10 @@
 namespace Keysight.ModularInstruments.Core
 {
     /// <summary>
-    /// Colours of a module's front panel LED.
+    /// Colours of a module's front panel LED. No member is named by this library; a module's
+    /// FrontPanelLed receives the value.
     /// </summary>
     public enum LedColors
     {
-        /// <summary>
-        /// The LED is dark.
-        /// </summary>
-        Off,
-
-        /// <summary>
-        /// Green.
-        /// </summary>
-        Green,
-
-        /// <summary>
-        /// Amber.
-        /// </summary>
-        Amber,
-
-        /// <summary>
-        /// Red.
-        /// </summary>
-        Red
     }
 }

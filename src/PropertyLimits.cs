@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Reflection;
 using Keysight.ModularInstruments.Core.Utility;
 
 namespace Keysight.ModularInstruments.Core
@@ -38,15 +37,15 @@ namespace Keysight.ModularInstruments.Core
 
         /// <summary>
         /// Creates limits bounded on one side only: limit is the minimum when isMinimum is true,
-        /// otherwise the maximum. The open side reports the type's own extreme value (its
-        /// MinValue or MaxValue field), or the default of T if it has none.
+        /// otherwise the maximum. The open side is not checked; its property keeps the default
+        /// of T.
         /// </summary>
         public PropertyLimits(T limit, bool isMinimum, Units units)
         {
             mHasMinimum = isMinimum;
             mHasMaximum = !isMinimum;
-            Minimum = isMinimum ? limit : TypeExtreme("MinValue");
-            Maximum = isMinimum ? TypeExtreme("MaxValue") : limit;
+            Minimum = isMinimum ? limit : default(T);
+            Maximum = isMinimum ? default(T) : limit;
             mUnitSuffix = UnitSuffix(units);
         }
 
@@ -61,33 +60,13 @@ namespace Keysight.ModularInstruments.Core
         public T Maximum { get; private set; }
 
         /// <summary>
-        /// Gets whether val, converted to T, lies within the limits. A value that cannot be
-        /// converted is not valid. NaN is below every minimum, so it fails a lower bound.
+        /// Gets whether val, a value of T, lies within the limits. NaN is below every minimum, so
+        /// it fails a lower bound.
         /// </summary>
         public bool IsValid(object val)
         {
-            T value;
-            try
-            {
-                value = (val is T) ? (T)val : (T)Convert.ChangeType(val, typeof(T), CultureInfo.InvariantCulture);
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-            if (value == null)
-            {
-                return false;
-            }
-            if (mHasMinimum && value.CompareTo(Minimum) < 0)
-            {
-                return false;
-            }
-            if (mHasMaximum && value.CompareTo(Maximum) > 0)
-            {
-                return false;
-            }
-            return true;
+            T value = (T)val;
+            return (!mHasMinimum || value.CompareTo(Minimum) >= 0) && (!mHasMaximum || value.CompareTo(Maximum) <= 0);
         }
 
         /// <summary>
@@ -113,47 +92,26 @@ namespace Keysight.ModularInstruments.Core
         }
 
         /// <summary>
-        /// Reports a value outside the limits as an InvalidParameterException through errorLog,
-        /// or throws it directly when there is no error log. Returns normally for a valid value.
+        /// Reports a value outside the limits as an InvalidParameterException through errorLog.
+        /// Returns normally for a valid value.
         /// </summary>
         /// <param name="value">The value to check.</param>
         /// <param name="name">The property name used in the message.</param>
         /// <param name="errorLog">The error log to report through.</param>
         public void CheckValidity(T value, string name, IErrorLog errorLog)
         {
-            if (IsValid(value))
+            if (!IsValid(value))
             {
-                return;
+                errorLog.ThrowException(new InvalidParameterException(RangeValidationErrorMessage(value, name)));
             }
-            InvalidParameterException exception = new InvalidParameterException(RangeValidationErrorMessage(value, name));
-            if (errorLog == null)
-            {
-                throw exception;
-            }
-            errorLog.ThrowException(exception);
         }
 
+        /// <summary>
+        /// The suffix that follows a value in the given units.
+        /// </summary>
         private static string UnitSuffix(Units units)
         {
-            switch (units)
-            {
-                case Units.Seconds:
-                    return " s";
-                case Units.Volts:
-                    return " V";
-                default:
-                    return string.Empty;
-            }
-        }
-
-        private static T TypeExtreme(string fieldName)
-        {
-            FieldInfo field = typeof(T).GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
-            if (field != null && field.FieldType == typeof(T))
-            {
-                return (T)field.GetValue(null);
-            }
-            return default(T);
+            return units == Units.Seconds ? " s" : " V";
         }
     }
 }

@@ -21,9 +21,7 @@ namespace SimulatedModule
     /// </summary>
     public class MockModule : AbstractCoreModule
     {
-        /// <summary>Oldest FPGA version the boards accept.</summary>
-        public const string MinimumFpgaVersion = "1.0.0";
-
+        private const string MinimumFpgaVersion = "1.0.0";
         private const uint FlashBlockSize = 0x10000;
         private const uint FlashBlockCount = 16;
         private const ushort InfoBlock = 15;
@@ -41,27 +39,15 @@ namespace SimulatedModule
             RegManager = mRegisters;
             ExtendedRegisterCreation();
 
-            PostRegCreationInit(mRegisters.PlugInJtagEnable, mRegisters.PlugInFlashError, mRegisters.PlugInFlashCmd, mRegisters.PlugInFlashLock);
+            PostRegCreationInit(null, mRegisters.PlugInFlashError, null, null);
             Initialize();
         }
 
         /// <summary>
-        /// The simulated device, or null on real hardware.
-        /// </summary>
-        public MockModuleHardware Hardware
-        {
-            get { return mHardwareSimulation as MockModuleHardware; }
-        }
-
-        /// <summary>
-        /// Sets up the hardware, the events and the self-test, once.
+        /// Sets up the hardware, the events and the self-test.
         /// </summary>
         public override void Initialize()
         {
-            if (IsFinishedConstruction)
-            {
-                return;
-            }
             InitializeHardware();
             CoreEvents = new MockModuleEvents(mRegisters);
 
@@ -118,7 +104,7 @@ namespace SimulatedModule
         /// <summary>The PXI slot of the session.</summary>
         protected override int GeographicAddress
         {
-            get { return PxiSessionBAR0 == null ? -1 : PxiSessionBAR0.SlotNumber; }
+            get { return PxiSessionBAR0.SlotNumber; }
         }
 
         /// <summary>The chassis number of the session (its PXI chassis attribute).</summary>
@@ -162,11 +148,12 @@ namespace SimulatedModule
         /// </summary>
         public override void GenerateEvent(ModuleEvent which, double delay)
         {
-            if (Hardware == null)
+            MockModuleHardware hardware = mHardwareSimulation as MockModuleHardware;
+            if (hardware == null)
             {
                 throw new NotSupportedException("Events are generated only on the simulated device.");
             }
-            Hardware.Assert(CoreEvents.GetEventMask(ModuleEventToBF(which)));
+            hardware.Assert(CoreEvents.GetEventMask(ModuleEventToBF(which)));
         }
 
         /// <summary>The carrier, with its flash error bit and minimum FPGA version.</summary>

@@ -22,11 +22,9 @@ namespace SimulatedModule
         /// </summary>
         public MockModuleEvents(CommonReg registers)
             : base(registers.GetRegCommon(eCommonReg.Event),
-                   registers.GetRegCommon(eCommonReg.Event),
                    registers.GetRegCommon(eCommonReg.IntMask),
                    registers.GetRegCommon(eCommonReg.IntMaskSet),
-                   registers.GetRegCommon(eCommonReg.IntMaskClr),
-                   null)
+                   registers.GetRegCommon(eCommonReg.IntMaskClr))
         {
             mEventRegister = registers.GetRegCommon(eCommonReg.Event);
         }

@@ -305,7 +305,7 @@ namespace Keysight.ModularInstruments.Core.Flash
         private void ConvertRegionAddrToBlockNum(uint regionAddr)
         {
             // make sure target address lies within the Region
-            if (regionAddr > this.RegionEndAddr - this.RegionStartAddr)
+            if (regionAddr > this.RegionEndAddr)
             {
                 throw new InternalApplicationException(
                     string.Format("region address 0x{1:x} exceeds region size of 0x:{2:x}.", regionAddr, this.RegionEndAddr));

@@ -2,14 +2,14 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
 {
     /// <summary>
     /// The kinds of internal modulation the library can generate. ModulationFactory maps each
-    /// kind that has a generator to that generator; each generator records its own kind.
+    /// kind that has a generator to that generator.
     /// </summary>
     public enum InternalModulationTypes
     {
         /// <summary>Amplitude modulation (ModulationFactory builds AMGeneration).</summary>
         AM,
 
-        /// <summary>Amplitude modulation by a sine; the kind AMGeneration reports for itself.</summary>
+        /// <summary>Amplitude modulation by a sine; the kind AMGeneration gives its base.</summary>
         AmSine,
 
         /// <summary>Frequency modulation.</summary>

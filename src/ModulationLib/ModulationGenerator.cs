@@ -8,17 +8,17 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
 {
     /// <summary>
     /// Base of the modulation generators. A caller sets Rate, Depth, ModulatingWaveform,
-    /// ModParams and the limits MaxSampleRate, MAX_NUM_SAMPLES and NumSamplesMin, then calls
-    /// Generate(). A successful Generate() leaves one or more whole periods of the modulation in
-    /// InterleavedIQ (I, Q, I, Q, ...) at SampleRate, normalized to a peak magnitude of 1, with
-    /// RMS, ScaleFactor and, for generators that use them, Markers (one byte per sample).
+    /// ModParams and the limits MaxSampleRate and NumSamplesMin, then calls Generate(). A
+    /// successful Generate() leaves one or more whole periods of the modulation in InterleavedIQ
+    /// (I, Q, I, Q, ...) at SampleRate, normalized to a peak magnitude of 1, with RMS, ScaleFactor
+    /// and, for generators that use them, Markers (one byte per sample).
     /// Parameters out of range are refused through ErrorLog.ThrowException.
     /// The waveform builders here return the modulating signal with a peak of 1: a sine, two
-    /// weighted cosines, or one period of a triangle, square or ramp from -1 to +1.
+    /// weighted cosines, or a triangle, square or ramp from -1 to +1.
     /// </summary>
     public abstract class ModulationGenerator
     {
-        #region Defaults
+        #region Constants
 
         /// <summary>
         /// Default maximum sample rate, 100 MS/s.
@@ -26,9 +26,9 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         private const double DEFAULT_MAX_SAMPLE_RATE = 100e6;
 
         /// <summary>
-        /// Default largest waveform, in I/Q samples.
+        /// Largest waveform, in I/Q samples.
         /// </summary>
-        private const int DEFAULT_MAX_NUM_SAMPLES = 16 * 1024 * 1024;
+        protected const int MAX_NUM_SAMPLES = 16 * 1024 * 1024;
 
         /// <summary>
         /// Default smallest waveform, in I/Q samples.
@@ -49,20 +49,14 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// Creates a generator with no optional parameters, a sine modulating waveform and the
         /// default limits.
         /// </summary>
-        /// <param name="name">Name of the generator</param>
-        /// <param name="modType">The modulation the generator produces</param>
+        /// <param name="name">Name of the generator (not kept)</param>
+        /// <param name="modType">The modulation the generator produces (not kept)</param>
         /// <param name="errorLog">Error log that refuses bad parameters</param>
         protected ModulationGenerator(string name, InternalModulationTypes modType, IErrorLog errorLog)
         {
-            Name = name;
-            ModulationType = modType;
             ErrorLog = errorLog;
-            ModParams = new Dictionary<ModulationParameters, double>();
-            ModulatingWaveform = ModulatingWaveforms.Sine;
             MaxSampleRate = DEFAULT_MAX_SAMPLE_RATE;
-            MAX_NUM_SAMPLES = DEFAULT_MAX_NUM_SAMPLES;
             NumSamplesMin = DEFAULT_NUM_SAMPLES_MIN;
-            ScaleFactor = 1.0;
         }
 
         #endregion
@@ -70,29 +64,19 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         #region Properties
 
         /// <summary>
-        /// Name of the generator.
-        /// </summary>
-        public string Name { get; private set; }
-
-        /// <summary>
-        /// The modulation the generator produces.
-        /// </summary>
-        public InternalModulationTypes ModulationType { get; private set; }
-
-        /// <summary>
         /// Error log through which parameters out of range are refused.
         /// </summary>
-        public IErrorLog ErrorLog { get; set; }
+        public IErrorLog ErrorLog { get; private set; }
 
         /// <summary>
-        /// Shape of the modulating signal.
+        /// Shape of the modulating signal; a sine unless set.
         /// </summary>
         public ModulatingWaveforms ModulatingWaveform { get; set; }
 
         /// <summary>
         /// Optional parameters; a missing key takes the generator's default.
         /// </summary>
-        public IDictionary<ModulationParameters, double> ModParams { get; set; }
+        public IDictionary<ModulationParameters, double> ModParams { get; } = new Dictionary<ModulationParameters, double>();
 
         /// <summary>
         /// Modulating rate in Hz (the tone spacing for a multitone).
@@ -108,11 +92,6 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// Largest sample rate a waveform may use, in samples per second.
         /// </summary>
         public double MaxSampleRate { get; set; }
-
-        /// <summary>
-        /// Largest waveform, in I/Q samples.
-        /// </summary>
-        public int MAX_NUM_SAMPLES { get; set; }
 
         /// <summary>
         /// Smallest waveform, in I/Q samples; shorter waveforms are repeated up to it.
@@ -189,17 +168,11 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         public virtual double ComputeRmsAndNormalize(int startSample, int numSamples)
         {
             int total = InterleavedIQ.Length / 2;
-
-            if (startSample < 1)
-                startSample = 0;
-
-            if (numSamples == 0)
-                numSamples = total - startSample;
-
+            startSample = Math.Max(startSample, 0);
             if (startSample > total)
                 return 0;
 
-            if (startSample + numSamples > total)
+            if (numSamples == 0 || startSample + numSamples > total)
                 numSamples = total - startSample;
 
             double sumOfSquares = 0.0;
@@ -269,10 +242,7 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         protected double SearchParams(ModulationParameters key, double defaultValue)
         {
             double value;
-            if (ModParams != null && ModParams.TryGetValue(key, out value))
-                return value;
-
-            return defaultValue;
+            return ModParams.TryGetValue(key, out value) ? value : defaultValue;
         }
 
         #endregion
@@ -299,16 +269,13 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// divisor, the product of their common prime factors), taken over the integer parts of
         /// the rates. Its inverse is the shortest time holding whole cycles of both.
         /// </summary>
-        /// <param name="sampleRate">First rate in Hz</param>
-        /// <param name="rate">Second rate in Hz</param>
-        /// <returns>The common frequency in Hz; 1 when either rate is below 1 Hz</returns>
+        /// <param name="sampleRate">First rate in Hz, at least 1</param>
+        /// <param name="rate">Second rate in Hz, at least 1</param>
+        /// <returns>The common frequency in Hz</returns>
         protected double ComputeCommonProduct(double sampleRate, double rate)
         {
-            long a = (long)Math.Abs(sampleRate);
-            long b = (long)Math.Abs(rate);
-            if (a < 1 || b < 1)
-                return 1;
-
+            long a = (long)sampleRate;
+            long b = (long)rate;
             while (b != 0)
             {
                 long remainder = a % b;
@@ -346,31 +313,26 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         }
 
         /// <summary>
-        /// Sample rate for a triangle, square or ramp: SHAPE_SAMPLES_PER_PERIOD samples per period,
-        /// raised to minSampleRate and then lowered to maxSampleRate, each time to a whole number
-        /// of samples per period.
+        /// Fills duration seconds with a shape of the given rate. SampleRate becomes
+        /// SHAPE_SAMPLES_PER_PERIOD samples per period, raised to minSampleRate and then lowered to
+        /// maxSampleRate, each time to a whole number of samples per period.
         /// </summary>
-        private static double ShapeSampleRate(double rate, double minSampleRate, double maxSampleRate)
+        /// <param name="shape">Value of sample k of a period of n samples, given (k, n)</param>
+        private double[] CreateShape(double rate, double duration, double minSampleRate, double maxSampleRate, Func<int, int, double> shape)
         {
-            double sampleRate = SHAPE_SAMPLES_PER_PERIOD * rate;
+            SampleRate = SHAPE_SAMPLES_PER_PERIOD * rate;
+            if (SampleRate < minSampleRate)
+                SampleRate = Math.Ceiling(minSampleRate / rate) * rate;
 
-            if (sampleRate < minSampleRate)
-                sampleRate = Math.Ceiling(minSampleRate / rate) * rate;
+            if (SampleRate > maxSampleRate)
+                SampleRate = Math.Floor(maxSampleRate / rate) * rate;
 
-            if (sampleRate > maxSampleRate)
-                sampleRate = Math.Floor(maxSampleRate / rate) * rate;
+            int samplesPerPeriod = (int)Math.Round(SampleRate / rate);
+            var waveform = new double[(int)Math.Round(duration * SampleRate)];
+            for (int i = 0; i < waveform.Length; i++)
+                waveform[i] = shape(i % samplesPerPeriod, samplesPerPeriod);
 
-            return sampleRate;
-        }
-
-        /// <summary>
-        /// Position of a sample within its period, from 0 up to (not including) 1.
-        /// </summary>
-        private static double PeriodFraction(int index, double samplesPerPeriod)
-        {
-            double cycles = index / samplesPerPeriod;
-            double fraction = cycles - Math.Floor(cycles + 1e-9);
-            return fraction < 0 ? 0 : fraction;
+            return waveform;
         }
 
         #endregion
@@ -430,7 +392,7 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// <summary>
         /// A triangle of the given rate over duration seconds: -1 at the start of each period,
         /// rising to +1 at its middle and falling back. SampleRate is set as for every shape (see
-        /// ShapeSampleRate).
+        /// CreateShape).
         /// </summary>
         /// <param name="rate">Triangle frequency in Hz</param>
         /// <param name="duration">Length in seconds</param>
@@ -439,17 +401,12 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// <param name="waveform">The triangle</param>
         protected void CreateTriangleWave(double rate, double duration, double minSampleRate, double maxSampleRate, out double[] waveform)
         {
-            SampleRate = ShapeSampleRate(rate, minSampleRate, maxSampleRate);
-            double samplesPerPeriod = SampleRate / rate;
-
-            waveform = new double[(int)Math.Round(duration * SampleRate)];
-            for (int i = 0; i < waveform.Length; i++)
-                waveform[i] = 1 - 2 * Math.Abs(2 * PeriodFraction(i, samplesPerPeriod) - 1);
+            waveform = CreateShape(rate, duration, minSampleRate, maxSampleRate, (k, n) => 1 - 2 * Math.Abs(2.0 * k / n - 1));
         }
 
         /// <summary>
         /// A square wave of the given rate over duration seconds: +1 for the first half of each
-        /// period, -1 for the second. SampleRate is set as for every shape (see ShapeSampleRate).
+        /// period, -1 for the second. SampleRate is set as for every shape (see CreateShape).
         /// </summary>
         /// <param name="rate">Square wave frequency in Hz</param>
         /// <param name="duration">Length in seconds</param>
@@ -458,18 +415,13 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// <param name="waveform">The square wave</param>
         protected void CreateSquareWave(double rate, double duration, double minSampleRate, double maxSampleRate, out double[] waveform)
         {
-            SampleRate = ShapeSampleRate(rate, minSampleRate, maxSampleRate);
-            double samplesPerPeriod = SampleRate / rate;
-
-            waveform = new double[(int)Math.Round(duration * SampleRate)];
-            for (int i = 0; i < waveform.Length; i++)
-                waveform[i] = PeriodFraction(i, samplesPerPeriod) < 0.5 ? 1.0 : -1.0;
+            waveform = CreateShape(rate, duration, minSampleRate, maxSampleRate, (k, n) => 2 * k < n ? 1.0 : -1.0);
         }
 
         /// <summary>
         /// A rising ramp of the given rate over duration seconds, from -1 to +1 in each period.
         /// Each sample takes the ramp's value at the middle of its sample interval, so a period
-        /// averages 0. SampleRate is set as for every shape (see ShapeSampleRate).
+        /// averages 0. SampleRate is set as for every shape (see CreateShape).
         /// </summary>
         /// <param name="rate">Ramp frequency in Hz</param>
         /// <param name="duration">Length in seconds</param>
@@ -478,13 +430,7 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
         /// <param name="waveform">The ramp</param>
         protected void CreateRampUp(double rate, double duration, double minSampleRate, double maxSampleRate, out double[] waveform)
         {
-            SampleRate = ShapeSampleRate(rate, minSampleRate, maxSampleRate);
-            double samplesPerPeriod = SampleRate / rate;
-            double halfStep = 0.5 / samplesPerPeriod;
-
-            waveform = new double[(int)Math.Round(duration * SampleRate)];
-            for (int i = 0; i < waveform.Length; i++)
-                waveform[i] = 2 * (PeriodFraction(i, samplesPerPeriod) + halfStep) - 1;
+            waveform = CreateShape(rate, duration, minSampleRate, maxSampleRate, (k, n) => (2.0 * k + 1) / n - 1);
         }
 
         #endregion

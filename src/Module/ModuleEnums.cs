@@ -150,17 +150,11 @@ namespace Keysight.ModularInstruments.Core.Module
 		/// Index 3, the analog bus buffer.
 		/// </summary>
 		ABus			= 3,
-		/// <summary>
-		/// Flash readback buffer; the same buffer as Flash.
-		/// </summary>
+		/// <summary>Flash readback buffer, the same buffer as Flash.</summary>
 		FlashReadback	= Flash,
-		/// <summary>
-		/// Plug-in flash readback buffer; the same buffer as SlugFlash.
-		/// </summary>
+		/// <summary>Plug-in flash readback buffer, the same buffer as SlugFlash.</summary>
 		PlugInReadback	= SlugFlash,
-		/// <summary>
-		/// Flash DMA read buffer; the same buffer as FlashRdDma.
-		/// </summary>
+		/// <summary>Flash DMA read buffer, the same buffer as FlashRdDma.</summary>
 		FlashDMA		= FlashRdDma
 	};
 
@@ -1654,15 +1648,9 @@ namespace Keysight.ModularInstruments.Core.Module
 		/// JTAG TDO register.
 		/// </summary>
 		,JtagTDO			= 3
-
-		/// <summary>
-		/// First register written for a JTAG data shift (the TCK count register).
-		/// </summary>
+		/// <summary>First register written for a JTAG shift (TCK).</summary>
 		,JtagWr_DataShift	= JtagTCK
-
-		/// <summary>
-		/// Last register written for a JTAG shift command (TDI); TDO is only read.
-		/// </summary>
+		/// <summary>Last register written for a JTAG shift (TDI); TDO is only read.</summary>
 		,JtagCmd			= JtagTDI
 		};
 

@@ -3,7 +3,8 @@ using System;
 namespace Keysight.ModularInstruments.Core.PxiResources
 {
     /// <summary>
-    /// Thrown by the PXI resource broker when a resource request cannot be met.
+    /// Thrown by the PXI resource broker when a resource request or a bus segment definition is
+    /// refused.
     /// </summary>
     public class PxiResourceException : Exception
     {

@@ -31,14 +31,6 @@ namespace Keysight.ModularInstruments.Core.Register
             this.mRegister = reg;
         }
 
-        /// <summary>
-        /// Creates a BitField; matches ConstructFieldDelegate.
-        /// </summary>
-        public static IBitField Construct(string bitFieldName, int nameEnum, int startBit, int sizeInBits, IRegister reg, object args)
-        {
-            return new BitField(bitFieldName, startBit, sizeInBits, reg);
-        }
-
         /// <summary>Full name, "RegisterName:FieldName".</summary>
         public string Name { get { return this.mName; } }
 

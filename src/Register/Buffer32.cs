@@ -38,7 +38,7 @@ namespace Keysight.ModularInstruments.Core.Register
         }
 
         /// <summary>Driver that moves the data.</summary>
-        public IRegDriver Driver { get; set; }
+        public IRegDriver Driver { get; }
 
         /// <summary>Name of the buffer.</summary>
         public string Name { get { return this.mName; } }
@@ -52,9 +52,6 @@ namespace Keysight.ModularInstruments.Core.Register
                 return uscorePos > 0 ? this.mName.Substring(uscorePos + 1) : this.mName;
             }
         }
-
-        /// <summary>Address space of the buffer.</summary>
-        public AddressSpace AddressSpace { get { return this.mSpace; } }
 
         /// <summary>Offset of the first word in the address space.</summary>
         public int Offset { get { return this.mOffset; } }

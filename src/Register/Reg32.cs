@@ -4,7 +4,7 @@ using Keysight.ModularInstruments.Core.Utility.Log;
 namespace Keysight.ModularInstruments.Core.Register
 {
     /// <summary>
-    /// A bus register of 32 bits, or of 64 bits when its RegType has the Size64 size bits. It
+    /// A bus register of 32 bits, or of 64 bits when its RegType has the Size64 flag. It
     /// keeps a cached value: setting Value (or a bit field) marks it dirty, Apply writes a dirty
     /// register through the driver, and Read/UpdateRegVal refresh the cached value from the driver.
     /// </summary>
@@ -30,22 +30,20 @@ namespace Keysight.ModularInstruments.Core.Register
         }
 
         /// <summary>
-        /// Constructs the registers of a RegFactory: a memory-mapped Reg32 at baseAddr plus the
-        /// definition's offset.
+        /// Constructs the registers of a RegFactory (a ConstructRegDelegate): a memory-mapped Reg32
+        /// at baseAddr plus the definition's offset.
         /// </summary>
-        public static ConstructRegDelegate ConstructReg { get; set; } = Construct;
-
-        private static IRegister Construct(string name, RegDef regDef, IRegDriver driver, int baseAddr, object[] args)
+        public static IRegister ConstructReg(string name, RegDef regDef, IRegDriver driver, int baseAddr, object[] args)
         {
             Reg32 reg = new Reg32(name, baseAddr + regDef.Offset, regDef.BFType, regDef.RegType, driver);
             reg.IsMemoryMapped = true;
             return reg;
         }
 
-        /// <summary>8 for a register with the Size64 size bits, otherwise 4.</summary>
+        /// <summary>8 for a register with the Size64 flag, otherwise 4.</summary>
         public override int SizeInBytes
         {
-            get { return (this.mRegType & RegType.Size16Split) == RegType.Size64 ? 8 : 4; }
+            get { return (this.mRegType & RegType.Size64) != 0 ? 8 : 4; }
         }
 
         /// <summary>Cached value (the low 32 bits of a 64-bit register); setting it marks the register dirty.</summary>
@@ -72,7 +70,7 @@ namespace Keysight.ModularInstruments.Core.Register
             get { return this.mValue; }
             set
             {
-                this.mValue = this.SizeInBytes == 8 ? value : (int)value;
+                this.SetValue(value);
                 this.NeedApply = true;
             }
         }
@@ -143,7 +141,7 @@ namespace Keysight.ModularInstruments.Core.Register
         /// <summary>Sets the 64-bit value and writes it to hardware at once through the given driver (own driver if null).</summary>
         public override void Write64(IRegDriver driver, long registerValue)
         {
-            this.mValue = this.SizeInBytes == 8 ? registerValue : (int)registerValue;
+            this.SetValue(registerValue);
             this.WriteHw(driver);
         }
 
@@ -203,7 +201,7 @@ namespace Keysight.ModularInstruments.Core.Register
         /// </summary>
         public override void UpdateRegVal64(long value)
         {
-            this.mValue = this.SizeInBytes == 8 ? value : (int)value;
+            this.SetValue(value);
             this.NeedApply = false;
         }
 
@@ -242,9 +240,14 @@ namespace Keysight.ModularInstruments.Core.Register
                     if (!Enum.TryParse(this.mBFType, bf.ShortName, out parsed) || Convert.ToInt32(parsed) != i)
                         throw new ArgumentException(string.Format("Bit field '{0}' does not match {1} value {2}", bf.Name, this.mBFType.Name, i));
                 }
-                if (bf.StartBit < 0 || bf.Size < 1 || bf.StartBit + bf.Size > 8 * this.SizeInBytes)
+                if (bf.StartBit + bf.Size > 8 * this.SizeInBytes)
                     throw new ArgumentException(string.Format("Bit field '{0}' (bits {1}..{2}) lies outside register '{3}'", bf.Name, bf.StartBit, bf.StartBit + bf.Size - 1, this.mName));
             }
+        }
+
+        private void SetValue(long value)
+        {
+            this.mValue = this.SizeInBytes == 8 ? value : (int)value;
         }
 
         private void SetLow32(int value)

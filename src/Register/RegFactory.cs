@@ -18,7 +18,6 @@ namespace Keysight.ModularInstruments.Core.Register
         private readonly int mBaseAddress;
         private readonly ICoreModule mModule;
         private readonly ConstructRegDelegate mConstructReg;
-        private readonly ConstructFieldDelegate mConstructField = BitField.Construct;
 
         /// <summary>
         /// Creates a factory whose register offsets are relative to address 0.
@@ -138,25 +137,24 @@ namespace Keysight.ModularInstruments.Core.Register
             foreach (BitFieldDefBase def in bitFieldDefinitions)
             {
                 IRegister reg = registers[def.RegId];
+                Type bfType = (reg as RegBase)?.BFType;
                 IBitField[] fields;
                 if (!fieldsByReg.TryGetValue(reg, out fields))
                     fields = reg.Fields ?? new IBitField[0];
 
                 if (fields.Length <= def.FieldId)
                 {
-                    RegBase regBase = reg as RegBase;
                     int length = def.FieldId + 1;
-                    if (regBase != null && regBase.BFType != null)
+                    if (bfType != null)
                     {
-                        foreach (object value in Enum.GetValues(regBase.BFType))
+                        foreach (object value in Enum.GetValues(bfType))
                             length = Math.Max(length, Convert.ToInt32(value) + 1);
                     }
                     Array.Resize(ref fields, length);
                 }
 
-                Type bfType = reg is RegBase ? ((RegBase)reg).BFType : null;
                 string name = NameCreator(bfType, def.FieldId, reg.Name, suffix, true);
-                fields[def.FieldId] = this.mConstructField(name, def.FieldId, def.StartBit, def.SizeInBits, reg, null);
+                fields[def.FieldId] = new BitField(name, def.StartBit, def.SizeInBits, reg);
                 fieldsByReg[reg] = fields;
             }
 

@@ -89,11 +89,11 @@ namespace Keysight.ModularInstruments.Core.Register
 
         /// <summary>
         /// Finds a register by its name or name base (case ignored) in a group or the groups of a
-        /// super group; an empty or null group name, or "*", searches all groups. Null if not found.
+        /// super group; the group name "*" searches all groups. Null if not found.
         /// </summary>
         public IRegister FindRegister(string groupName, string name)
         {
-            IEnumerable<string> groups = string.IsNullOrEmpty(groupName) || groupName == "*"
+            IEnumerable<string> groups = groupName == "*"
                 ? this.mGroupNames
                 : this.ListGroups(groupName) as IEnumerable<string>;
             if (groups == null)

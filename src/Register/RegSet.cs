@@ -7,18 +7,6 @@ namespace Keysight.ModularInstruments.Core.Register
     public class RegSet
     {
         /// <summary>
-        /// Creates a set of the given registers.
-        /// </summary>
-        /// <param name="registers">members of the set</param>
-        public RegSet(params RegBase[] registers)
-        {
-            foreach (RegBase reg in registers)
-            {
-                reg.PutRegInRegSet(this);
-            }
-        }
-
-        /// <summary>
         /// True when the set has changes not yet written to hardware.
         /// </summary>
         public bool NeedApply { get; set; }

@@ -46,43 +46,27 @@ namespace Keysight.ModularInstruments.Core.Register
         /// <summary>Initialize Register at Creation</summary>
         InitializeAtCreation = 8192,
 
-        /// <summary>Size bits 01: a 16-bit register, moved as a 32-bit word (no size bits: 32-bit register).</summary>
-        Size16 = 16384,
-
-        /// <summary>Size bits 10: a 64-bit register.</summary>
-        Size64 = -32768,
-
-        /// <summary>Size bits 11: a 32-bit register made of two 16-bit halves, moved as one 32-bit word.</summary>
-        Size16Split = Size16 | Size64,
-
+        /// <summary>64-bit register; without this flag a register is moved as one 32-bit word.</summary>
+        Size64 = 16384,
         /// <summary>32-bit Read/Write register</summary>
         RW32 = RW,
-
         /// <summary>32-bit Read-Only register</summary>
         RO32 = RO,
-
         /// <summary>32-bit Write-Only register</summary>
         WO32 = WO,
-
         /// <summary>Write-Only register</summary>
         Write = WO,
-
-        /// <summary>16-bit Read/Write register</summary>
-        RW16 = RW | Size16,
-
-        /// <summary>16-bit Read-Only register</summary>
-        RO16 = RO | Size16,
-
-        /// <summary>16-bit Write-Only register</summary>
-        WO16 = WO | Size16,
-
-        /// <summary>Read-Only register of two 16-bit halves</summary>
-        RO16Split = RO | Size16Split,
-
+        /// <summary>16-bit Read/Write register, moved as a 32-bit word</summary>
+        RW16 = RW,
+        /// <summary>16-bit Read-Only register, moved as a 32-bit word</summary>
+        RO16 = RO,
+        /// <summary>16-bit Write-Only register, moved as a 32-bit word</summary>
+        WO16 = WO,
+        /// <summary>Read-Only register of two 16-bit halves, moved as one 32-bit word</summary>
+        RO16Split = RO,
         /// <summary>64-bit Read-Only register</summary>
         RO64 = RO | Size64,
-
         /// <summary>16-bit Write-Only set/clear register: a write sets or clears bits, so a forced Apply does not rewrite it.</summary>
-        WO16SetClr = WO | Size16 | NoForce,
+        WO16SetClr = WO | NoForce,
     }
 }

@@ -57,9 +57,9 @@ namespace Keysight.ModularInstruments.Core.Secure
         bool EnablePeriodicCal { get; }
 
         /// <summary>
-        /// Gets and sets the pending (not yet written) periodic calibration flag.
+        /// Gets the pending (not yet written) periodic calibration flag.
         /// </summary>
-        bool PendingEnablePeriodicCal { get; set; }
+        bool PendingEnablePeriodicCal { get; }
 
         /// <summary>
         /// Lowers the hardware options to the given option code string.

@@ -7,8 +7,7 @@ namespace Keysight.ModularInstruments.Core.Settings
 {
     /// <summary>
     /// Base of objects whose properties are set first and written to the hardware later by Apply.
-    /// Property setters record each real change as pending under its property id (a flags enum
-    /// value); Apply validates and then clears the pending set.
+    /// Property setters record each real change as pending; Apply validates and then clears it.
     /// </summary>
     public abstract class SettingsBase : ICoreSettings
     {
@@ -18,10 +17,9 @@ namespace Keysight.ModularInstruments.Core.Settings
         protected ILogger mLogger = LogManager.RootLogger;
 
         /// <summary>
-        /// Pending change bits, one mask per property id enum type, so ids of different enums
-        /// (for example a base class and a derived class) never mix.
+        /// True while a property change waits for Apply.
         /// </summary>
-        private readonly Dictionary<Type, ulong> mPendingChanges = new Dictionary<Type, ulong>();
+        private bool mPropertyChangePending;
 
         /// <summary>
         /// Gets the error log that setters and Validate report through.
@@ -29,8 +27,7 @@ namespace Keysight.ModularInstruments.Core.Settings
         public IErrorLog ErrorLog { get; protected set; }
 
         /// <summary>
-        /// Gets or sets whether garbage collection speed optimization is enabled. Reset turns it
-        /// off through ResetProperties.
+        /// Gets or sets whether garbage collection speed optimization is enabled.
         /// </summary>
         public bool GcSpeedOptimizationEnabled { get; set; }
 
@@ -39,20 +36,7 @@ namespace Keysight.ModularInstruments.Core.Settings
         /// </summary>
         public virtual bool AnyPropertyChangePending
         {
-            get
-            {
-                lock (mPendingChanges)
-                {
-                    foreach (ulong mask in mPendingChanges.Values)
-                    {
-                        if (mask != 0)
-                        {
-                            return true;
-                        }
-                    }
-                    return false;
-                }
-            }
+            get { return mPropertyChangePending; }
         }
 
         /// <summary>
@@ -66,8 +50,8 @@ namespace Keysight.ModularInstruments.Core.Settings
         /// <summary>
         /// Validates the settings and clears the pending changes. Without forceApply nothing is
         /// done when no change is pending. If Validate throws, the changes stay pending.
-        /// Derived classes that write hardware override this, write the pending properties and
-        /// then call the base method.
+        /// Derived classes that write hardware override this, write their properties and then
+        /// call the base method.
         /// </summary>
         /// <param name="forceApply">true to apply even when no change is pending.</param>
         public virtual void Apply(bool forceApply)
@@ -77,10 +61,7 @@ namespace Keysight.ModularInstruments.Core.Settings
                 return;
             }
             Validate();
-            lock (mPendingChanges)
-            {
-                mPendingChanges.Clear();
-            }
+            mPropertyChangePending = false;
         }
 
         /// <summary>
@@ -131,46 +112,12 @@ namespace Keysight.ModularInstruments.Core.Settings
         }
 
         /// <summary>
-        /// Marks the property (or every flag set in a combined id) as changed.
+        /// Marks a change of the property propertyId as waiting for Apply. Only whether some
+        /// change waits is kept, not which property changed.
         /// </summary>
         protected void SetPropertyChangePending(Enum propertyId)
         {
-            Type type = propertyId.GetType();
-            lock (mPendingChanges)
-            {
-                ulong mask;
-                mPendingChanges.TryGetValue(type, out mask);
-                mPendingChanges[type] = mask | ToBits(propertyId);
-            }
-        }
-
-        /// <summary>
-        /// Gets whether any flag of propertyId is waiting for Apply.
-        /// </summary>
-        protected bool IsPropertyChangePending(Enum propertyId)
-        {
-            lock (mPendingChanges)
-            {
-                ulong mask;
-                return mPendingChanges.TryGetValue(propertyId.GetType(), out mask) && (mask & ToBits(propertyId)) != 0;
-            }
-        }
-
-        /// <summary>
-        /// The raw bits of an enum value of any underlying type.
-        /// </summary>
-        private static ulong ToBits(Enum value)
-        {
-            switch (value.GetTypeCode())
-            {
-                case TypeCode.Byte:
-                case TypeCode.UInt16:
-                case TypeCode.UInt32:
-                case TypeCode.UInt64:
-                    return Convert.ToUInt64(value);
-                default:
-                    return unchecked((ulong)Convert.ToInt64(value));
-            }
+            mPropertyChangePending = true;
         }
     }
 }

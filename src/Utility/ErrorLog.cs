@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace Keysight.ModularInstruments.Core.Utility
 {
@@ -12,13 +11,17 @@ namespace Keysight.ModularInstruments.Core.Utility
     public class ErrorLog : IErrorLog
     {
         /// <summary>
+        /// One lock for all logs, since taking an item searches a log and its children together.
+        /// </summary>
+        private static readonly object mLock = new object();
+
+        /// <summary>
         /// Orders items across all logs, so "oldest first" holds between a log and its children.
         /// </summary>
         private static long mSequence;
 
-        private readonly object mLock = new object();
         private readonly List<KeyValuePair<long, ErrorLogItem>> mItems = new List<KeyValuePair<long, ErrorLogItem>>();
-        private readonly List<IErrorLog> mChildren = new List<IErrorLog>();
+        private readonly List<ErrorLog> mChildren = new List<ErrorLog>();
         private readonly string mName;
 
         /// <summary>
@@ -27,7 +30,6 @@ namespace Keysight.ModularInstruments.Core.Utility
         public ErrorLog(string name)
         {
             mName = name;
-            ErrorFilterLevel = ErrorPriorities.Info;
         }
 
         /// <summary>
@@ -42,32 +44,21 @@ namespace Keysight.ModularInstruments.Core.Utility
             {
                 lock (mLock)
                 {
-                    if (mItems.Count > 0)
-                    {
-                        return false;
-                    }
-                    foreach (IErrorLog child in mChildren)
-                    {
-                        if (!child.IsEmpty)
-                        {
-                            return false;
-                        }
-                    }
-                    return true;
+                    return mItems.Count == 0 && mChildren.TrueForAll(child => child.IsEmpty);
                 }
             }
         }
 
         /// <summary>
-        /// Adds a child log. Null, this log itself and a child already added are ignored.
+        /// Adds a child log; null and a child already added are ignored.
         /// </summary>
         public void AddChild(IErrorLog errorLog)
         {
             lock (mLock)
             {
-                if (errorLog != null && errorLog != this && !mChildren.Contains(errorLog))
+                if (errorLog != null && !mChildren.Contains((ErrorLog)errorLog))
                 {
-                    mChildren.Add(errorLog);
+                    mChildren.Add((ErrorLog)errorLog);
                 }
             }
         }
@@ -78,15 +69,9 @@ namespace Keysight.ModularInstruments.Core.Utility
         /// </summary>
         public void AddError(Exception e)
         {
-            ErrorPriorities priority = ErrorPriorities.Error;
-            if (e is InformationException)
-            {
-                priority = ErrorPriorities.Info;
-            }
-            else if (e is WarningException)
-            {
-                priority = ErrorPriorities.Warning;
-            }
+            ErrorPriorities priority = e is InformationException ? ErrorPriorities.Info
+                : e is WarningException ? ErrorPriorities.Warning
+                : ErrorPriorities.Error;
             if (priority < ErrorFilterLevel)
             {
                 return;
@@ -95,7 +80,7 @@ namespace Keysight.ModularInstruments.Core.Utility
             var item = new ErrorLogItem { Priority = priority, Source = mName, Exception = e };
             lock (mLock)
             {
-                mItems.Add(new KeyValuePair<long, ErrorLogItem>(Interlocked.Increment(ref mSequence), item));
+                mItems.Add(new KeyValuePair<long, ErrorLogItem>(++mSequence, item));
             }
         }
 
@@ -112,32 +97,15 @@ namespace Keysight.ModularInstruments.Core.Utility
         {
             lock (mLock)
             {
-                ErrorLog owner;
-                long sequence;
-                ErrorPriorities priority;
-                // A child's own caller may take the chosen item between the search and the removal;
-                // then the search is repeated.
-                while (FindFirst(info, out owner, out sequence, out priority))
+                ErrorLog owner = null;
+                var first = new KeyValuePair<long, ErrorLogItem>();
+                FindFirst(info, ref owner, ref first);
+                if (owner == null)
                 {
-                    ErrorLogItem item = owner.Remove(sequence);
-                    if (item != null)
-                    {
-                        return item;
-                    }
+                    return null;
                 }
-                // Logs of another IErrorLog kind cannot be searched in place; they are asked last.
-                foreach (IErrorLog child in mChildren)
-                {
-                    if (!(child is ErrorLog))
-                    {
-                        ErrorLogItem item = child.GetFirstItem(info);
-                        if (item != null)
-                        {
-                            return item;
-                        }
-                    }
-                }
-                return null;
+                owner.mItems.Remove(first);
+                return first.Value;
             }
         }
 
@@ -167,61 +135,24 @@ namespace Keysight.ModularInstruments.Core.Utility
         }
 
         /// <summary>
-        /// Searches this log and its ErrorLog children for the best item of at least the given priority:
-        /// highest priority, then lowest sequence number (oldest).
+        /// Searches this log and its children for an item of at least the given priority that comes
+        /// before first (higher priority, or the same priority and older); owner is the log holding first.
         /// </summary>
-        private bool FindFirst(ErrorPriorities minimum, out ErrorLog owner, out long sequence, out ErrorPriorities priority)
+        private void FindFirst(ErrorPriorities minimum, ref ErrorLog owner, ref KeyValuePair<long, ErrorLogItem> first)
         {
-            owner = null;
-            sequence = 0;
-            priority = minimum;
-            lock (mLock)
+            foreach (KeyValuePair<long, ErrorLogItem> entry in mItems)
             {
-                foreach (KeyValuePair<long, ErrorLogItem> entry in mItems)
+                ErrorPriorities priority = entry.Value.Priority;
+                if (priority >= minimum && (owner == null || priority > first.Value.Priority
+                    || (priority == first.Value.Priority && entry.Key < first.Key)))
                 {
-                    if (entry.Value.Priority >= minimum
-                        && (owner == null || entry.Value.Priority > priority || (entry.Value.Priority == priority && entry.Key < sequence)))
-                    {
-                        owner = this;
-                        sequence = entry.Key;
-                        priority = entry.Value.Priority;
-                    }
-                }
-                foreach (IErrorLog child in mChildren)
-                {
-                    ErrorLog childLog = child as ErrorLog;
-                    ErrorLog childOwner;
-                    long childSequence;
-                    ErrorPriorities childPriority;
-                    if (childLog != null && childLog.FindFirst(minimum, out childOwner, out childSequence, out childPriority)
-                        && (owner == null || childPriority > priority || (childPriority == priority && childSequence < sequence)))
-                    {
-                        owner = childOwner;
-                        sequence = childSequence;
-                        priority = childPriority;
-                    }
+                    owner = this;
+                    first = entry;
                 }
             }
-            return owner != null;
-        }
-
-        /// <summary>
-        /// Removes and returns the item with the given sequence number; null when it is gone.
-        /// </summary>
-        private ErrorLogItem Remove(long sequence)
-        {
-            lock (mLock)
+            foreach (ErrorLog child in mChildren)
             {
-                for (int i = 0; i < mItems.Count; i++)
-                {
-                    if (mItems[i].Key == sequence)
-                    {
-                        ErrorLogItem item = mItems[i].Value;
-                        mItems.RemoveAt(i);
-                        return item;
-                    }
-                }
-                return null;
+                child.FindFirst(minimum, ref owner, ref first);
             }
         }
     }

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace Keysight.ModularInstruments.Core.Utility
 {
@@ -50,13 +49,13 @@ namespace Keysight.ModularInstruments.Core.Utility
 
         /// <summary>
         /// Compares two dotted version strings field by field as decimal numbers, a missing field
-        /// counting as 0 ("1.2" equals "1.2.0"). prefix, when not empty, is removed from the start of
-        /// either version first. Returns a positive number when version is newer than otherVersion,
-        /// negative when older, 0 when equal. A field that is not a number is compared as text.
+        /// counting as 0 ("1.2" equals "1.2.0"). Returns a positive number when version is newer than
+        /// otherVersion, negative when older, 0 when equal. A field that is not a number is compared
+        /// as text. The first argument is not used.
         /// </summary>
         public static int CompareVersion(string prefix, string version, string otherVersion)
         {
-            return CompareFields(StripPrefix(prefix, version), StripPrefix(prefix, otherVersion), NumberStyles.Integer);
+            return CompareFields(version, otherVersion, NumberStyles.Integer);
         }
 
         /// <summary>
@@ -74,59 +73,25 @@ namespace Keysight.ModularInstruments.Core.Utility
         /// </summary>
         public static string ComputeSignature(ComputeDigestAlgorithms algorithm, byte[] contentBytes)
         {
-            byte[] hash;
-            switch (algorithm)
-            {
-                case ComputeDigestAlgorithms.MD5:
-                    using (var md5 = MD5.Create())
-                    {
-                        hash = md5.ComputeHash(contentBytes);
-                    }
-                    break;
-                case ComputeDigestAlgorithms.SHA256:
-                    using (var sha = SHA256.Create())
-                    {
-                        hash = sha.ComputeHash(contentBytes);
-                    }
-                    break;
-                default:
-                    throw new ArgumentOutOfRangeException("algorithm");
-            }
-            var builder = new StringBuilder(hash.Length * 2);
-            foreach (byte b in hash)
-            {
-                builder.Append(b.ToString("x2", CultureInfo.InvariantCulture));
-            }
-            return builder.ToString();
+            byte[] hash = algorithm == ComputeDigestAlgorithms.MD5 ? MD5.HashData(contentBytes) : SHA256.HashData(contentBytes);
+            return Convert.ToHexString(hash).ToLowerInvariant();
         }
 
         /// <summary>
-        /// Looks for a relative path (either '\' or '/' separated) in the folder of this assembly and in
-        /// each folder above it, then in the current directory. Returns the first full path that
-        /// exists, or the path unchanged when none does. A rooted path is returned unchanged.
+        /// Looks for a relative path ('\' separated) in the folder of this assembly and in each folder
+        /// above it. Returns the first full path of a file that exists, or the path unchanged when
+        /// there is none.
         /// </summary>
         public static string SearchForPath(string path)
         {
-            string relative = path.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
-            if (Path.IsPathRooted(relative))
-            {
-                return path;
-            }
-            string location = typeof(Support).Assembly.Location;
-            string folder = string.IsNullOrEmpty(location) ? AppContext.BaseDirectory : Path.GetDirectoryName(location);
-            while (!string.IsNullOrEmpty(folder))
+            string relative = path.Replace('\\', Path.DirectorySeparatorChar);
+            for (string folder = Path.GetDirectoryName(typeof(Support).Assembly.Location); !string.IsNullOrEmpty(folder); folder = Path.GetDirectoryName(folder))
             {
                 string candidate = Path.Combine(folder, relative);
-                if (File.Exists(candidate) || Directory.Exists(candidate))
+                if (File.Exists(candidate))
                 {
                     return candidate;
                 }
-                folder = Path.GetDirectoryName(folder);
-            }
-            string current = Path.Combine(Directory.GetCurrentDirectory(), relative);
-            if (File.Exists(current) || Directory.Exists(current))
-            {
-                return current;
             }
             return path;
         }
@@ -176,15 +141,6 @@ namespace Keysight.ModularInstruments.Core.Utility
                 }
             }
             return null;
-        }
-
-        private static string StripPrefix(string prefix, string version)
-        {
-            if (!string.IsNullOrEmpty(prefix) && version != null && version.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            {
-                return version.Substring(prefix.Length);
-            }
-            return version;
         }
 
         private static int CompareFields(string version, string otherVersion, NumberStyles style)

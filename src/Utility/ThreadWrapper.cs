@@ -12,8 +12,7 @@ namespace Keysight.ModularInstruments.Core.Utility
     /// </summary>
     public class ThreadWrapper
     {
-        private readonly ThreadStart mStart;
-        private readonly ParameterizedThreadStart mParameterizedStart;
+        private readonly ParameterizedThreadStart mStart;
         private readonly Thread mThread;
         private readonly ManualResetEvent mExit = new ManualResetEvent(false);
         private readonly AutoResetEvent mSignal = new AutoResetEvent(false);
@@ -24,9 +23,8 @@ namespace Keysight.ModularInstruments.Core.Utility
         /// Wraps a thread that runs start; begin it with Start().
         /// </summary>
         public ThreadWrapper(ThreadStart start)
+            : this(args => start())
         {
-            mStart = start;
-            mThread = new Thread(Run) { IsBackground = true };
         }
 
         /// <summary>
@@ -34,7 +32,7 @@ namespace Keysight.ModularInstruments.Core.Utility
         /// </summary>
         public ThreadWrapper(ParameterizedThreadStart start)
         {
-            mParameterizedStart = start;
+            mStart = start;
             mThread = new Thread(Run) { IsBackground = true };
         }
 
@@ -132,14 +130,7 @@ namespace Keysight.ModularInstruments.Core.Utility
         {
             try
             {
-                if (mParameterizedStart != null)
-                {
-                    mParameterizedStart(args);
-                }
-                else
-                {
-                    mStart();
-                }
+                mStart(args);
             }
             catch (Exception)
             {

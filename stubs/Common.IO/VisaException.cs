@@ -34,6 +34,6 @@ namespace Keysight.ModularInstruments.Common.IO
         }
 
         /// <summary>The VISA status code, or 0 when none was given.</summary>
-        public int ErrorCode { get; set; }
+        public int ErrorCode { get; }
     }
 }

@@ -41,18 +41,18 @@ namespace Keysight.ModularInstruments.InternalTest
         public bool AbortRequest { get; set; }
 
         /// <summary>The error, if any.</summary>
-        public Exception Error { get; set; }
+        public Exception Error { get; private set; }
 
         /// <summary>Message for the status.</summary>
-        public string Message { get; set; }
+        public string Message { get; private set; }
 
         /// <summary>Progress in percent.</summary>
-        public int Progress { get; set; }
+        public int Progress { get; private set; }
 
         /// <summary>Results handed over, if any.</summary>
-        public object Results { get; set; }
+        public object Results { get; private set; }
 
         /// <summary>The status reported.</summary>
-        public TestStatus Status { get; set; }
+        public TestStatus Status { get; private set; }
     }
 }

@@ -33,7 +33,7 @@ namespace Keysight.ModularInstruments.Trigger
         TriggerPolarity Polarity { get; set; }
 
         /// <summary>PXI backplane line selected.</summary>
-        PxiTrigger PxiTriggerSelect { get; set; }
+        PxiTrigger PxiTriggerSelect { get; }
 
         /// <summary>Input threshold in volts.</summary>
         double Threshold { get; set; }

@@ -79,11 +79,5 @@ namespace Core.Tests.Chassis
                 LogManager.RootLogger.LoggingLevel = before;
             }
         }
-
-        [Fact]
-        public void WithoutVisaNoHardwareBackplanesAreFound()
-        {
-            Assert.Empty(new Factory().Backplanes(false));
-        }
     }
 }

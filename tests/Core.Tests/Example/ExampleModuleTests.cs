@@ -3,16 +3,24 @@ using System.IO;
 using System.Threading.Tasks;
 using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core;
-using Keysight.ModularInstruments.Core.Module;
 using Keysight.ModularInstruments.Core.Utility;
+using Keysight.ModularInstruments.Core.Utility.Log;
 using SimulatedModule;
 using Xunit;
 
 namespace Core.Tests.Example
 {
-    public class ExampleModuleTests
+    public class ExampleModuleTests : IDisposable
     {
         private const string Resource = "PXI0::3-0.0::INSTR";
+
+        // The factory sets the root logger's level; each test puts it back.
+        private readonly LogLevel mLogLevel = LogManager.RootLogger.LoggingLevel;
+
+        public void Dispose()
+        {
+            LogManager.RootLogger.LoggingLevel = mLogLevel;
+        }
 
         private static MockModule Open(MockModuleFactory factory, string options)
         {
@@ -29,10 +37,8 @@ namespace Core.Tests.Example
             try
             {
                 Assert.Equal("M0001A", module.ModelNumber);
-                Assert.StartsWith(module.ModelNumber + "_", ModuleNameDeviceID.M0001A_MockModule.ToString());
                 Assert.Equal("MY00001234", module.SerialNumber);
                 Assert.True(module.IsSimulated);
-                Assert.Equal(Resource, module.PxiSessionBAR0.ResourceDescriptor);
                 Assert.StartsWith("M0001A,M0001A,2,Carrier: MY00001234,", module.IdentificationInformation);
                 Assert.Same(module, factory.Find(module.UniqueId));
 

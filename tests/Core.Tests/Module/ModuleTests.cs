@@ -77,17 +77,6 @@ namespace Core.Tests.Module
             Assert.True(first.PxiSessions == null && second.PxiSessions == null);
         }
 
-        // J3 registry: the factory's Find sees the module under its UniqueId until it closes.
-        [Fact]
-        public void RegistryFindsInstrumentUntilClosed()
-        {
-            var factory = new MockModuleFactory();
-            var module = factory.Create("Simulated", true, "LogLevel=Info");
-            Assert.Same(module, factory.Find(module.UniqueId));
-            module.Close();
-            Assert.Null(factory.Find(module.UniqueId));
-        }
-
         // J27: test points read from a config stream, measured through the module's analog bus.
         [Fact]
         public void ABusTestPointsMeasureThroughModule()

@@ -106,10 +106,8 @@ namespace Core.Tests.Register
             MockSession session = new MockSession();
             IRegDriver driver = new PCIeRegDriver(new ISession[] { session }, AddressSpace.Bar0);
             Reg32 reg64 = new Reg32("Mod_Ev", 0x20, null, RegType.RO64, driver);
-            Reg32 reg16 = new Reg32("Mod_St", 0x30, null, RegType.RO16Split, driver);
             Reg32 setClr = new Reg32("Mod_Set", 0x40, null, RegType.WO16SetClr, driver);
             Assert.Equal(8, reg64.SizeInBytes);
-            Assert.Equal(4, reg16.SizeInBytes);
 
             reg64.Value64 = 0x123456789L;
             reg64.Apply(false);

@@ -31,8 +31,8 @@ namespace Core.Tests.Settings
             var sink = new Subscriber("PXI0::5");
             broker.Subscribe(source);
             broker.Subscribe(sink);
-            var producer = new PxiUniqueIdentifier(source.PxiResourceID, 3, "M9300A");
-            var consumer = new PxiUniqueIdentifier(sink.PxiResourceID, 5, "M9301A");
+            var producer = new PxiUniqueIdentifier(source.PxiResourceID, 3, "M0001A");
+            var consumer = new PxiUniqueIdentifier(sink.PxiResourceID, 5, "M0002A");
 
             var line = PxiResources.AUTO_ASSIGNED;
             broker.ConnectBrokeredResource(producer, consumer, PxiResourceTypes.TTL_TRIGGER, ref line, "start");
@@ -40,7 +40,7 @@ namespace Core.Tests.Settings
             Assert.Equal(PxiResourceChangedEventTypes.ConnectProducer, Assert.Single(source.Changes).ChangedEvent);
             Assert.Equal(PxiResources.TTL_TRIGGER0, Assert.Single(sink.Changes).Resource);
 
-            var other = new PxiUniqueIdentifier("PXI0::7", 7, "M9302A");
+            var other = new PxiUniqueIdentifier("PXI0::7", 7, "M0003A");
             var taken = PxiResources.TTL_TRIGGER0;
             var refused = Assert.Throws<PxiResourceException>(() => broker.ConnectBrokeredResource(other, consumer, PxiResourceTypes.TTL_TRIGGER, ref taken, "sync"));
             Assert.Equal("The PXI resource TTL TRIGGER:TTL TRIGGER 0 is already used", refused.Message);

@@ -1,8 +1,4 @@
-#pragma warning disable SYSLIB0011
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 using Keysight.ModularInstruments.Core.License;
 using Keysight.ModularInstruments.Core.Secure;
 using Keysight.ModularInstruments.Core.Utility;
@@ -18,7 +14,7 @@ namespace Core.Tests.Settings
         public void PublicSettingWrittenUnrestrictedReadsBackFromStoredBytes()
         {
             byte[] stored = null;
-            var settings = new SecureSettings(null, null, DeviceId, data => stored = data, "M9300A", new MockLicenseProxy());
+            var settings = new SecureSettings(null, null, DeviceId, data => stored = data, "M0001A", new MockLicenseProxy());
             Assert.False(settings.IsValid);
             Assert.Equal("SN00000000", settings.SerialNumber);
             Assert.Equal(365, settings.ModuleCalInterval);
@@ -28,13 +24,13 @@ namespace Core.Tests.Settings
             settings.Write(SecureWriteType.UNRESTRICTED, null);
             Assert.NotNull(stored);
 
-            var reread = new SecureSettings(stored, null, DeviceId, null, "M9300A", new MockLicenseProxy());
+            var reread = new SecureSettings(stored, null, DeviceId, null, "M0001A", new MockLicenseProxy());
             Assert.True(reread.IsValid);
             Assert.Equal("ASSET-17", reread.AssetNumber);
             Assert.Equal(1, reread.WriteCount);
 
             // Bytes stored for another device id are rejected and give the defaults.
-            var otherDevice = new SecureSettings(stored, null, DeviceId + 1, null, "M9300A", new MockLicenseProxy());
+            var otherDevice = new SecureSettings(stored, null, DeviceId + 1, null, "M0001A", new MockLicenseProxy());
             Assert.False(otherDevice.IsValid);
             Assert.Equal(string.Empty, otherDevice.AssetNumber);
         }
@@ -42,19 +38,19 @@ namespace Core.Tests.Settings
         [Fact]
         public void SimulationSetsSerialNumbers()
         {
-            var requested = new SecureSettings("US12345678", "M9300A", new MockLicenseProxy());
+            var requested = new SecureSettings("US12345678", "M0001A", new MockLicenseProxy());
             Assert.True(requested.IsValid);
             Assert.Equal("US12345678", requested.SerialNumber);
-            Assert.Equal("0000009300", requested.ManufacturingNumber);
+            Assert.Equal("0000000001", requested.ManufacturingNumber);
 
-            var generated = new SecureSettings((string)null, "M9300A", new MockLicenseProxy());
-            Assert.Equal("US00009300", generated.SerialNumber);
+            var generated = new SecureSettings((string)null, "M0001A", new MockLicenseProxy());
+            Assert.Equal("US00000001", generated.SerialNumber);
         }
 
         [Fact]
         public void SerialNumberChangesAreRefusedWithoutLicenceOrAuthorization()
         {
-            var settings = new SecureSettings("US12345678", "M9300A", new MockLicenseProxy());
+            var settings = new SecureSettings("US12345678", "M0001A", new MockLicenseProxy());
             settings.PendingSerialNumber = "US87654321";
 
             Exception refused = Assert.ThrowsAny<Exception>(() => settings.Write(SecureWriteType.OVERWRITE_SERIAL_NUMBER, "guess"));
@@ -70,33 +66,10 @@ namespace Core.Tests.Settings
         }
 
         [Fact]
-        public void PersistedValuesRoundTripOnTheManagedPath()
+        public void UnmanagedSerializationRefusesWithoutTheSignedLibrary()
         {
-            var values = new PersistedValues
-            {
-                mVersion = SecureSettings.NONVOLATILE_SETTINGS_VERSION,
-                mWriteCount = 3,
-                mAuthorizedSettings = new Dictionary<string, object> { { "SerialNumber", "US12345678" }, { "Verification", new List<string> { "1/2/2025,x" } } },
-                mPublicSettings = new Dictionary<string, object> { { "ModuleCalInterval", 180 } },
-                mSignature = "sig",
-            };
-
             // The native serialization library is not loaded here (signature check), so its path refuses.
-            Assert.Throws<InternalApplicationException>(() => UnmanagedPersistedValues.Serialize(values, false));
-
-            var formatter = new BinaryFormatter { Binder = new CoreSerializationBinder() };
-            PersistedValues copy;
-            using (var stream = new MemoryStream())
-            {
-                formatter.Serialize(stream, values);
-                stream.Position = 0;
-                copy = (PersistedValues)formatter.Deserialize(stream);
-            }
-            Assert.Equal(3, copy.mWriteCount);
-            Assert.Equal("sig", copy.mSignature);
-            Assert.Equal("US12345678", copy.mAuthorizedSettings["SerialNumber"]);
-            Assert.Equal(new List<string> { "1/2/2025,x" }, copy.mAuthorizedSettings["Verification"]);
-            Assert.Equal(180, copy.mPublicSettings["ModuleCalInterval"]);
+            Assert.Throws<InternalApplicationException>(() => UnmanagedPersistedValues.Serialize(new PersistedValues(), false));
         }
     }
 }

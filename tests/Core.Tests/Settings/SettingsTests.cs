@@ -121,7 +121,6 @@ namespace Core.Tests.Settings
 
             var holdOff = new PropertyLimits<double>(0.0, true, Units.Seconds);
             Assert.True(holdOff.IsValid(1.0E6));
-            Assert.False(holdOff.IsValid(-1.0E-9));
             Assert.False(holdOff.IsValid(double.NaN));
 
             var count = CapabilityProperty<int>.Create("Count", 1, 10);

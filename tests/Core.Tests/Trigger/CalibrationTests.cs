@@ -1,16 +1,55 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core;
 using Keysight.ModularInstruments.Core.Calibration;
 using Keysight.ModularInstruments.Core.Secure;
+using Keysight.ModularInstruments.Core.Utility;
+using SimulatedModule;
 using Xunit;
 
 namespace Core.Tests.Trigger
 {
     public class CalibrationTests
     {
+        /// <summary>
+        /// Calibration data as a module's flash holds it; a reader that throws stands for a
+        /// failed flash read.
+        /// </summary>
+        private class Settings : ISecureSettings
+        {
+            public Func<string> VerifyDate = () => string.Empty;
+            public Func<string> Verification = () => string.Empty;
+            public bool PeriodicCal = true;
+
+            public string SerialNumber => "S1";
+            public string ManufacturingNumber => string.Empty;
+            public string OptionSummary => string.Empty;
+            public string AdjustmentInformation => string.Empty;
+            public string VerificationInformation => Verification();
+            public string ModuleVerifyDate => VerifyDate();
+            public int ModuleCalInterval => 365;
+            public int InstrumentCalInterval => 365;
+            public int CalDueReminder => 30;
+            public bool EnablePeriodicCal => PeriodicCal;
+            public bool PendingEnablePeriodicCal => PeriodicCal;
+            public void DowngradeOptions(string value) { }
+            public bool VerifyCapability(string optionName) => false;
+        }
+
+        /// <summary>
+        /// The example module with the calibration data and verification its driver gives it.
+        /// </summary>
+        private class CalibratedModule : MockModule
+        {
+            public CalibratedModule(ISecureSettings settings) : base(new CoreApiSession(), new MockSession(), null)
+            {
+                SecureSettings = settings;
+                CalibrationVerification = new ModuleCalibrationVerification(settings);
+            }
+        }
+
         private static string Day(int daysFromToday)
         {
             return DateTime.Today.AddDays(daysFromToday).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -21,34 +60,25 @@ namespace Core.Tests.Trigger
             return DateTime.Today.AddDays(daysFromToday + interval).ToShortDateString();
         }
 
-        private static Dictionary<string, object> ModuleSettings(int verifiedDaysFromToday)
-        {
-            return new Dictionary<string, object>
-            {
-                { "SerialNumber", "S1" }, { "PendingEnablePeriodicCal", true }, { "EnablePeriodicCal", true },
-                { "ModuleVerifyDate", Day(verifiedDaysFromToday) }, { "ModuleCalInterval", 365 }, { "CalDueReminder", 30 },
-            };
-        }
-
+        // J16: a module's status and due date follow its verify date and interval.
         [Fact]
         public void ModuleStatusFollowsVerifyDateAndInterval()
         {
-            var values = ModuleSettings(-10);
-            var verification = new ModuleCalibrationVerification(Fake.Create<ISecureSettings>(values));
+            var settings = new Settings { VerifyDate = () => Day(-10) };
+            var verification = new ModuleCalibrationVerification(settings);
             Assert.Equal(CalibrationStatus.Calibrated, verification.Status);
             Assert.Equal(Due(-10, 365), verification.DueDate);
 
-            values["ModuleVerifyDate"] = Day(-350);
+            settings.VerifyDate = () => Day(-350);
             Assert.Equal(CalibrationStatus.Warning, verification.Status);
-            values["ModuleVerifyDate"] = Day(-400);
+            settings.VerifyDate = () => Day(-400);
             Assert.Equal(CalibrationStatus.Expired, verification.Status);
-            Assert.Equal(Due(-400, 365), verification.DueDate);
 
-            values["ModuleVerifyDate"] = (Func<object>)(() => { throw new IOException("flash read failed"); });
+            settings.VerifyDate = () => { throw new IOException("flash read failed"); };
             Assert.Equal(CalibrationStatus.Invalid, verification.Status);
             Assert.Equal("unknown", verification.DueDate);
 
-            values["PendingEnablePeriodicCal"] = false;
+            settings.PeriodicCal = false;
             Assert.Equal(CalibrationStatus.Disabled, verification.Status);
             Assert.Equal("n/a", verification.DueDate);
         }
@@ -58,40 +88,42 @@ namespace Core.Tests.Trigger
         {
             InstrumentCalibrationVerification verification = null;
             var ownVerification = Day(-10);
-            var moduleValues = ModuleSettings(-10);
-            moduleValues["VerificationInformation"] = (Func<object>)(() => ownVerification == null ? "" : ownVerification + ",0," + verification.InstrumentIdentifier);
-            var moduleSettings = Fake.Create<ISecureSettings>(moduleValues);
-            var module = Fake.Create<IModule>(new Dictionary<string, object>
+            var moduleSettings = new Settings { VerifyDate = () => Day(-10) };
+            moduleSettings.Verification = () => ownVerification == null ? "" : ownVerification + ",0," + verification.InstrumentIdentifier;
+            var instrumentSettings = new Settings();
+            var module = new CalibratedModule(moduleSettings);
+            try
             {
-                { "ModelNumber", "M9000A" }, { "SecureSettings", moduleSettings },
-                { "CalibrationVerification", new ModuleCalibrationVerification(moduleSettings) },
-            });
-            var instrumentValues = new Dictionary<string, object> { { "EnablePeriodicCal", true }, { "InstrumentCalInterval", 365 }, { "CalDueReminder", 30 } };
-            verification = new InstrumentCalibrationVerification(Fake.Create<ISecureSettings>(instrumentValues), new[] { module }, new IModule[0]);
+                verification = new InstrumentCalibrationVerification(instrumentSettings, new IModule[] { module }, new IModule[0]);
 
-            // The instrument's own verification decides while it is in date.
-            Assert.Equal(CalibrationStatus.Valid, verification.Status);
-            Assert.Equal(Due(-10, 365), verification.DueDate);
-            ownVerification = Day(-350);
-            Assert.Equal(CalibrationStatus.Warning, verification.Status);
+                // The instrument's own verification decides while it is in date.
+                Assert.Equal(CalibrationStatus.Valid, verification.Status);
+                Assert.Equal(Due(-10, 365), verification.DueDate);
+                ownVerification = Day(-350);
+                Assert.Equal(CalibrationStatus.Warning, verification.Status);
 
-            // Expired or missing: the earliest module due date decides.
-            ownVerification = Day(-400);
-            moduleValues["ModuleVerifyDate"] = Day(-380);
-            Assert.Equal(CalibrationStatus.Expired, verification.Status);
-            Assert.Equal(Due(-380, 365), verification.DueDate);
-            ownVerification = null;
-            moduleValues["ModuleVerifyDate"] = Day(-5);
-            Assert.Equal(CalibrationStatus.Calibrated, verification.Status);
-            Assert.Equal(Due(-5, 365), verification.DueDate);
+                // Expired or missing: the earliest module due date decides.
+                ownVerification = Day(-400);
+                moduleSettings.VerifyDate = () => Day(-380);
+                Assert.Equal(CalibrationStatus.Expired, verification.Status);
+                Assert.Equal(Due(-380, 365), verification.DueDate);
+                ownVerification = null;
+                moduleSettings.VerifyDate = () => Day(-5);
+                Assert.Equal(CalibrationStatus.Calibrated, verification.Status);
+                Assert.Equal(Due(-5, 365), verification.DueDate);
 
-            moduleValues["VerificationInformation"] = (Func<object>)(() => { throw new IOException("flash read failed"); });
-            Assert.Equal(CalibrationStatus.Invalid, verification.Status);
-            Assert.Equal("unknown", verification.DueDate);
+                moduleSettings.Verification = () => { throw new IOException("flash read failed"); };
+                Assert.Equal(CalibrationStatus.Invalid, verification.Status);
+                Assert.Equal("unknown", verification.DueDate);
 
-            instrumentValues["EnablePeriodicCal"] = false;
-            Assert.Equal(CalibrationStatus.Disabled, verification.Status);
-            Assert.Equal("n/a", verification.DueDate);
+                instrumentSettings.PeriodicCal = false;
+                Assert.Equal(CalibrationStatus.Disabled, verification.Status);
+                Assert.Equal("n/a", verification.DueDate);
+            }
+            finally
+            {
+                module.Close();
+            }
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core;
 using Keysight.ModularInstruments.Core.InternalTest;
 using Keysight.ModularInstruments.Core.Utility;
 using Keysight.ModularInstruments.InternalTest;
+using SimulatedModule;
 using Xunit;
 
 namespace Core.Tests.Trigger
@@ -33,51 +35,52 @@ namespace Core.Tests.Trigger
             }
         }
 
+        // J15 failure paths: a record outside its limits fails the run with its code, an
+        // informational one is only reported; the log is saved under the module's names.
         [Fact]
         public void ManagerRunsSelfTestAndGivesResults()
         {
             var errorLog = new ErrorLog("SelfTestTests");
-            var instrument = Fake.Create<IInstrument>(new Dictionary<string, object> { { "ModelNumber", "M9000A" }, { "SerialNumber", "SN1" } });
-            var test = new SupplyTest(instrument, errorLog);
-            var manager = new InstrumentTestManager(instrument, errorLog);
-            manager.Add(test);
-            var events = new List<TestEventArgs>();
-            ((ITestManager)manager).TestEvents.TestEvent += (sender, args) => { lock (events) events.Add(args); };
-
-            int progress, code;
-            string message, log;
-            manager.Start(InternalTestType.SelfTest, "TestSet=SelfTest");
-            Assert.Equal(TestStatus.Done, manager.WaitUntilComplete(-1, out progress, out message));
-            Assert.Equal(100, progress);
-            Assert.Contains(events, e => e.Status == TestStatus.Started && e.Progress == 50 && e.Message == "Measuring supply");
-            Assert.Equal(TestStatus.Done, events[events.Count - 1].Status);
-            Assert.Equal(TestStatus.Finishing, manager.GetResults(out code, out message, out log));
-            Assert.Equal(0, code);
-            // An informational failure is reported but does not fail the test.
-            var nl = Environment.NewLine;
-            Assert.Equal("Selftest passed" + nl + "Module M9000A in slot [2]: INFO Fan stopped" + nl, message);
-            Assert.Contains("0,N,M9000A(SN:SN1 MN:MN1),[2],Supply,Y,0.5,1.5,1,25", log);
-
-            test.Measured = 1.7;
-            manager.Start(InternalTestType.SelfTest, null);
-            Assert.Equal(TestStatus.Done, manager.WaitUntilComplete(-1, out progress, out message));
-            manager.GetResults(out code, out message, out log);
-            Assert.Equal(SupplyErrorCode, code);
-            Assert.Equal("Module M9000A in slot [2]: Supply out of range" + nl + "Module M9000A in slot [2]: INFO Fan stopped" + nl, message);
-            Assert.Contains("0x80044012,N,M9000A(SN:SN1 MN:MN1),[2],Supply,Y,0.5,1.5,1.7,25", log);
-
+            var module = new MockModule(new CoreApiSession(), new MockSession(), null);
             var folder = Path.Combine(Path.GetTempPath(), "trig-selftest-" + Guid.NewGuid().ToString("N"));
             var previousFolder = Support.CommonApplicationDataFolder;
             Support.CommonApplicationDataFolder = folder;
             try
             {
-                manager.SaveTestLog("M9000A", "SN1");
-                var files = Directory.GetFiles(folder, "M9000A_SN1_SelfTestLog.txt", SearchOption.AllDirectories);
-                Assert.Single(files);
-                Assert.Contains("1.7", File.ReadAllText(files[0]));
+                var test = new SupplyTest(module, errorLog);
+                var manager = new InstrumentTestManager(module, errorLog);
+                manager.Add(test);
+                var events = new List<TestEventArgs>();
+                ((ITestManager)manager).TestEvents.TestEvent += (sender, args) => { lock (events) events.Add(args); };
+
+                int progress, code;
+                string message, log;
+                manager.Start(InternalTestType.SelfTest, "TestSet=SelfTest");
+                Assert.Equal(TestStatus.Done, manager.WaitUntilComplete(-1, out progress, out message));
+                Assert.Equal(100, progress);
+                Assert.Contains(events, e => e.Status == TestStatus.Started && e.Progress == 50 && e.Message == "Measuring supply");
+                Assert.Equal(TestStatus.Done, events[events.Count - 1].Status);
+                Assert.Equal(TestStatus.Finishing, manager.GetResults(out code, out message, out log));
+                Assert.Equal(0, code);
+                var nl = Environment.NewLine;
+                Assert.Equal("Selftest passed" + nl + "Module M0001A in slot [2]: INFO Fan stopped" + nl, message);
+                Assert.Contains("0,N,M0001A(SN:US00000001 MN:MN1),[2],Supply,Y,0.5,1.5,1,25", log);
+
+                test.Measured = 1.7;
+                manager.Start(InternalTestType.SelfTest, null);
+                Assert.Equal(TestStatus.Done, manager.WaitUntilComplete(-1, out progress, out message));
+                manager.GetResults(out code, out message, out log);
+                Assert.Equal(SupplyErrorCode, code);
+                Assert.Equal("Module M0001A in slot [2]: Supply out of range" + nl + "Module M0001A in slot [2]: INFO Fan stopped" + nl, message);
+                Assert.Contains("0x80044012,N,M0001A(SN:US00000001 MN:MN1),[2],Supply,Y,0.5,1.5,1.7,25", log);
+
+                manager.SaveTestLog(module.ModelNumber, module.SerialNumber);
+                var files = Directory.GetFiles(folder, "M0001A_US00000001_SelfTestLog.txt", SearchOption.AllDirectories);
+                Assert.Contains("1.7", File.ReadAllText(Assert.Single(files)));
             }
             finally
             {
+                module.Close();
                 Support.CommonApplicationDataFolder = previousFolder;
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);

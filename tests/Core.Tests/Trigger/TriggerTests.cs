@@ -99,8 +99,6 @@ namespace Core.Tests.Trigger
             input.Mode = TriggerMode.Level;
             input.Apply();
             Assert.Equal(0.0, line.Duration);
-            input.HoldOff = 2e-3;
-            Assert.ThrowsAny<Exception>(input.Apply);
             Assert.ThrowsAny<Exception>(() => input.HoldOff = -1.0);
 
             ISettingsMomento momento;

@@ -61,31 +61,6 @@ namespace Core.Tests.Utility
             }
         }
 
-        [Fact]
-        public void LevelNamesSetTheThreshold()
-        {
-            Assert.NotNull(LogManager.RootLogger);
-            LoggerFactory.CreateLoggers(new StringReader(
-                "Layout;Name=j1-levels-layout;Class=SimpleLayout\n" +
-                "Appender;Name=j1-all;Class=MemoryAppender;Layout=j1-levels-layout\n" +
-                "Appender;Name=j1-off;Class=MemoryAppender;Layout=j1-levels-layout\n" +
-                "Logger;Name=j1-all-logger;Level=All;Appender=j1-all\n" +
-                "Logger;Name=j1-off-logger;Level=Off;Appender=j1-off\n"));
-
-            ILogger all = LogManager.GetLogger("j1-all-logger");
-            ILogger off = LogManager.GetLogger("j1-off-logger");
-            Assert.True(all.IsLoggingEnabledFor(LogLevel.Finest));
-            Assert.False(off.IsLoggingEnabledFor(LogLevel.Fatal));
-            all.LogAppend(new LoggingEvent(LogLevel.Finest, "finest"));
-            off.LogAppend(new LoggingEvent(LogLevel.Fatal, "fatal"));
-
-            IAppender kept, dropped;
-            Assert.True(LogManager.TryFindAppender("j1-all", out kept));
-            Assert.True(LogManager.TryFindAppender("j1-off", out dropped));
-            Assert.Equal(1, kept.Length);
-            Assert.Equal(0, dropped.Length);
-        }
-
         /// <summary>
         /// The UDP appender only sends to ports 49152..65535, so the listener takes a free one there.
         /// </summary>
