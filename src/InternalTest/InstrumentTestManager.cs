@@ -340,7 +340,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
                 }
                 catch (Exception ex)
                 {
-                    ErrorLog.ThrowException(ex);
+                    ErrorLog.AddError(ex);
                 }
                 finally
                 {

@@ -863,6 +863,7 @@ namespace Keysight.ModularInstruments.Core.Module
 
             ErrorLog errorLog = new ErrorLog(description);
             errorLog.ErrorFilterLevel = errorFilterLevel;
+            errorLog.ItemAdded += ErrorLogItemAdded;
             return errorLog;
         }
         #endregion // Error handling

@@ -37,6 +37,11 @@ namespace Keysight.ModularInstruments.Core.Utility
         /// </summary>
         public ErrorPriorities ErrorFilterLevel { get; set; }
 
+        /// <summary>
+        /// Raised after an item is queued in this log; not for an item the filter level drops.
+        /// </summary>
+        public event EventHandler<ErrorLogItemAddedArgs> ItemAdded;
+
         /// <inheritdoc />
         public bool IsEmpty
         {
@@ -81,6 +86,11 @@ namespace Keysight.ModularInstruments.Core.Utility
             lock (mLock)
             {
                 mItems.Add(new KeyValuePair<long, ErrorLogItem>(++mSequence, item));
+            }
+            EventHandler<ErrorLogItemAddedArgs> itemAdded = ItemAdded;
+            if (itemAdded != null)
+            {
+                itemAdded(this, new ErrorLogItemAddedArgs(item));
             }
         }
 

@@ -134,8 +134,8 @@ namespace Keysight.ModularInstruments.Core.Utility
             }
             catch (Exception)
             {
-                // A worker has reported its failure through its own events and error log before it
-                // rethrows; an exception that leaves a thread would end the whole process.
+                // An exception that leaves a thread would end the whole process, so it stops here; a
+                // worker that must report a failure queues it in its error log before it gets here.
             }
             finally
             {

@@ -3,6 +3,8 @@ using System.IO;
 using System.Threading.Tasks;
 using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core;
+using Keysight.ModularInstruments.Core.Status;
+using Keysight.ModularInstruments.InternalTest;
 using Keysight.ModularInstruments.Core.Utility;
 using Keysight.ModularInstruments.Core.Utility.Log;
 using SimulatedModule;
@@ -115,6 +117,44 @@ namespace Core.Tests.Example
                 var timeout = Task.Run(() => module.WaitForEvent(ModuleEvent.WatchdogTimeout, 200));
                 ((MockSession)module.PxiSessionBAR0).RaiseInterrupt();
                 Assert.False(await timeout);
+            }
+            finally
+            {
+                module.Close();
+            }
+        }
+
+        // J2/J11: an error queued in the module's error log sets the CheckErrorQueue status bit.
+        [Fact]
+        public void QueuedErrorSetsCheckErrorQueue()
+        {
+            var module = Open(new MockModuleFactory(), "LogLevel=Info");
+            try
+            {
+                Assert.False(module.StatusEvents.GetStatusEventState(CoreStatusEventBits.CheckErrorQueue));
+                module.ErrorLog.AddInternalError("queued");
+                Assert.True(module.StatusEvents.GetStatusEventState(CoreStatusEventBits.CheckErrorQueue));
+            }
+            finally
+            {
+                module.Close();
+            }
+        }
+
+        // J15: a failure inside the test manager's worker is queued in the module's error log.
+        [Fact]
+        public void UnknownTestSetComesBackFromErrorQuery()
+        {
+            var module = Open(new MockModuleFactory(), "LogLevel=Info");
+            try
+            {
+                int progress, code;
+                string message;
+                module.TestManager.Start(InternalTestType.SelfTest, "TestSet=Bogus");
+                module.TestManager.WaitUntilComplete(-1, out progress, out message);
+                module.ErrorQuery(out code, out message);
+                Assert.NotEqual(0, code);
+                Assert.Contains("Bogus", message);
             }
             finally
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -58,6 +59,30 @@ namespace Core.Tests.Utility
             {
                 listener.Close();
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void SystemDiagnosticsAppenderWritesToTraceListeners()
+        {
+            var written = new StringWriter();
+            var listener = new TextWriterTraceListener(written);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                Assert.NotNull(LogManager.RootLogger);
+                LoggerFactory.CreateLoggers(new StringReader(
+                    "Layout;Name=j1-trace-layout;Class=SimpleLayout\n" +
+                    "Appender;Name=j1-trace;Class=SystemDiagnosticsAppender;Layout=j1-trace-layout\n" +
+                    "Logger;Name=j1-trace-logger;Level=Info;Appender=j1-trace\n"));
+
+                LogManager.GetLogger("j1-trace-logger").LogAppend(new LoggingEvent(LogLevel.Error, "traced"));
+
+                Assert.Contains("[Error] - traced", written.ToString());
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.Reflection;
 using Keysight.ModularInstruments.Utility;
 
@@ -17,12 +18,17 @@ namespace Keysight.ModularInstruments.Core.Utility.Log.Appenders
         }
 
         /// <summary>
-        /// Parsed from configuration but not used by Append, which writes nothing.
+        /// When true, Append flushes System.Diagnostics.Trace after each event.
         /// </summary>
         private bool ImmediateFlush { get; set; }
 
         public override void Append(LoggingEvent logEvent)
         {
+            Trace.Write(RenderLoggingEvent(logEvent));
+            if (this.ImmediateFlush)
+            {
+                Trace.Flush();
+            }
         }
 
         public override void SetProperty(string name, string value)
