@@ -349,8 +349,10 @@ namespace Keysight.ModularInstruments.Core.Flash
                     return this.blocksInRegion * this.blockSize;
                 }
 
-                return (this.mBlockNum_BlockSizeTransition * this.mFlash.Block1Size) + 
-                    ((this.blocksInRegion - this.mBlockNum_BlockSizeTransition) * this.mFlash.Block2Size);
+                // The first-size blocks run from the region's start block to the transition.
+                uint block1Blocks = this.mBlockNum_BlockSizeTransition - this.startBlock;
+                return (block1Blocks * this.mFlash.Block1Size) + 
+                    ((this.blocksInRegion - block1Blocks) * this.mFlash.Block2Size);
             }
         }
 

@@ -148,9 +148,6 @@ namespace Keysight.ModularInstruments.Core.Recording
             try
             {
                 int length1 = length;
-                // Uses a fixed shift of 2 and does not apply mOffsetShift, unlike single-register
-                // writes.
-                int num1 = barOffset >> 2 & 131071;
                 int sourceOffset = 0;
                 InitializeWrite();
                 while (length1 > 0)
@@ -158,8 +155,9 @@ namespace Keysight.ModularInstruments.Core.Recording
                     // 8192 is the largest count that fits the 13-bit size field, which stores
                     // count minus one, so longer arrays are split into chunks.
                     int num2 = Math.Min(length1, 8192);
-                    int data = this.mStall | num2 - 1 << 18 | num1;
-                    RecordingBuffer.AppendData(data);
+                    // The address word gets the peer-forwarding bit and offset shift of single
+                    // writes; the chunk starts at the byte offset of its first word.
+                    RecordingBuffer.AppendAddress(this.mStall | num2 - 1 << 18, barOffset + sourceOffset * sizeof(int));
                     mStall = 0;
                     RecordingBuffer.Append(data32, sourceOffset, num2);
                     // An even count plus its address word is odd, so a zero pad keeps each entry
@@ -167,9 +165,6 @@ namespace Keysight.ModularInstruments.Core.Recording
                     if ((num2 & 1) == 0)
                         RecordingBuffer.AppendData(0);
                     length1 -= num2;
-                    // Word offsets advance by the chunk length, so the next chunk continues at the
-                    // following register.
-                    num1 += num2;
                     sourceOffset += num2;
                 }
             }

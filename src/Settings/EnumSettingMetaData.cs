@@ -18,7 +18,7 @@ namespace Keysight.ModularInstruments.Core.Settings
         public EnumSettingMetaData(Enum DefaultValue, Enum[] ValidEnums, object changeEventId)
         {
             this.Default = DefaultValue;
-            this.AvailableSet = new System.Collections.Generic.List<object>() { ValidEnums };
+            this.AvailableSet = new System.Collections.Generic.List<object>(ValidEnums);
             this.ChangeEventId = changeEventId;
         }
 

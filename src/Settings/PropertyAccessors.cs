@@ -156,9 +156,9 @@ namespace Keysight.ModularInstruments.Core.Settings
                 PropertyAccess pa;
                 mPropertyAccessors.TryGetValue(referenceSetting.Key, out pa);
 
-                // Compares with Equals on the boxed values. Only properties without
+                // Compares the boxed values, a null like any other value. Only properties without
                 // ChangeableInScenario add a ListException when their value differs.
-                if (!pa.Accessor.GetValue().Equals(referenceSetting.Value))
+                if (!Equals(pa.Accessor.GetValue(), referenceSetting.Value))
                 {
                     if (0 == (pa.PropertyAccessPermission & PropertyAccessPermission.ChangeableInScenario))
                     {

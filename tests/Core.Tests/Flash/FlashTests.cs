@@ -61,6 +61,16 @@ namespace Core.Tests.Flash
         }
 
         [Fact]
+        public void RegionAcrossTheBlockSizeChangeCountsEachSize()
+        {
+            var flash = new NumonyxFlash(127 * 0x8000 + 8 * 0x20000, 0x8000, 127, 0x20000, 8);
+            using (var stream = new FlashStream(flash, 126, 2, FileAccess.Read))
+            {
+                Assert.Equal(0x8000 + 0x20000, stream.Length);
+            }
+        }
+
+        [Fact]
         public void FileSystemKeepsTextAndBinaryFilesByIdAndListsThem()
         {
             var hw = new FlashHardware();

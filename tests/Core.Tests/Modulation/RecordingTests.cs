@@ -85,6 +85,23 @@ namespace Core.Tests.Modulation
         }
 
         [Fact]
+        public void SlaveArrayWriteIsForwardedAndMasterArrayWriteIsNot()
+        {
+            RecordingMasterDriver master;
+            var control = Build(new MockSession(), new Dictionary<int, int>(), out master);
+            var slave = new RecordingSlaveDriver(new ISession[] { new MockSession() }, AddressSpace.Bar0, 0x5000, 3, master);
+            control.Record = true;
+            slave.ArrayWrite(0x40, new[] { 1, 2, 3 });
+            master.ArrayWrite(0x200, new[] { 4, 5, 6 });
+            control.Record = false;
+
+            // After the status clear: the forwarding setup, the slave's words forwarded with its
+            // shift, then the master's words unforwarded.
+            Assert.Equal(new[] { 0x89, 0x5000, RecordingBuffer.PEER_BIT | 2 << 18 | 0x40 >> 3, 1, 2, 3, 2 << 18 | 0x200 >> 2, 4, 5, 6 },
+                         control.Buffer.Buffer[2..12]);
+        }
+
+        [Fact]
         public void LoadRemapsForwardedWritesOfAMovedModuleAfterAnArrayWrite()
         {
             RecordingMasterDriver master;

@@ -50,6 +50,8 @@ namespace Core.Tests.Settings
 
             public bool Valid = true;
 
+            public string Label { get; set; }
+
             public override void Validate()
             {
                 if (!Valid)
@@ -63,6 +65,7 @@ namespace Core.Tests.Settings
                 var accessors = new PropertyAccessors<Channel>(this, "Channel");
                 accessors.Add(1, "Gain", x => x.Gain, (x, y) => x.Gain = y, PropertyAccessPriority.Higher, PropertyAccessPermission.None);
                 accessors.Add(2, "Mode", x => x.Mode, (x, y) => x.Mode = y, PropertyAccessPriority.Normal, PropertyAccessPermission.ChangeableInScenario);
+                accessors.Add(3, "Label", x => x.Label, (x, y) => x.Label = y, PropertyAccessPriority.Normal, PropertyAccessPermission.None);
                 return accessors;
             }
         }
@@ -76,6 +79,7 @@ namespace Core.Tests.Settings
             ISettingsMomento saved;
             accessors.SaveState(out saved);
 
+            // Label stays null, so only Gain's change is reported.
             channel.Mode = 3;
             var errors = new List<COMException>();
             accessors.CheckState(saved, Context.List, errors);
@@ -128,6 +132,9 @@ namespace Core.Tests.Settings
             Assert.Equal(5, count.Coerce("11", 5));
             rejected = Assert.Throws<InvalidParameterException>(() => count.Coerce("11"));
             Assert.Equal("Count (11) out of range (1..10)", rejected.Message);
+
+            var mode = new EnumSettingMetaData(Changed.Gain, new Enum[] { Changed.Gain, Changed.Mode }, null);
+            Assert.Equal(new object[] { Changed.Gain, Changed.Mode }, mode.AvailableSet);
         }
     }
 }
