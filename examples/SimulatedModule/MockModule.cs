@@ -22,8 +22,8 @@ namespace SimulatedModule
     public class MockModule : AbstractCoreModule
     {
         private const string MinimumFpgaVersion = "1.0.0";
-        private const uint FlashBlockSize = 0x10000;
-        private const uint FlashBlockCount = 16;
+        private const uint FlashBlockSize = MockModuleHardware.FlashBlockSize;
+        private const uint FlashBlockCount = MockModuleHardware.FlashBlockCount;
         private const ushort InfoBlock = 15;
         private const int ChassisAttribute = 1073676806;
 
@@ -163,13 +163,15 @@ namespace SimulatedModule
         }
 
         /// <summary>
-        /// The carrier: board information in the last block of its flash (read through the
-        /// common flash buffer), FPGA version from the VersionSlot register.
+        /// The carrier: board information in the last block of its flash (the device's flash
+        /// chip, driven through the common flash registers and buffer), FPGA version from the
+        /// VersionSlot register.
         /// </summary>
         protected override AbstractBoard CreateBoardCarrier(IBitField flashError, string minimumFpgaVersion)
         {
-            AbstractFlash flash = new VolatileFlash(FlashBlockSize * FlashBlockCount, FlashBlockSize, FlashBlockCount,
-                CommonReg.FlashBuf, CommonReg.Status.Field(CommonStatusBF.FlashBusy), flashError);
+            AbstractFlash flash = new NumonyxFlash(FlashBlockSize * FlashBlockCount, FlashBlockSize, FlashBlockCount, FlashBlockSize, 0,
+                flashError, false, CommonReg.Status.Field(CommonStatusBF.FlashBusy), CommonReg.FlashCmd.Field(CommonFlashCmdBF.Cmd),
+                CommonReg.FlashCmd.Field(CommonFlashCmdBF.ByteAddr), null, CommonReg.FlashLength, CommonReg.FlashBuf, null);
             Reg32T<CommonVersionSlotBF> version = CommonReg.VersionSlot;
             return new MockCarrier(CreateCarrierFlashFileSystem(flash), flash, FlashBlockCount - 1,
                 version.Field(CommonVersionSlotBF.Major), version.Field(CommonVersionSlotBF.Minor), version.Field(CommonVersionSlotBF.Rev),
@@ -184,7 +186,8 @@ namespace SimulatedModule
 
         /// <summary>
         /// The plug-in: board information in the last block of its flash (read through the
-        /// plug-in flash buffer), FPGA version from the plug-in version register.
+        /// plug-in flash buffer), FPGA version from the plug-in version register, which is also
+        /// its RegFpgaVersion.
         /// </summary>
         protected override AbstractBoard CreateBoardPlugIn(IBitField plugInJtagEnable, IBitField flashError, Reg32T<CommonPluginFlashCmdBF> flashCmdReg, Reg32 flashLockReg, string minimumFpgaVersion)
         {
@@ -193,7 +196,7 @@ namespace SimulatedModule
             Reg32T<CommonPluginFpgaVerBF> version = CommonReg.SlugFpgaVersion;
             return new BoardSimplePlugIn(CreatePlugInFlashFileSystem(1, flash), flash, FlashBlockCount - 1,
                 version.Field(CommonPluginFpgaVerBF.Major), version.Field(CommonPluginFpgaVerBF.Minor), version.Field(CommonPluginFpgaVerBF.Rev),
-                this, DataSwapping.None, null, null, minimumFpgaVersion, BoardVersionFormats.None);
+                this, DataSwapping.None, null, null, minimumFpgaVersion, BoardVersionFormats.None) { RegFpgaVersion = mRegisters.PlugInFpgaVersion };
         }
 
         /// <summary>

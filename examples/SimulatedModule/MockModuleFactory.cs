@@ -14,6 +14,12 @@ namespace SimulatedModule
     public class MockModuleFactory : AbstractInstrumentFactory
     {
         /// <summary>
+        /// One API session for every module this factory creates, so each gets its own instance
+        /// id and UniqueId.
+        /// </summary>
+        private readonly IApiSession mApiSession = new CoreApiSession();
+
+        /// <summary>
         /// Opens the M0001A at a resource. Simulated, the session is a MockSession on the
         /// simulated chassis; otherwise a VISA session in a chassis whose backplane was found.
         /// </summary>
@@ -31,7 +37,7 @@ namespace SimulatedModule
                 ISession session = Simulated ? new MockSession() : CreateVisaSession();
                 session.Open(Resource, (int)GetNumericOption("Timeout", DEFAULT_TIMEOUT_MS), false, false);
 
-                MockModule module = new MockModule(new CoreApiSession(), session, mOptionMap);
+                MockModule module = new MockModule(mApiSession, session, mOptionMap);
                 module.Backplane = FindBackplane(backplanes, session);
                 module.HardwareEvent += InstrumentRegistry.HardwareEventHandler;
                 InstrumentRegistry.Insert(module.UniqueId, module);

@@ -30,6 +30,7 @@ namespace SimulatedModule
 
             Reg32 fpgaVersion = new Reg32(moduleName + "_PlugInFpgaVersion", 0x600, typeof(CommonPluginFpgaVerBF), RegType.RO32, driver);
             new RegFactory(module, Reg32.ConstructReg).CreateBitFields(defs.BFDefs_SlugFpgaVersion, fpgaVersion, moduleName, string.Empty);
+            PlugInFpgaVersion = fpgaVersion;
             RegArrayPlugIn = new IRegister[] { fpgaVersion };
             SlugFpgaVersion = new Reg32T<CommonPluginFpgaVerBF>(fpgaVersion);
         }
@@ -39,6 +40,9 @@ namespace SimulatedModule
 
         /// <summary>Plug-in flash error bit.</summary>
         public IBitField PlugInFlashError { get; private set; }
+
+        /// <summary>The plug-in FPGA version register at 0x600.</summary>
+        public IRegister PlugInFpgaVersion { get; private set; }
 
         /// <summary>
         /// Applies the carrier group.

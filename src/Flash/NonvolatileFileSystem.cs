@@ -523,9 +523,9 @@ namespace Keysight.ModularInstruments.Core.Flash
                 return new byte[0];
             }
             
-            // copy the length + first 4 data bytes to the return buffer 
+            // copy the first data bytes (up to 4, read with the length) to the return buffer 
             byte[] b = new byte[dataLength];
-            System.Array.Copy(lengthBuffer, 4, b, 0, 4);
+            System.Array.Copy(lengthBuffer, 4, b, 0, System.Math.Min(4, (int)dataLength));
                 
             if (dataLength > 4)
             {

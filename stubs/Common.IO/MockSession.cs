@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Keysight.ModularInstruments.Common.IO.AgVisa32;
 using Keysight.ModularInstruments.Core.Module;
@@ -10,11 +11,12 @@ using Keysight.ModularInstruments.Core.Utility;
 namespace Keysight.ModularInstruments.Common.IO
 {
     /// <summary>
-    /// A session to a simulated PXI module (by default model M0001A in slot 2 of chassis 1). Each
+    /// A session to a simulated PXI module (by default model M0001A in slot 2 of chassis 1; Open takes
+    /// the slot from the resource string, the number after "PXI0::" or "SLOTn"). Each
     /// address space is kept in memory, little-endian, in pages made on first write (unwritten
     /// memory reads as 0), so a read returns what was last written at the same space and offset.
     /// Every write is reported to the optional hardware simulation. The session answers the
-    /// timeout, chassis, BAR (type, base, size), manufacturer and model attributes; trigger
+    /// timeout, chassis, BAR (type, base of the slot's own, size), manufacturer and model attributes; trigger
     /// reservations and mappings are recorded; a peer-to-peer transfer copies its bytes at once.
     /// </summary>
     public class MockSession : ISession
@@ -29,6 +31,7 @@ namespace Keysight.ModularInstruments.Common.IO
         private const int VI_PXI_ADDR_MEM = 1;
         private const int kBarSize = 0x100000;
         private const int kPageSize = 4096;
+        private const int kBarsPerSlot = 8;
 
         private static readonly Dictionary<int, MockSession> mSessions = new Dictionary<int, MockSession>();
         private static int mLastSessionId;
@@ -98,6 +101,11 @@ namespace Keysight.ModularInstruments.Common.IO
 
         public void Open(string resourceDescriptor, int timeout, bool idQuery, bool reset)
         {
+            Match slot = Regex.Match(resourceDescriptor ?? string.Empty, @"SLOT(\d+)", RegexOptions.IgnoreCase);
+            if (!slot.Success)
+                slot = Regex.Match(resourceDescriptor ?? string.Empty, @"^PXI\d*::(\d+)", RegexOptions.IgnoreCase);
+            if (slot.Success)
+                SlotNumber = int.Parse(slot.Groups[1].Value);
             ResourceDescriptor = resourceDescriptor;
             Timeout = timeout;
             lock (mSessions)
@@ -137,7 +145,7 @@ namespace Keysight.ModularInstruments.Common.IO
             IsSessionLocked = false;
         }
 
-        /// <summary>Answers the timeout, the chassis number (1) and, per BAR, its type (memory), base and size; other attributes read as 0.</summary>
+        /// <summary>Answers the timeout, the chassis number (1) and, per BAR, its type (memory), base (in the slot's own range) and size; other attributes read as 0.</summary>
         public int GetSessionAttribute(int attribute)
         {
             if (attribute == VI_ATTR_TMO_VALUE)
@@ -147,7 +155,7 @@ namespace Keysight.ModularInstruments.Common.IO
             if (attribute >= VI_ATTR_PXI_MEM_TYPE_BAR0 && attribute < VI_ATTR_PXI_MEM_TYPE_BAR0 + 6)
                 return VI_PXI_ADDR_MEM;
             if (attribute >= VI_ATTR_PXI_MEM_BASE_BAR0 && attribute < VI_ATTR_PXI_MEM_BASE_BAR0 + 6)
-                return (attribute - VI_ATTR_PXI_MEM_BASE_BAR0 + 1) * kBarSize;
+                return (SlotNumber * kBarsPerSlot + attribute - VI_ATTR_PXI_MEM_BASE_BAR0) * kBarSize;
             if (attribute >= VI_ATTR_PXI_MEM_SIZE_BAR0 && attribute < VI_ATTR_PXI_MEM_SIZE_BAR0 + 6)
                 return kBarSize;
             return 0;

@@ -1,8 +1,14 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Threading.Tasks;
 using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core;
+using Keysight.ModularInstruments.Core.Board;
+using Keysight.ModularInstruments.Core.Flash;
+using Keysight.ModularInstruments.Core.License;
+using Keysight.ModularInstruments.Core.Module;
+using Keysight.ModularInstruments.Core.Secure;
 using Keysight.ModularInstruments.Core.Status;
 using Keysight.ModularInstruments.InternalTest;
 using Keysight.ModularInstruments.Core.Utility;
@@ -30,19 +36,24 @@ namespace Core.Tests.Example
         }
 
         // J4: the module opened through the factory reports its model, the simulated serial
-        // number and an identification naming both; it stays registered until it closes.
+        // number and an identification naming both and its slot; it stays registered until it
+        // closes, apart from a second module of the same factory.
         [Fact]
         public void FactoryOpensModuleWithItsIdentity()
         {
             var factory = new MockModuleFactory();
             var module = Open(factory, "LogLevel=Info, SimulatedSerialNumbers=M0001A|MY00001234");
+            var second = (MockModule)factory.Create("PXI0::CHASSIS1::SLOT4::FUNC0::INSTR", true, "LogLevel=Info");
             try
             {
                 Assert.Equal("M0001A", module.ModelNumber);
                 Assert.Equal("MY00001234", module.SerialNumber);
                 Assert.True(module.IsSimulated);
-                Assert.StartsWith("M0001A,M0001A,2,Carrier: MY00001234,", module.IdentificationInformation);
+                Assert.StartsWith("M0001A,M0001A,3,Carrier: MY00001234,", module.IdentificationInformation);
+                Assert.Equal(4, second.PxiSessionBAR0.SlotNumber);
+                Assert.NotEqual(module.UniqueId, second.UniqueId);
                 Assert.Same(module, factory.Find(module.UniqueId));
+                Assert.Same(second, factory.Find(second.UniqueId));
 
                 int code;
                 string message;
@@ -54,6 +65,36 @@ namespace Core.Tests.Example
                 module.Close();
             }
             Assert.Null(factory.Find(module.UniqueId));
+            Assert.Same(second, factory.Find(second.UniqueId));
+            second.Close();
+        }
+
+        // J6/J8: a board info file and an UNRESTRICTED secure setting written through the module
+        // are kept in the simulated carrier flash and read back.
+        [Fact]
+        public void BoardFileAndSecureSettingWrittenThroughTheModuleReadBack()
+        {
+            var module = Open(new MockModuleFactory(), "LogLevel=Info");
+            try
+            {
+                module.WriteBoardFile((int)CoreBoardIndex.Carrier, "Notes", Encoding.ASCII.GetBytes("calibrated"));
+                byte[] notes = null;
+                module.ReadBoardFile((int)CoreBoardIndex.Carrier, "Notes", ref notes);
+                Assert.Equal("calibrated", Encoding.ASCII.GetString(notes));
+
+                var settings = (SecureSettings)module.SecureSettings;
+                settings.PendingAssetNumber = "ASSET-9";
+                settings.Write(SecureWriteType.UNRESTRICTED, null);
+                ICoreBoard carrier = module.GetBoard(CoreBoardIndex.Carrier);
+                byte[] stored = carrier.FileSystem.ReadFileAsBinary((int)NonvolatileFileID.SecureSettings);
+                var reread = new SecureSettings(stored, null, carrier.BoardInfo.FlashID, null, "M0001A", new MockLicenseProxy());
+                Assert.True(reread.IsValid);
+                Assert.Equal("ASSET-9", reread.AssetNumber);
+            }
+            finally
+            {
+                module.Close();
+            }
         }
 
         // J5: registers by name, fields, peek/poke and a register script, all through the
@@ -178,7 +219,7 @@ namespace Core.Tests.Example
                 Assert.Equal(0, code);
                 foreach (var name in new[] { "BusError", "InternalError", "WatchdogTimeout", "WatchdogCommand", "Simulated", "Event Count" })
                 {
-                    Assert.Contains("0,N,M0001A(SN:MY00001234 MN:0000000001),[2]," + name + ",", module.SelfTestLog);
+                    Assert.Contains("0,N,M0001A(SN:MY00001234 MN:0000000001),[3]," + name + ",", module.SelfTestLog);
                 }
                 Assert.True(int.Parse(module.GetValue("InterruptStormResults").Split(' ')[0]) >= 1000);
             }

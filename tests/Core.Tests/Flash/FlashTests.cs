@@ -2,22 +2,43 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Keysight.ModularInstruments.Common.IO;
+using Keysight.ModularInstruments.Core;
 using Keysight.ModularInstruments.Core.Board;
 using Keysight.ModularInstruments.Core.Flash;
 using Keysight.ModularInstruments.Core.Module;
 using Keysight.ModularInstruments.Core.Register;
 using Keysight.ModularInstruments.Core.Utility;
+using SimulatedModule;
 using Xunit;
 
 namespace Core.Tests.Flash
 {
-    public class FlashTests
+    public class FlashTests : IDisposable
     {
         private enum AtmelRegs { Cmd, Lock, Status }
 
-        private static FlashFileSystem CreateFileSystem(FlashHardware hw)
+        private MockModule mModule;
+        private MockModuleHardware mHardware;
+
+        public void Dispose()
         {
-            return new FlashFileSystem(hw.Flash, new List<NonvolatileFileInfo>
+            mModule?.Close();
+        }
+
+        /// <summary>
+        /// The carrier flash of the example's module on a new simulated device (mHardware); the
+        /// module is closed after the test.
+        /// </summary>
+        private AbstractFlash CarrierFlash()
+        {
+            mModule = new MockModule(new CoreApiSession(), new MockSession(), null);
+            mHardware = (MockModuleHardware)((MockSession)mModule.PxiSessionBAR0).HardwareSimulation;
+            return mModule.GetBoard(CoreBoardIndex.Carrier).Flash;
+        }
+
+        private static FlashFileSystem CreateFileSystem(AbstractFlash flash)
+        {
+            return new FlashFileSystem(flash, new List<NonvolatileFileInfo>
             {
                 new NonvolatileFileInfo((int)NonvolatileFileID.SerialNumber, NonvolatileFileType.String, 3, 0, 32, "SerialNumber"),
                 new NonvolatileFileInfo((int)NonvolatileFileID.BoardVersion, NonvolatileFileType.String, 3, 32, 32),
@@ -28,36 +49,37 @@ namespace Core.Tests.Flash
         [Fact]
         public void StreamWritesAcrossBuffersAndBlocksAndReadsBack()
         {
-            var hw = new FlashHardware();
-            Array.Clear(hw.Memory);     // programmed bits: a block not erased first keeps zeros
+            var flash = CarrierFlash();
+            Array.Clear(mHardware.FlashMemory);     // programmed bits: a block not erased first keeps zeros
             var data = new byte[3000];
             new Random(7).NextBytes(data);
 
-            using (var writer = new FlashStream(hw.Flash, 1, 2, FileAccess.Write))
+            using (var writer = new FlashStream(flash, 1, 2, FileAccess.Write))
             {
                 writer.Write(0xFC00u, data);    // 1 KiB in block 1, the rest in block 2
                 Assert.Throws<FlashStreamException>(() => writer.Seek(0x40, SeekOrigin.Begin));
             }
 
             var back = new byte[data.Length];
-            using (var reader = new FlashStream(hw.Flash, 1, 2, FileAccess.Read))
+            using (var reader = new FlashStream(flash, 1, 2, FileAccess.Read))
             {
                 reader.Read(0xFC00u, back, back.Length);
             }
             Assert.Equal(data, back);
-            Assert.Equal(data, hw.Memory[0x1FC00..(0x1FC00 + data.Length)]);
+            Assert.Equal(data, mHardware.FlashMemory[0x1FC00..(0x1FC00 + data.Length)]);
         }
 
         [Fact]
         public void StreamRefusesAWritePastItsRegion()
         {
-            var hw = new FlashHardware();
-            using (var writer = new FlashStream(hw.Flash, 1, 1, FileAccess.Write))
+            var flash = CarrierFlash();
+            using (var writer = new FlashStream(flash, 1, 1, FileAccess.Write))
             {
                 Assert.Throws<InternalApplicationException>(() => writer.Write(0xFFC0u, new byte[128]));
                 Assert.Throws<InternalApplicationException>(() => writer.Seek(0x10000, SeekOrigin.Begin));
             }
-            Assert.All(hw.Memory, b => Assert.Equal(0xFF, b));     // nothing erased or written, in or past the region
+            // Nothing erased or written, in or past the region (the module keeps its files in block 15).
+            Assert.All(mHardware.FlashMemory[..0xF0000], b => Assert.Equal(0xFF, b));
         }
 
         [Fact]
@@ -73,8 +95,7 @@ namespace Core.Tests.Flash
         [Fact]
         public void FileSystemKeepsTextAndBinaryFilesByIdAndListsThem()
         {
-            var hw = new FlashHardware();
-            var fs = CreateFileSystem(hw);
+            var fs = CreateFileSystem(CarrierFlash());
 
             fs.WriteFile((int)NonvolatileFileID.SerialNumber, "MY12345678");
             fs.WriteFile((int)NonvolatileFileID.LicenseStore, new byte[] { 1, 2, 3, 4, 5, 6, 7 });
@@ -88,6 +109,10 @@ namespace Core.Tests.Flash
             Assert.Equal((int)NonvolatileFileID.LicenseStore, fs.Find("licensestore"));
             Assert.Equal(-1, fs.Find("Notes"));
 
+            // A payload shorter than the four bytes read with the length prefix.
+            fs.WriteFile((int)NonvolatileFileID.LicenseStore, new byte[] { 9 });
+            Assert.Equal(new byte[] { 9 }, fs.ReadFileAsBinary((int)NonvolatileFileID.LicenseStore));
+
             var missing = Assert.Throws<ApplicationException>(() => fs.ReadFileAsBinary(9));
             Assert.Equal("NonvolatileFileId: 9 Not Found.", missing.Message);
             Assert.Throws<InvalidParameterException>(() => fs.WriteFile((int)NonvolatileFileID.SerialNumber, new string('x', 33)));
@@ -97,16 +122,16 @@ namespace Core.Tests.Flash
         [Fact]
         public void BoardInfoAppliesPendingValuesToItsFiles()
         {
-            var hw = new FlashHardware();
-            var fs = CreateFileSystem(hw);
-            var info = new BoardInfo(fs, null, hw.Flash, BoardVersionFormats.ModLevel);
+            var flash = CarrierFlash();
+            var fs = CreateFileSystem(flash);
+            var info = new BoardInfo(fs, null, flash, BoardVersionFormats.ModLevel);
             info.Clear();
 
             info.PendingSerialNumber = "US1234";
             info.PendingBoardVersion = "1, 2, 3";
             info.Apply();
 
-            var reread = new BoardInfo(fs, null, hw.Flash);
+            var reread = new BoardInfo(fs, null, flash);
             Assert.Equal("US1234", reread.SerialNumber);
             Assert.Equal("1, 2, 3", reread.BoardVersion);
 
@@ -114,7 +139,7 @@ namespace Core.Tests.Flash
             Assert.Throws<InvalidParameterException>(() => info.Apply());
             info.PendingBoardVersion = "1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11";
             Assert.Throws<InvalidParameterException>(() => info.Apply());
-            Assert.Equal("1, 2, 3", new BoardInfo(fs, null, hw.Flash).BoardVersion);
+            Assert.Equal("1, 2, 3", new BoardInfo(fs, null, flash).BoardVersion);
         }
 
         [Fact]

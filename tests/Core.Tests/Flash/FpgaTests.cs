@@ -5,12 +5,14 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Keysight.ModularInstruments.Common.IO;
+using Keysight.ModularInstruments.Core;
 using Keysight.ModularInstruments.Core.Board;
 using Keysight.ModularInstruments.Core.Flash;
 using Keysight.ModularInstruments.Core.Fpga;
 using Keysight.ModularInstruments.Core.Module;
 using Keysight.ModularInstruments.Core.Register;
 using Keysight.ModularInstruments.Core.Utility;
+using SimulatedModule;
 using Xunit;
 
 namespace Core.Tests.Flash
@@ -60,12 +62,13 @@ namespace Core.Tests.Flash
         [Fact]
         public void BoardWritesABitFileToFlashAndReadsItsBuildDateBack()
         {
-            var hw = new FlashHardware();
+            var module = new MockModule(new CoreApiSession(), new MockSession(), null);
+            var hw = (MockModuleHardware)((MockSession)module.PxiSessionBAR0).HardwareSimulation;
             var bitstream = new byte[10000];
             new Random(5).NextBytes(bitstream);
             byte[] content = BitFile("7k325tffg900", bitstream);
             string path = TempBitFile(content);
-            var board = new BoardSimplePlugIn(null, hw.Flash, 2, null, null, null, null, DataSwapping.None, null, null, string.Empty, BoardVersionFormats.None);
+            var board = new BoardSimplePlugIn(null, module.GetBoard(CoreBoardIndex.Carrier).Flash, 2, null, null, null, null, DataSwapping.None, null, null, string.Empty, BoardVersionFormats.None);
             var progress = new List<int>();
             var finished = new ManualResetEventSlim();
             Exception error = null;
@@ -80,12 +83,13 @@ namespace Core.Tests.Flash
             finally
             {
                 File.Delete(path);
+                module.Close();
             }
 
             Assert.Null(error);
             Assert.Equal(content.Length, written);
             Assert.Equal(new[] { 0, 8192, content.Length }, progress);
-            Assert.Equal(content, hw.Memory[..content.Length]);
+            Assert.Equal(content, hw.FlashMemory[..content.Length]);
             Assert.Equal("2026/12/14:06:30:00", board.Fpgas[0].BuildDate);
         }
 
