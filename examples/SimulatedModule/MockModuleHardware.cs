@@ -55,7 +55,7 @@ namespace SimulatedModule
         public byte[] FlashMemory { get; } = new byte[FlashBlockSize * FlashBlockCount];
 
         /// <summary>The flash chip's unique ID: never 0, and its own for each slot.</summary>
-        public ulong FlashUniqueId
+        private ulong FlashUniqueId
         {
             get { return 0x4D0001A000000000UL | (uint)mSession.SlotNumber; }
         }

@@ -10,9 +10,9 @@ using Keysight.ModularInstruments.Core.License;
 using Keysight.ModularInstruments.Core.Module;
 using Keysight.ModularInstruments.Core.Secure;
 using Keysight.ModularInstruments.Core.Status;
-using Keysight.ModularInstruments.InternalTest;
 using Keysight.ModularInstruments.Core.Utility;
 using Keysight.ModularInstruments.Core.Utility.Log;
+using Keysight.ModularInstruments.InternalTest;
 using SimulatedModule;
 using Xunit;
 
