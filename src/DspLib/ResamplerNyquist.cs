@@ -21,6 +21,7 @@ namespace Keysight.ModularInstruments.Core.DspLib
             si = new Complex[TLEN];
 
             // fill the coefficient banks
+            lock (tableLock)
             if (q == null)
             {
                 // Get polynomial coefficients 
@@ -316,6 +317,7 @@ namespace Keysight.ModularInstruments.Core.DspLib
             };
 
 
+        private static readonly object tableLock = new object();
         static double[] q;
         static double[] dq;
         static double[] ddq;
