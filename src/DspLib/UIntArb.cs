@@ -17,14 +17,14 @@ namespace Keysight.ModularInstruments.Core.DspLib
 
         /// <summary>
         /// Compares word by word, so both values must be trimmed for equal numbers to match.
-        /// Passing null or another type throws.
+        /// Passing null gives false; passing another type throws.
         /// </summary>
-        public override bool Equals(object ua) { ulong[] m1 = ((UIntArb)ua).mArray, m2 = mArray; if (m1.Length != m2.Length) return false; for (int i = 0; i < m1.Length; i++) if (m1[i] != m2[i]) return false; return true; }
+        public override bool Equals(object ua) { if (ReferenceEquals(ua, null)) return false; ulong[] m1 = ((UIntArb)ua).mArray, m2 = mArray; if (m1.Length != m2.Length) return false; for (int i = 0; i < m1.Length; i++) if (m1[i] != m2[i]) return false; return true; }
 
         /// <summary>
-        /// Calls Equals on the left operand, so a null left side throws instead of comparing.
+        /// Calls Equals on the left operand; a null left side is equal only to null.
         /// </summary>
-        public static bool operator ==(UIntArb ua, UIntArb ub) { return ua.Equals(ub as object); }
+        public static bool operator ==(UIntArb ua, UIntArb ub) { if (ReferenceEquals(ua, null)) return ReferenceEquals(ub, null); return ua.Equals(ub as object); }
 
         /// <summary>
         /// Return degree of the number (highest set bit)_
@@ -48,7 +48,7 @@ namespace Keysight.ModularInstruments.Core.DspLib
         /// </summary>
         public override int GetHashCode() { return mArray[0].GetHashCode(); }
 
-        public static bool operator !=(UIntArb ua, UIntArb ub) { return !ua.Equals(ub as object); }
+        public static bool operator !=(UIntArb ua, UIntArb ub) { return !(ua == ub); }
 
         /// <summary>
         /// Return exclusive-or of 2 numbers
@@ -244,9 +244,10 @@ namespace Keysight.ModularInstruments.Core.DspLib
 
         public UIntArb(string str)
         {
-            // The string is read as hexadecimal. An all-zero or empty string leaves a zero-length
-            // array, which Degree and GetHashCode cannot index.
+            // The string is read as hexadecimal. An all-zero or empty string gives a single
+            // zero word.
             string m = str.Trim().TrimStart(new char[] { '0' });  // remove leading zeroes
+            if (m.Length == 0) m = "0";
             int strlen = m.Length;  // can be any length
 
             int ssize = 16;  // chars per ulong
