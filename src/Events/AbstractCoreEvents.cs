@@ -597,64 +597,67 @@ namespace Keysight.ModularInstruments.Core.Events
                 mWorkerIdle.Reset();
             }
 
-            // automatically disable event prior to servicing it
-            if (enabledEvent.AutoDisable) {
-                if (mLogger.IsLoggingEnabledFor (LogLevel.Finest)) {
-                    mLogger.LogAppend (new LoggingEvent (
-                        LogLevel.Finest, "DisableEvent {0}", enabledEvent.EventName));
+            try {
+                // automatically disable event prior to servicing it
+                if (enabledEvent.AutoDisable) {
+                    if (mLogger.IsLoggingEnabledFor (LogLevel.Finest)) {
+                        mLogger.LogAppend (new LoggingEvent (
+                            LogLevel.Finest, "DisableEvent {0}", enabledEvent.EventName));
+                    }
+                    DisableEvent (enabledEvent.EventMask);
                 }
-                DisableEvent (enabledEvent.EventMask);
-            }
 
-            // clear the events to prevent immediate retrigger on enable
-            ClearEvent (enabledEvent.EventMask);
+                // clear the events to prevent immediate retrigger on enable
+                ClearEvent (enabledEvent.EventMask);
 
-            // release signals
-            foreach (ICoreWaitObject signal in enabledEvent.Signals) {
-                // Signals are set before any handler runs, so waiting threads are released even if
-                // a handler later throws.
-                signal.Set();
-            }
-
-            // call interrupt handlers
-            for (int i = enabledEvent.InterruptHandlers.Count-1; i >= 0; --i) {
-                enabledEvent.InterruptHandlers[i] (enabledEvent,enabledEvent.EventArgs);
-            }
-
-            // call worker handlers
-            if (enabledEvent.WorkerHandlers.Count > 0) {
-                if (mLogger.IsLoggingEnabledFor (LogLevel.Finest)) {
-                    mLogger.LogAppend (new LoggingEvent (
-                        LogLevel.Finest, "Launch worker thread {0}", id));
+                // release signals
+                foreach (ICoreWaitObject signal in enabledEvent.Signals) {
+                    // Signals are set before any handler runs, so waiting threads are released even if
+                    // a handler later throws.
+                    signal.Set();
                 }
+
+                // call interrupt handlers
+                for (int i = enabledEvent.InterruptHandlers.Count-1; i >= 0; --i) {
+                    enabledEvent.InterruptHandlers[i] (enabledEvent,enabledEvent.EventArgs);
+                }
+
+                // call worker handlers
+                if (enabledEvent.WorkerHandlers.Count > 0) {
+                    if (mLogger.IsLoggingEnabledFor (LogLevel.Finest)) {
+                        mLogger.LogAppend (new LoggingEvent (
+                            LogLevel.Finest, "Launch worker thread {0}", id));
+                    }
+                    lock (mWorkerLock) {
+                        // The counter goes up only if the item was queued; ServiceEventInBackground
+                        // lowers it again when it finishes.
+                        if (ThreadPool.QueueUserWorkItem(
+                            new WaitCallback (ServiceEventInBackground),
+                            enabledEvent)) {
+                                mWorkerIdle.Reset();
+                                ++mWorkerCount;
+                            }
+                    }
+                } else if (enabledEvent.AutoEnable) {
+                    if (mLogger.IsLoggingEnabledFor (LogLevel.Finest)) {
+                        mLogger.LogAppend (new LoggingEvent (
+                            LogLevel.Finest, "EnableEvent {0}", enabledEvent.EventName));
+                    }
+                    EnableEvent (enabledEvent.EventMask);
+                }
+
+            } finally {
+                // decrement worker work load
                 lock (mWorkerLock) {
-                    // The counter goes up only if the item was queued; ServiceEventInBackground
-                    // lowers it again when it finishes.
-                    if (ThreadPool.QueueUserWorkItem(
-                        new WaitCallback (ServiceEventInBackground),
-                        enabledEvent)) {
-                            mWorkerIdle.Reset();
-                            ++mWorkerCount;
-                        }
-                }
-            } else if (enabledEvent.AutoEnable) {
-                if (mLogger.IsLoggingEnabledFor (LogLevel.Finest)) {
-                    mLogger.LogAppend (new LoggingEvent (
-                        LogLevel.Finest, "EnableEvent {0}", enabledEvent.EventName));
-                }
-                EnableEvent (enabledEvent.EventMask);
-            }
-
-            // decrement worker work load
-            lock (mWorkerLock) {
-                // Undoes the increment made at the start of this pass; queued workers are still
-                // counted, so the idle state waits for them as well.
-                --mWorkerCount;
-                if (mWorkerCount <= 0) {
-                    // Clamped at zero so an unmatched decrement cannot leave the count negative
-                    // and the idle event stuck unset.
-                    mWorkerCount = 0;
-                    mWorkerIdle.Set();
+                    // Undoes the increment made at the start of this pass; queued workers are still
+                    // counted, so the idle state waits for them as well.
+                    --mWorkerCount;
+                    if (mWorkerCount <= 0) {
+                        // Clamped at zero so an unmatched decrement cannot leave the count negative
+                        // and the idle event stuck unset.
+                        mWorkerCount = 0;
+                        mWorkerIdle.Set();
+                    }
                 }
             }
             if (mLogger.IsLoggingEnabledFor (LogLevel.Finest)) {
