@@ -513,6 +513,7 @@ namespace Keysight.ModularInstruments.Core.FileSystem
                 }
                 catch
                 {
+                    throw;
                 }
             }
 
