@@ -35,7 +35,7 @@ namespace Keysight.ModularInstruments.Core.Flash
                 mFlash.Verify32BitAlignment((UInt32)(bytesTo64BitAlign));
 
                 int bytesWritten;
-                int bytesToBeWritten = 0x40 - bytesTo64BitAlign;
+                int bytesToBeWritten = Math.Min(0x40 - bytesTo64BitAlign, numBytes);
 
                 bytesWritten = WriteWithErase(data, arrayIndex, bytesToBeWritten);
                 arrayIndex += bytesWritten;
