@@ -32,6 +32,7 @@ namespace Keysight.ModularInstruments.Core.Flash
             // Seek only moves forward; a target below the current region address throws before any
             // state is changed.
             UInt32 lastRegionAddr = mFMR.NextRegionReadWriteAddr;
+            UInt32 lastFlashAddr = mFMR.NextFlashReadWriteAddr;
 
             if (newWriteAddress < lastRegionAddr)
             {
@@ -46,7 +47,7 @@ namespace Keysight.ModularInstruments.Core.Flash
             if (result)
             {
                 // Lock flash memory block at the previous address.
-                mFlash.LockBlockAndWait((int)lastRegionAddr);
+                mFlash.LockBlockAndWait((int)lastFlashAddr);
 
             }
 
@@ -99,12 +100,21 @@ namespace Keysight.ModularInstruments.Core.Flash
                 else
                 {
                     mFMR.ValidateRegionAddress(mFMR.NextRegionReadWriteAddr + numberOfBytes - 1);
-                    flash.ReadFlashUsingDMA(buffer, numberOfBytes, nNextFlashReadAddr);
+                    if (bufferOffset != 0)
+                    {
+                        byte[] tempData = new byte[numberOfBytes];
+                        flash.ReadFlashUsingDMA(tempData, numberOfBytes, nNextFlashReadAddr);
+                        System.Buffer.BlockCopy(tempData, 0, buffer, (int)bufferOffset, (int)numberOfBytes);
+                    }
+                    else
+                    {
+                        flash.ReadFlashUsingDMA(buffer, numberOfBytes, nNextFlashReadAddr);
+                    }
                 }
             }
             else
             {
-                UInt32 bufferTraverseIndex = 0;
+                UInt32 bufferTraverseIndex = bufferOffset;
                 UInt32 ReadBufferSize = flash.FlashBufSize_Bytes;
                 // Without DMA, reads go through the device buffer one buffer size at a time; for
                 // example 10000 bytes with a 4096-byte buffer read as 4096, 4096 and 1808.
@@ -156,7 +166,7 @@ namespace Keysight.ModularInstruments.Core.Flash
                 flash.Verify32BitAlignment((UInt32)(bytesTo64BitAlign));
 
                 int bytesWritten;
-                int bytesToBeWritten = 0x40 - bytesTo64BitAlign;
+                int bytesToBeWritten = Math.Min(0x40 - bytesTo64BitAlign, numBytes);
 
                 byte[] newData = data;
                 // A short source array is padded with zeros to the length of the first chunk, so
