@@ -367,7 +367,7 @@ namespace Keysight.ModularInstruments.Core.Fpga
                 WriteJtagCmd(JTAGcmd.ISC_DNA, (int)JTAGcmd.IRWIDTH, false);
                 GotoTapState(TAPstate.ShiftDR);
 
-                long returnValue = ReadJtagTDO(32, false);
+                long returnValue = (long)(uint)ReadJtagTDO(32, false);
                 // The second word keeps 25 bits, shifted above the first 32, so the result spans
                 // at most 57 bits.
                 returnValue |= ((long)(ReadJtagTDO(32) & 0x01ffffff)) << 32;
@@ -555,12 +555,12 @@ namespace Keysight.ModularInstruments.Core.Fpga
                         {
                             // The TMS bit is placed on clock mJtagLoopPosition, counted from the
                             // end that matches the shift direction.
-                            UInt32 mask = (uint)0x80000000 >> mJtagLoopPosition;
+                            UInt32 mask = (uint)0x80000000 >> (mJtagLoopPosition - 1);
                             this.WriteJtagRegs(loopPosition, (int)mask, 0x0);
                         }
                         else
                         {
-                            int mask = 0x01 << mJtagLoopPosition;
+                            int mask = 0x01 << (mJtagLoopPosition - 1);
                             this.WriteJtagRegs(loopPosition, mask, 0x0);
                         }
                     }
@@ -670,10 +670,9 @@ namespace Keysight.ModularInstruments.Core.Fpga
                 int TMS = 0;
                 if (bTransitionTo_Exit1Dr_OnLastClock)
                 {
-                    // TMS is still zero here, so this shift changes nothing. The single set bit
-                    // comes from the loops below, which place a one at the last-clock position for
-                    // the current shift direction.
-                    TMS <<= 1;  // First clock must be low for transition to Exit1DR
+                    // TMS starts as a single set bit here, and the loops below move it to the
+                    // last-clock position for the current shift direction.
+                    TMS = 1;  // set bit, moved to the last clock for transition to Exit1DR
                     if (this.m_ShiftDirection == ShiftDirection.right)
                     {
                         for (int i = 1; i < numClks; i++) TMS <<= 1;
