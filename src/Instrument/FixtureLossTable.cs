@@ -91,6 +91,12 @@ namespace Keysight.ModularInstruments.Core.Instrument
 		private int												mLastListNumPoints;
 
         /// <summary>
+        /// Used in calculating flatness lists for pregenerated waveforms.
+        /// This member contains the carrier frequency of the last flatness list calculated.
+        /// </summary>
+		private double											mLastListCarrierFrequency;
+
+        /// <summary>
         /// Validation flag indicating whether the last flatness list is valid.
         /// When true the last list is used, when false a new list is calculated.
         /// </summary>
@@ -191,6 +197,7 @@ namespace Keysight.ModularInstruments.Core.Instrument
                   // The cached list is copied because Load and SetTable clear the active list in
                   // place. Sharing it would wipe the cached entry too.
                   mActivePowerTable = new List<FrequencyOffsetPair>(table);
+                  mValidLastList = false;
                   
                   mIdentification = value;
                   
@@ -603,10 +610,11 @@ namespace Keysight.ModularInstruments.Core.Instrument
         	if (mValidLastList && mLastFlatnessList != null &&
                 Math.Abs(mLastListStartFrequency - startFrequency) < 1.0 &&
 				Math.Abs(mLastListFrequencyStep - frequencyStep) < 1.0 &&
+                Math.Abs(mLastListCarrierFrequency - rfCarrierFreq) < 1.0 &&
                 mLastListNumPoints == nPoints)
         	{
                 // The stored list is reused when start and step each match within 1 Hz and the
-                // point count is equal. The carrier frequency is not part of this match.
+                // point count is equal. The carrier frequency must also match within 1 Hz.
                 flatnessArray = mLastFlatnessList;
         		return true;
         	}
@@ -748,6 +756,7 @@ namespace Keysight.ModularInstruments.Core.Instrument
 			mLastListStartFrequency	= startFrequency;
 			mLastListFrequencyStep	= frequencyStep;
 			mLastListNumPoints		= nPoints;
+			mLastListCarrierFrequency	= rfCarrierFreq;
             // A clone is stored, so later writes by the caller to flatnessArray do not change the
             // stored list.
             mLastFlatnessList		= ((DspLib.Complex[]) flatnessArray).Clone() as DspLib.Complex[];  
