@@ -141,7 +141,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
             // that asks to abort on that event is not undone.
             AbortRequest = false;
             var message = string.Format("Test '{0}' is starting...", Name);
-            UpdateStatus(TestStatus.Started, 0, message);
+            OnTestEvent(TestStatus.Started, 0, message);
 
             // The thread is created only after validation has passed, so a failed Start leaves the
             // previous thread reference in place.
@@ -248,9 +248,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
                     while (errorCode != 0);
 
                 }
-                // Cleared again here so that an abort request left from an earlier run cannot stop
-                // this one.
-                AbortRequest = false;
+                // Any abort request left from an earlier run was already cleared in Start.
                 try
                 {
                     TestInitialize();
