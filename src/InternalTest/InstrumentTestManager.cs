@@ -229,9 +229,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
         /// <inheritdoc />
         public bool MoveNext()
         {
-            // Reset sets the index to 0, so after Reset the first MoveNext moves to 1 and the test
-            // at index 0 is skipped. Before any Reset the index starts at 0, so the first MoveNext
-            // also lands on 1.
+            // The index starts before the first test, so the first MoveNext lands on index 0.
             mEnumerableIndex++;
             return mEnumerableIndex < mTests.Count;
         }
@@ -239,7 +237,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
         /// <inheritdoc />
         public void Reset()
         {
-            mEnumerableIndex = 0;
+            mEnumerableIndex = -1;
         }
 
         /// <inheritdoc />
@@ -260,8 +258,8 @@ namespace Keysight.ModularInstruments.Core.InternalTest
         /// <inheritdoc />
         public IEnumerator<ITest> GetEnumerator()
         {
-            // Returns this object, so all enumerations share one position.
-            return this;
+            // Returns a separate enumerator, so each enumeration keeps its own position.
+            return mTests.GetEnumerator();
         }
 
         /// <inheritdoc />
@@ -481,7 +479,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
 
         private ThreadWrapper mThread;
         private int mCurrentProgress;
-        private int mEnumerableIndex;
+        private int mEnumerableIndex = -1;
 
         #endregion Fields
     }
