@@ -97,7 +97,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
             get { return mMeasuredValue; }
             set
             {
-                // Null becomes NaN, and NaN fails every comparison, so IsPass stays true for it.
+                // Null becomes NaN, which IsPass treats as a failure.
                 if (value == null)
                     mMeasuredValue = double.NaN;
                 else
@@ -155,7 +155,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
         {
             get
             {
-                var isPass = true;
+                var isPass = !double.IsNaN(mMeasuredValue);
                 if (IsInclusiveLimits)
                 {
                     // Inclusive limits let values equal to a limit pass; the exclusive branch
