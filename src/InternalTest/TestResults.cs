@@ -171,7 +171,7 @@ namespace Keysight.ModularInstruments.Core.InternalTest
                 var src = results as TestResults;
                 if (src != null)
                 {
-                    // Enumeration walks keys from 0 upward, so Merge relies on the source keys
+                    // Enumeration walks keys from the lowest upward, so Merge relies on the source keys
                     // being contiguous; the source is reset afterwards so it can be enumerated
                     // again.
                     foreach (TestRecord test in src)
@@ -217,13 +217,14 @@ namespace Keysight.ModularInstruments.Core.InternalTest
 
         public object Current
         {
-            get { return Table[mPosition]; }
+            get { return Table[mIndexCurrentMax - Table.Count + 1 + mPosition]; }
         }
 
         #endregion
 
         public IEnumerator GetEnumerator()
         {
+            Reset();
             return this;
         }
 
