@@ -449,7 +449,8 @@ namespace Keysight.ModularInstruments.Core.Memory
                 int previousSize = 0;
                 long previousWordAddress = 0;
 
-                // Random.Next takes int bounds, so the word count must fit the (int) casts below.
+                // Random.Next takes int bounds, so word counts beyond int range draw the address
+                // from NextDouble instead, up to this limit.
                 if (numberOfTotalWords >= (1L << 32))
                 {
                     throw new NotImplementedException("TestRandomBlocks: TODO CORE: handle memory with > 0x100000000 words");
@@ -494,7 +495,9 @@ namespace Keysight.ModularInstruments.Core.Memory
                         // with a 4-byte block (one word) the bound range is empty and no size is
                         // ever drawn.
                         size = randNum.Next(1, (int)numberOfWords);
-                        wordAddress = randNum.Next(0, (int)numberOfTotalWords);
+                        wordAddress = numberOfTotalWords <= int.MaxValue
+                            ? randNum.Next(0, (int)numberOfTotalWords)
+                            : (long)(randNum.NextDouble() * numberOfTotalWords);
                         endAddress = startAddress + (4 * wordAddress);
                     } while ((size < 1) || ((size + wordAddress) > numberOfTotalWords) || ((endAddress & ~AddressMask) != 0));
 
