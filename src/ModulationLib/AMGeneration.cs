@@ -238,13 +238,12 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
                     double mag = System.Math.Sqrt(I * I + Q * Q);
                     if (mag > max)
                         max = mag;
-                    // Sums magnitude, not magnitude squared, so this is a mean-absolute level, not
-                    // a true RMS.
-                    rms += mag;
+                    // Sums magnitude squared, so this gives a true RMS level.
+                    rms += mag * mag;
                 }
 
                 // normalize
-                rms /= numSamples;
+                rms = System.Math.Sqrt(rms / numSamples);
                 // An all-zero waveform makes max 0 and the result NaN.
                 rms /= max;
 

@@ -32,8 +32,8 @@ namespace Core.Tests.Modulation
                 Assert.Equal((1 + 0.5 * Math.Cos(2 * Math.PI * k / 8)) / 1.5, am.InterleavedIQ[2 * k], 9);
                 Assert.Equal(0.0, am.InterleavedIQ[2 * k + 1]);
             }
-            // Mean magnitude over peak: 1 / 1.5.
-            Assert.Equal(20 * Math.Log10(1.5), am.RMS, 9);
+            // RMS magnitude over peak: sqrt(1 + 0.5 * 0.5 / 2) / 1.5.
+            Assert.Equal(20 * Math.Log10(1.5 / Math.Sqrt(1.125)), am.RMS, 9);
             Assert.True(am.ValidWaveform);
         }
 
