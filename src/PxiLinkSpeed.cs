@@ -9,6 +9,8 @@ namespace Keysight.ModularInstruments.Core
         Unknown = 0,
         /// <summary>Gen1.</summary>
         Gen1,
+        /// <summary>Gen2.</summary>
+        Gen2,
         /// <summary>Gen3.</summary>
         Gen3,
         /// <summary>A speed code this library does not know.</summary>

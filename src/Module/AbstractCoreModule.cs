@@ -499,7 +499,7 @@ namespace Keysight.ModularInstruments.Core.Module
                     sb.Append(board.BoardInfo.BoardVersion).Append(',');
                     sb.Append(board.BoardInfo.FpgaVersion).Append(',');
                 }
-                board = this.GetBoard(CoreBoardIndex.PlugIn);
+                board = this.GetBoardCount() <= 1 ? null : this.GetBoard(CoreBoardIndex.PlugIn);
                 if (board != null)
                 {
                     sb.Append("Plugin: ");
@@ -2383,8 +2383,10 @@ namespace Keysight.ModularInstruments.Core.Module
                     switch ((PxiConfigSpaceRead(0x70) >> 16) & 0xF)
                     {
                         case 1:
-                        case 2:
                             mPxiLinkSpeed = PxiLinkSpeed.Gen1;
+                            break;
+                        case 2:
+                            mPxiLinkSpeed = PxiLinkSpeed.Gen2;
                             break;
                         case 3:
                             mPxiLinkSpeed = PxiLinkSpeed.Gen3;
@@ -3742,7 +3744,7 @@ namespace Keysight.ModularInstruments.Core.Module
                                             skip += args[4].Length + 1;
                                         }
                                         string command2 = line.Substring(line.IndexOf(args[4 + offset], skip, StringComparison.InvariantCultureIgnoreCase));
-                                        ErrorLog.AddInternalError(command2);
+                                        results.Append(ExecuteRegisterScript(new MemoryStream(Encoding.ASCII.GetBytes(command2))));
                                     }
                                 }
                                 break;
