@@ -161,8 +161,8 @@ namespace Keysight.ModularInstruments.Core.Module.Capability
         }
 
         /// <summary>
-        /// Lenient form: an out-of-range value, or any value when Range is null, yields
-        /// defaultValue. Conversion failures still throw from Convert.ChangeType, for example
+        /// Lenient form: an out-of-range value yields defaultValue; when Range is null any value
+        /// that converts is returned. Conversion failures still throw from Convert.ChangeType, for example
         /// FormatException.
         /// </summary>
         public T Coerce(string value, T defaultValue)
@@ -175,7 +175,7 @@ namespace Keysight.ModularInstruments.Core.Module.Capability
                 return (T)Convert.ChangeType(Support.ParseBoolean(value, defOfT), typeof(bool));
             }
             var val = (T)Convert.ChangeType(value, typeof(T));
-            if (null != this.Range && this.Range.IsValid(val))
+            if (null == this.Range || this.Range.IsValid(val))
             {
                 return val;
             }
