@@ -287,8 +287,8 @@ namespace Keysight.ModularInstruments.Core.Module
                 DefineReg(eCommonReg.Trig1Threshold, typeof(CommonTrigThreshldBF), RegType.RW32),    //Trig1, Trig2 Threshold.
                 DefineReg(eCommonReg.Trig2Threshold, typeof(CommonTrigThreshldBF), RegType.RW32),
                 DefineReg(eCommonReg.TrigDirectionTerm, typeof(CommonTrigDirectionTermBF), RegType.RO32),
-                DefineReg(eCommonReg.Trig1,          tyCommonTrig, RegType.RO32),
-				DefineReg(eCommonReg.Trig2,          tyCommonTrig, RegType.RO32),
+                DefineReg(eCommonReg.Trig1,          tyCommonTrig, RegType.RW32),
+				DefineReg(eCommonReg.Trig2,          tyCommonTrig, RegType.RW32),
 				DefineReg(eCommonReg.Trig3,          tyCommonPxiTrig),        
 				DefineReg(eCommonReg.Trig4,          tyCommonPxiTrig),        
 				DefineReg(eCommonReg.Trig5,          tyCommonPxiTrig),        
