@@ -625,11 +625,11 @@ namespace Keysight.ModularInstruments.Core.Module
 				this.ReadFifo(bar, barOffset, length, data);
 			}
 			else {
-				// The FIFO is read into a scratch array and then copied in. The offset here goes
-				// straight to BlockCopy, which counts bytes, while length * 4 is a byte count.
+				// The FIFO is read into a scratch array and then copied in. The offset is a word
+				// index and is scaled by 4 for BlockCopy, which counts bytes, as is length.
 				int[] data2 = new int[length];
 				this.ReadFifo(bar, barOffset, length, data2);
-				Buffer.BlockCopy(data2, 0, data, offset, length * 4);
+				Buffer.BlockCopy(data2, 0, data, offset * 4, length * 4);
 			}
 		}
 
@@ -702,7 +702,7 @@ namespace Keysight.ModularInstruments.Core.Module
 						numRegisters = 1;
 					} else {
 						countInBytes = countInBytes + sizeInBytes;
-						numRegisters++;
+						numRegisters = regIndex - regArrayStartIndex + 1;
 					}
 					// This is set only for eligible registers. A skipped register neither ends nor
 					// extends the block, but it is still counted in numRegisters' span when the
@@ -724,8 +724,8 @@ namespace Keysight.ModularInstruments.Core.Module
 			if ((sizeInBytes % 4) != 0) num32BitWords = num32BitWords + 1;
 			int[] temp32 = new int[num32BitWords];
 			// A new int[] is already zero-filled, so the last padding word is zero even without
-			// this line. A numBytes of 0 gives length 0 and this index throws.
-			temp32[num32BitWords - 1] = 0;
+			// this line. A numBytes of 0 gives length 0, and nothing is indexed.
+			if (num32BitWords > 0) temp32[num32BitWords - 1] = 0;
 			return temp32;
 		}
 
@@ -774,8 +774,8 @@ namespace Keysight.ModularInstruments.Core.Module
 			int endIndex = regArrayStartIndex + numRegisters;
 			for (int i = regArrayStartIndex; i < endIndex; i++) {
 				IRegister reg = regArray[i];
-				// A null entry in the span would throw here.
-				if (!reg.IsWriteOnly) {
+				// Null, non-memory-mapped and write-only entries in the span are skipped.
+				if (reg != null && reg.IsMemoryMapped && !reg.IsWriteOnly) {
 					int regStart = reg.Offset - barOffset;
 
 					switch (reg.SizeInBytes) {
