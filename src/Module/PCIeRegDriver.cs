@@ -468,7 +468,7 @@ namespace Keysight.ModularInstruments.Core.Module
         /// <summary>
         /// Rounds the byte count up to whole 32-bit words; for example 10 bytes give 3 words. The
         /// padding bytes stay zero because a new int array starts zeroed. A size of zero gives an
-        /// empty array, and indexing its last element then throws.
+        /// empty array.
         /// </summary>
         private int[] Get32BitArray(int sizeInBytes, out int num32BitWords)
         {
@@ -477,7 +477,7 @@ namespace Keysight.ModularInstruments.Core.Module
             if (sizeInBytes % 4 != 0) num32BitWords += 1;
 
             int[] data32 = new int[num32BitWords];
-            data32[num32BitWords - 1] = 0;
+            if (num32BitWords > 0) data32[num32BitWords - 1] = 0;
             return data32;
         }
 
@@ -531,11 +531,13 @@ namespace Keysight.ModularInstruments.Core.Module
             int[] data32 = new int[1];
             long[] data64 = new long[1];
 
-            for (loopIndex = regArrayStartIndex; loopIndex < regArrayStartIndex + numRegisters; loopIndex++)
+            int updatedCount = 0;
+            for (loopIndex = regArrayStartIndex; updatedCount < numRegisters; loopIndex++)
             {
                 IRegister reg = regArray[loopIndex];
 
-                if (reg.IsWriteOnly) continue;
+                if (reg == null || !reg.IsMemoryMapped || reg.IsWriteOnly) continue;
+                updatedCount++;
 
                 // Note: patch for virtual interpolation register inside global BAR may affect the following offset
                 int localOffset8 = reg.Offset - barOffset;
