@@ -146,6 +146,12 @@ namespace Keysight.ModularInstruments.Core.PxiResources {
             mConsumedResources.Add(new PhysicalResource(PxiBusSegments.SEGMENT1, PxiResources.TTL_TRIGGER5), new List<PxiUniqueIdentifier>());
             mConsumedResources.Add(new PhysicalResource(PxiBusSegments.SEGMENT1, PxiResources.TTL_TRIGGER6), new List<PxiUniqueIdentifier>());
             mConsumedResources.Add(new PhysicalResource(PxiBusSegments.SEGMENT1, PxiResources.TTL_TRIGGER7), new List<PxiUniqueIdentifier>());
+            foreach (PxiBusSegments extraSegment in new PxiBusSegments[] { PxiBusSegments.SEGMENT2, PxiBusSegments.SEGMENT3 }) {
+                foreach (PxiResources trigger in new PxiResources[] { PxiResources.TTL_TRIGGER0, PxiResources.TTL_TRIGGER1, PxiResources.TTL_TRIGGER2, PxiResources.TTL_TRIGGER3,
+                    PxiResources.TTL_TRIGGER4, PxiResources.TTL_TRIGGER5, PxiResources.TTL_TRIGGER6, PxiResources.TTL_TRIGGER7 }) {
+                    mConsumedResources.Add(new PhysicalResource(extraSegment, trigger), new List<PxiUniqueIdentifier>());
+                }
+            }
 
             //this is a workaround to force the ALC resources onto specific triggers.  This is to match legacy trigger assignments until the
             //the AFG design is modified.  The purpose is to force the PULSE output onto TRIG6 and the ALC output onto TRIG7.
@@ -276,12 +282,14 @@ namespace Keysight.ModularInstruments.Core.PxiResources {
         /// producer or consumer, the call silently records nothing.
         /// </summary>
         public void RegisterProducer(PxiUniqueIdentifier producer, PxiResources resource) {
-            lock (mProducedResources) {
-                PhysicalResource key = new PhysicalResource(GetSegment(producer.Slot), resource);
-                //we only record the producer if the resource is still free
-                if (!IsResourceUsed(key)) {
-                    mProducedResources.Add(key, producer);
-                }
+            lock (mConsumedResources) {
+                lock (mProducedResources) {
+                    PhysicalResource key = new PhysicalResource(GetSegment(producer.Slot), resource);
+                    //we only record the producer if the resource is still free
+                    if (!IsResourceUsed(key)) {
+                        mProducedResources.Add(key, producer);
+                    }
+                }//end lock
             }//end lock
         }
 
@@ -443,10 +451,9 @@ namespace Keysight.ModularInstruments.Core.PxiResources {
             // Connections are keyed by tag.ToString(), so tags whose strings match are treated as
             // the same connection. A null tag throws here.
             if (mConnections.TryGetValue(tag.ToString(), out module)) {
-                // The stored producer and consumer are not used; the new pair is unregistered
-                // against the old resource. If the modules differ from the earlier connection, the
-                // old registration stays in place.
-                DisconnectBrokeredResource(producer, consumer, resourceType, module.Resource, tag);
+                // The stored producer and consumer are unregistered against the old resource, so
+                // the earlier registration is released even if the modules differ.
+                DisconnectBrokeredResource(module.Producer, module.Consumer, resourceType, module.Resource, tag);
             }
 
             //assert the resource if we are free to connect.  Otherwise exceptions are thrown.
@@ -573,8 +580,7 @@ namespace Keysight.ModularInstruments.Core.PxiResources {
 
         /// <summary>
         /// Accepts "clear", "reset", or a supported chassis model; any other value throws. The
-        /// broker's consumer tables are only seeded for SEGMENT1, so SEGMENT2 and SEGMENT3 keys are
-        /// not in them.
+        /// broker's consumer tables are seeded for SEGMENT1, SEGMENT2 and SEGMENT3.
         /// </summary>
         public void BusSegmentation(string chassisModel) {
             switch (chassisModel) {
