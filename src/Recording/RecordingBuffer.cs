@@ -243,7 +243,7 @@ namespace Keysight.ModularInstruments.Core.Recording
 					if ((dataCount & 1) == 0)
 						dataCount++;
                 }
-                else if (modifyPeerForwardingAddr)
+                else if (modifyPeerForwardingAddr && visaAddressMap.Count > 0)
                 {
                     // Data written to the forwarding register is a module BAR, so it is remapped
                     // for the current slots. Unknown BARs abort the load.
