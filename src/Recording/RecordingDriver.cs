@@ -76,9 +76,9 @@ namespace Keysight.ModularInstruments.Core.Recording
 
         protected virtual void Validate(AddressSpace space)
         {
-            // SupportedAddressSpace is the combined flags value, so only a space equal to that
-            // exact combination passes this check.
-            if (space != SupportedAddressSpace)
+            // SupportedAddressSpace is the combined flags value, so any space that shares a flag
+            // with that combination passes this check.
+            if ((space & SupportedAddressSpace) == 0)
                 throw new InternalApplicationException($"System error. Register recording attempting to write a BAR space other than {space}.");
 
         }
