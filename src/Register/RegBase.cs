@@ -187,7 +187,8 @@ namespace Keysight.ModularInstruments.Core.Register
         public IEnumerator GetEnumerator()
         {
             // The register is its own enumerator, so every foreach on it shares one index. The
-            // index is not reset here, so callers must call Reset() before enumerating again.
+            // index is reset here, so each enumeration starts at the first bit field.
+            this.mIEnumerableIndex = Math.Max(this.mFirstBFvalue, 0) - 1;
             return this;
         }
         #endregion
