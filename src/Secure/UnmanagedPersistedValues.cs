@@ -286,7 +286,7 @@ namespace Keysight.ModularInstruments.Core.Secure
             [MarshalAs(UnmanagedType.LPStr)] string value);
 
         [DllImport("SerializationLib.dll",
-            EntryPoint = "addPublicString",
+            EntryPoint = "addPublicVectorString",
             CharSet = CharSet.Ansi,
             SetLastError = true,
             CallingConvention = CallingConvention.Cdecl,
@@ -655,7 +655,7 @@ namespace Keysight.ModularInstruments.Core.Secure
             // name would shift every pair after it.
             parts = buffer.ToString().Split(delimiter);
 
-            for (int i = 0; i < parts.Length; i += 2)
+            for (int i = 0; i + 1 < parts.Length; i += 2)
             {
                 var key = parts[i];
                 var format = parts[i + 1];
@@ -779,7 +779,7 @@ namespace Keysight.ModularInstruments.Core.Secure
             // Public pairs use the same flat "key,type,key,type" layout as the protected list.
             parts = buffer.ToString().Split(delimiter);
 
-            for (int i = 0; i < parts.Length; i += 2)
+            for (int i = 0; i + 1 < parts.Length; i += 2)
             {
                 var key = parts[i];
                 var format = parts[i + 1];
