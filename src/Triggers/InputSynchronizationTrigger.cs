@@ -98,6 +98,7 @@ namespace Keysight.ModularInstruments.Core.Triggers
                     if (Enabled)
                     {
                         EnableTrigger(coreTrigger);
+                        TriggerId = coreTrigger.TriggerId;
                     }
                 }
             }
