@@ -227,6 +227,7 @@ namespace Keysight.ModularInstruments.Core.Triggers
                 // hardware already holds.
                 if (Enabled)
                 {
+                    coreTrigger.OutputPortSource = TriggerSource;
                     if (IsPxiTrigger)
                     {
                         coreTrigger.Mode = Mode;
