@@ -173,59 +173,62 @@ namespace Keysight.ModularInstruments.Core.Utility.Log.Appenders
 
         public override void Flush(Stream output)
         {
-            try
+            lock (mLock)
             {
-                StreamWriter writer = new StreamWriter(output);
-                // Reading starts from the oldest item, which is at mNext after the ring has
-                // wrapped.
-                int index = mLogOverFlow ? mNext : 0;
-
-                for (int i = 0; i < mCount; ++i)
-                {
-                    // If one event fails to format, an error line is written in its place and the
-                    // rest continue.
-                    try
-                    {
-                        RenderLoggingEvent(writer, mLogItems[index]);
-                    }
-                    catch (Exception e)
-                    {
-                        string message;
-                        try
-                        {
-                            message = mLogItems[index].Message.ToString();
-                        }
-                        catch
-                        {
-                            message = "null";
-                        }
-                        writer.WriteLine("Error formatting log item #{0} ('{1}'): {2}", i, message, e.Message);
-                    }
-                    index++;
-                    if (index == mLogItems.Length) index = 0;
-                }
-
-                // A closing "flush request" line with the time and assembly version is written
-                // through the layout. If the layout fails, it is written as plain text.
                 try
                 {
-                    RenderLoggingEvent(writer, new LoggingEvent(LogLevel.Info, string.Format("{0} - flush request - {1}", DateTime.Now, Assembly.GetExecutingAssembly().GetName().Version)));
-                }
-                catch
-                {
-                    writer.WriteLine("{0} - flush request - {1}", DateTime.Now, Assembly.GetExecutingAssembly().GetName().Version);
-                }
+                    StreamWriter writer = new StreamWriter(output);
+                    // Reading starts from the oldest item, which is at mNext after the ring has
+                    // wrapped.
+                    int index = mLogOverFlow ? mNext : 0;
 
-                writer.Flush();
-            }
-            finally
-            {
-                // Whether or not writing succeeded, the stream is flushed and the buffer is
-                // emptied, so unwritten events are lost. The StreamWriter is not disposed, so the
-                // caller's stream stays open.
-                output.Flush();
-                mLogItems = null;
-                ResetCache();
+                    for (int i = 0; i < mCount; ++i)
+                    {
+                        // If one event fails to format, an error line is written in its place and the
+                        // rest continue.
+                        try
+                        {
+                            RenderLoggingEvent(writer, mLogItems[index]);
+                        }
+                        catch (Exception e)
+                        {
+                            string message;
+                            try
+                            {
+                                message = mLogItems[index].Message.ToString();
+                            }
+                            catch
+                            {
+                                message = "null";
+                            }
+                            writer.WriteLine("Error formatting log item #{0} ('{1}'): {2}", i, message, e.Message);
+                        }
+                        index++;
+                        if (index == mLogItems.Length) index = 0;
+                    }
+
+                    // A closing "flush request" line with the time and assembly version is written
+                    // through the layout. If the layout fails, it is written as plain text.
+                    try
+                    {
+                        RenderLoggingEvent(writer, new LoggingEvent(LogLevel.Info, string.Format("{0} - flush request - {1}", DateTime.Now, Assembly.GetExecutingAssembly().GetName().Version)));
+                    }
+                    catch
+                    {
+                        writer.WriteLine("{0} - flush request - {1}", DateTime.Now, Assembly.GetExecutingAssembly().GetName().Version);
+                    }
+
+                    writer.Flush();
+                }
+                finally
+                {
+                    // Whether or not writing succeeded, the stream is flushed and the buffer is
+                    // emptied, so unwritten events are lost. The StreamWriter is not disposed, so the
+                    // caller's stream stays open.
+                    output.Flush();
+                    mLogItems = null;
+                    ResetCache();
+                }
             }
         }
     } 
