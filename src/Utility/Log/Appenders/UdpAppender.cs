@@ -117,12 +117,15 @@ namespace Keysight.ModularInstruments.Core.Utility.Log.Appenders
         {
             if (PortOpen)
             {   
-                mBuffer.Length = 0;
-                RenderLoggingEvent(mWriter, logEvent);
-                
-                // ASCII encoding turns any non-ASCII character into '?'.
-                byte[] data = Encoding.ASCII.GetBytes(mBuffer.ToString());
-                mClient.Send(data, data.Length);
+                lock (mBuffer)
+                {
+                    mBuffer.Length = 0;
+                    RenderLoggingEvent(mWriter, logEvent);
+
+                    // ASCII encoding turns any non-ASCII character into '?'.
+                    byte[] data = Encoding.ASCII.GetBytes(mBuffer.ToString());
+                    mClient.Send(data, data.Length);
+                }
             }
         }
 
