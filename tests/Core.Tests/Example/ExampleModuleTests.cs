@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Keysight.ModularInstruments.Common.IO;
 using Keysight.ModularInstruments.Core;
 using Keysight.ModularInstruments.Core.Board;
+using Keysight.ModularInstruments.Core.Events;
 using Keysight.ModularInstruments.Core.Flash;
 using Keysight.ModularInstruments.Core.License;
 using Keysight.ModularInstruments.Core.Module;
@@ -123,8 +124,8 @@ namespace Core.Tests.Example
                 Assert.Equal(0x0BADF00D, module.Peek32(0x100));
                 Assert.Equal(0x0BADF00D, session.In32(bar0, 0x100));
 
-                File.WriteAllText(script, "Trig2Threshold 0x77\nread Trig2Threshold\n");
-                Assert.Equal("Trig2Threshold : 0x77\r\n", module.ExecuteRegisterScript(script));
+                File.WriteAllText(script, "Trig2Threshold 0x77\nread Trig2Threshold\nif Trig2Threshold == 0x77 read Trig1Threshold\n");
+                Assert.Equal("Trig2Threshold : 0x77\r\nTrig1Threshold : 0x405a\r\n", module.ExecuteRegisterScript(script));
                 Assert.Equal(0x77, session.In32(bar0, 0x24));
 
                 var error = Assert.Throws<InvalidParameterException>(() => module.ReadRegisterByName("Common", "NoSuchRegister"));
@@ -158,6 +159,18 @@ namespace Core.Tests.Example
                 var timeout = Task.Run(() => module.WaitForEvent(ModuleEvent.WatchdogTimeout, 200));
                 ((MockSession)module.PxiSessionBAR0).RaiseInterrupt();
                 Assert.False(await timeout);
+
+                // A handler that throws still leaves the events idle afterwards.
+                var events = (AbstractCoreEvents)module.CoreEvents;
+                var serviced = new TaskCompletionSource<bool>();
+                events.AddHandler(events.GetEventMask(ModuleEvent.WatchdogCommand), (sender, args) =>
+                {
+                    serviced.TrySetResult(true);
+                    throw new InvalidOperationException("handler");
+                }, false);
+                module.GenerateEvent(ModuleEvent.WatchdogCommand, 0);
+                Assert.Same(serviced.Task, await Task.WhenAny(serviced.Task, Task.Delay(5000)));
+                Assert.True(events.WaitForIdle(1000));
             }
             finally
             {

@@ -67,6 +67,22 @@ namespace Core.Tests.Flash
             }
             Assert.Equal(data, back);
             Assert.Equal(data, mHardware.FlashMemory[0x1FC00..(0x1FC00 + data.Length)]);
+
+            // A short write at an unaligned address leaves the rest of its 64 bytes erased, and a
+            // read into an offset keeps the bytes before it.
+            using (var writer = new FlashStream(flash, 4, 1, FileAccess.Write))
+            {
+                writer.Write(0x10u, data, 8);
+            }
+            Assert.Equal(data[..8], mHardware.FlashMemory[0x40010..0x40018]);
+            Assert.All(mHardware.FlashMemory[0x40018..0x40040], b => Assert.Equal(0xFF, b));
+            var part = new byte[16];
+            using (var reader = new FlashStream(flash, 4, 1, FileAccess.Read))
+            {
+                reader.Read(0x10u, part, 8, 8);
+            }
+            Assert.Equal(new byte[8], part[..8]);
+            Assert.Equal(data[..8], part[8..]);
         }
 
         [Fact]

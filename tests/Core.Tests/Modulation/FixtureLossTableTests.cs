@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Keysight.ModularInstruments.Core;
+using Keysight.ModularInstruments.Core.DspLib;
 using Keysight.ModularInstruments.Core.Instrument;
 using Xunit;
 
@@ -43,6 +44,13 @@ namespace Core.Tests.Modulation
             Assert.Equal(-1.0, offset);
             Assert.True(table.GetOffset(4e9, out offset));
             Assert.Equal(-4.0, offset);
+
+            // A flatness list is relative to the carrier, so a new carrier gives a new list.
+            object list = null;
+            Assert.True(table.GetOffsetList(1e9, 1e9, 1e9, 3, ref list));
+            var atFirstCarrier = ((Complex[])list)[0];
+            Assert.True(table.GetOffsetList(1e9, 1e9, 2e9, 3, ref list));
+            Assert.NotEqual(atFirstCarrier, ((Complex[])list)[0]);
         }
 
         [Fact]

@@ -92,13 +92,21 @@ namespace Core.Tests.Modulation
             var slave = new RecordingSlaveDriver(new ISession[] { new MockSession() }, AddressSpace.Bar0, 0x5000, 3, master);
             control.Record = true;
             slave.ArrayWrite(0x40, new[] { 1, 2, 3 });
-            master.ArrayWrite(0x200, new[] { 4, 5, 6 });
+            Assert.Throws<InternalApplicationException>(() => master.RegWrite(AddressSpace.Bar0, 0x200, 4));
+            master.ArrayWrite(AddressSpace.ExtendedMemory4M, 0x200, new[] { 4, 5, 6 }, 3);
             control.Record = false;
 
             // After the status clear: the forwarding setup, the slave's words forwarded with its
             // shift, then the master's words unforwarded.
-            Assert.Equal(new[] { 0x89, 0x5000, RecordingBuffer.PEER_BIT | 2 << 18 | 0x40 >> 3, 1, 2, 3, 2 << 18 | 0x200 >> 2, 4, 5, 6 },
-                         control.Buffer.Buffer[2..12]);
+            var expected = new[] { 0x89, 0x5000, RecordingBuffer.PEER_BIT | 2 << 18 | 0x40 >> 3, 1, 2, 3, 2 << 18 | 0x200 >> 2, 4, 5, 6 };
+            Assert.Equal(expected, control.Buffer.Buffer[2..12]);
+
+            // Loaded with no module moved (an empty address table), the forwarding address stays.
+            var saved = new MemoryStream();
+            control.Save(saved);
+            saved.Position = 0;
+            control.Load(saved);
+            Assert.Equal(expected, control.Buffer.Buffer[2..12]);
         }
 
         [Fact]

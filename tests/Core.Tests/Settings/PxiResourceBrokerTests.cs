@@ -49,6 +49,17 @@ namespace Core.Tests.Settings
             Assert.Equal(PxiResourceChangedEventTypes.DisconnectConsumer, sink.Changes[1].ChangedEvent);
             broker.ConnectBrokeredResource(other, consumer, PxiResourceTypes.TTL_TRIGGER, ref taken, "sync");
             Assert.Equal(PxiResources.TTL_TRIGGER0, taken);
+
+            // Reusing a tag with another producer releases the line the tag held.
+            var again = PxiResources.AUTO_ASSIGNED;
+            broker.ConnectBrokeredResource(producer, consumer, PxiResourceTypes.TTL_TRIGGER, ref again, "sync");
+            Assert.Equal(PxiResources.TTL_TRIGGER0, again);
+
+            // A second bus segment has trigger lines of its own.
+            broker.BusSegment(PxiBusSegments.SEGMENT2, 7, 12);
+            var segmentLine = PxiResources.AUTO_ASSIGNED;
+            broker.ConnectBrokeredResource(other, new PxiUniqueIdentifier("PXI0::8", 8, "M0002A"), PxiResourceTypes.TTL_TRIGGER, ref segmentLine, "segment");
+            Assert.Equal(PxiResources.TTL_TRIGGER0, segmentLine);
         }
     }
 }

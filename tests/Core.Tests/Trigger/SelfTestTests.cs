@@ -50,6 +50,9 @@ namespace Core.Tests.Trigger
                 var test = new SupplyTest(module, errorLog);
                 var manager = new InstrumentTestManager(module, errorLog);
                 manager.Add(test);
+                // Each enumeration starts at the first test.
+                Assert.Same(test, Assert.Single(manager));
+                Assert.Same(test, Assert.Single(manager));
                 var events = new List<TestEventArgs>();
                 ((ITestManager)manager).TestEvents.TestEvent += (sender, args) => { lock (events) events.Add(args); };
 
@@ -58,6 +61,7 @@ namespace Core.Tests.Trigger
                 manager.Start(InternalTestType.SelfTest, "TestSet=SelfTest");
                 Assert.Equal(TestStatus.Done, manager.WaitUntilComplete(-1, out progress, out message));
                 Assert.Equal(100, progress);
+                Assert.Contains(events, e => e.Status == TestStatus.Started && e.Message == "Test 'Supply test' is starting...");
                 Assert.Contains(events, e => e.Status == TestStatus.Started && e.Progress == 50 && e.Message == "Measuring supply");
                 Assert.Equal(TestStatus.Done, events[events.Count - 1].Status);
                 Assert.Equal(TestStatus.Finishing, manager.GetResults(out code, out message, out log));
@@ -73,6 +77,8 @@ namespace Core.Tests.Trigger
                 Assert.Equal(SupplyErrorCode, code);
                 Assert.Equal("Module M0001A in slot [2]: Supply out of range" + nl + "Module M0001A in slot [2]: INFO Fan stopped" + nl, message);
                 Assert.Contains("0x80044012,N,M0001A(SN:US00000001 MN:MN1),[2],Supply,Y,0.5,1.5,1.7,25", log);
+
+                Assert.False(new InstrumentTestRecord("M0001A", "US00000001", new[] { 2 }, "Supply", null).IsPass);
 
                 manager.SaveTestLog(module.ModelNumber, module.SerialNumber);
                 var files = Directory.GetFiles(folder, "M0001A_US00000001_SelfTestLog.txt", SearchOption.AllDirectories);

@@ -58,6 +58,10 @@ namespace Core.Tests.Utility
             // (x^65 + 1)^2 = x^130 + 1 = x(x + 1) + 1 modulo x^129 + x + 1, across 64-bit words.
             UIntArb a = "20000000000000001";
             Assert.Equal("7", BinPoly.Mult(a, a, (UIntArb)"200000000000000000000000000000003").ToString());
+
+            // Zero from a string equals zero from an int, and no value equals null.
+            Assert.True((UIntArb)"0" == (UIntArb)0);
+            Assert.False(a == null);
         }
     }
 }
