@@ -930,10 +930,10 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
                         peakval = val;
                     }
 
-                    aveval += val;
+                    aveval += val * val;
                 }
 
-                aveval /= numSamples;
+                aveval = Math.Sqrt(aveval / numSamples);
                 // A peak of zero, meaning an all-zero buffer, gives a division by zero here and in
                 // the inverse below.
                 aveval /= peakval;
@@ -951,7 +951,7 @@ namespace Keysight.ModularInstruments.Core.ModulationLib
                 }
             }
 
-            // The value is the ratio of mean to peak magnitude in dB, returned as a positive
+            // The value is the ratio of RMS to peak magnitude in dB, returned as a positive
             // number; a waveform with constant magnitude, such as the DC case, gives 0 dB.
             return -20 * Math.Log10(aveval); // PAPR
         }
