@@ -137,9 +137,9 @@ namespace Keysight.ModularInstruments.Core.Recording
                 ArrayWrite(barOffset, data32, length);
                 return;
             }
-            int[] numArray = new int[length];
-            Buffer.BlockCopy(data32, offset * sizeof(int), numArray, 0, length * sizeof(int));
-            ArrayWrite(barOffset, numArray, length);
+            int[] words = new int[length];
+            Buffer.BlockCopy(data32, offset * sizeof(int), words, 0, length * sizeof(int));
+            ArrayWrite(barOffset, words, length);
         }
 
         public override void ArrayWrite(int barOffset, int[] data32, int length)
@@ -147,25 +147,25 @@ namespace Keysight.ModularInstruments.Core.Recording
             Resource.WaitOne();
             try
             {
-                int length1 = length;
+                int wordsLeft = length;
                 int sourceOffset = 0;
                 InitializeWrite();
-                while (length1 > 0)
+                while (wordsLeft > 0)
                 {
                     // 8192 is the largest count that fits the 13-bit size field, which stores
                     // count minus one, so longer arrays are split into chunks.
-                    int num2 = Math.Min(length1, 8192);
+                    int chunkLength = Math.Min(wordsLeft, 8192);
                     // The address word gets the peer-forwarding bit and offset shift of single
                     // writes; the chunk starts at the byte offset of its first word.
-                    RecordingBuffer.AppendAddress(this.mStall | num2 - 1 << 18, barOffset + sourceOffset * sizeof(int));
+                    RecordingBuffer.AppendAddress(this.mStall | chunkLength - 1 << 18, barOffset + sourceOffset * sizeof(int));
                     mStall = 0;
-                    RecordingBuffer.Append(data32, sourceOffset, num2);
+                    RecordingBuffer.Append(data32, sourceOffset, chunkLength);
                     // An even count plus its address word is odd, so a zero pad keeps each entry
                     // an even number of words, matching the padding rule in Print.
-                    if ((num2 & 1) == 0)
+                    if ((chunkLength & 1) == 0)
                         RecordingBuffer.AppendData(0);
-                    length1 -= num2;
-                    sourceOffset += num2;
+                    wordsLeft -= chunkLength;
+                    sourceOffset += chunkLength;
                 }
             }
             finally
