@@ -36,7 +36,7 @@ namespace Core.Tests.Example
             return (MockModule)factory.Create(Resource, true, options);
         }
 
-        // J4: the module opened through the factory reports its model, the simulated serial
+        // The module opened through the factory reports its model, the simulated serial
         // number and an identification naming both and its slot; it stays registered until it
         // closes, apart from a second module of the same factory.
         [Fact]
@@ -70,7 +70,7 @@ namespace Core.Tests.Example
             second.Close();
         }
 
-        // J6/J8: a board info file and an UNRESTRICTED secure setting written through the module
+        // A board info file and an UNRESTRICTED secure setting written through the module
         // are kept in the simulated carrier flash and read back.
         [Fact]
         public void BoardFileAndSecureSettingWrittenThroughTheModuleReadBack()
@@ -98,7 +98,7 @@ namespace Core.Tests.Example
             }
         }
 
-        // J5: registers by name, fields, peek/poke and a register script, all through the
+        // Registers by name, fields, peek/poke and a register script, all through the
         // MockSession; an unknown register name raises the library's error.
         [Fact]
         public void RegisterAccessRoundTripsThroughTheSession()
@@ -138,7 +138,7 @@ namespace Core.Tests.Example
             }
         }
 
-        // J11: WaitForEvent returns once the session raises the module's interrupt
+        // WaitForEvent returns once the session raises the module's interrupt
         // (MockSession.RaiseInterrupt, called when the simulated device asserts an unmasked
         // event), and times out when no event is raised.
         [Fact]
@@ -178,7 +178,7 @@ namespace Core.Tests.Example
             }
         }
 
-        // J2/J11: an error queued in the module's error log sets the CheckErrorQueue status bit.
+        // An error queued in the module's error log sets the CheckErrorQueue status bit.
         [Fact]
         public void QueuedErrorSetsCheckErrorQueue()
         {
@@ -195,7 +195,7 @@ namespace Core.Tests.Example
             }
         }
 
-        // J15: a failure inside the test manager's worker is queued in the module's error log.
+        // A failure inside the test manager's worker is queued in the module's error log.
         [Fact]
         public void UnknownTestSetComesBackFromErrorQuery()
         {
@@ -216,7 +216,7 @@ namespace Core.Tests.Example
             }
         }
 
-        // J15: the self-test runs InterruptTest through the test manager and passes.
+        // The self-test runs InterruptTest through the test manager and passes.
         [Fact]
         public void SelfTestRunsInterruptTestAndPasses()
         {

@@ -37,7 +37,7 @@ namespace Core.Tests.Module
             Assert.Equal("No error.", message);
         }
 
-        // J2: a failing call is logged; ErrorQuery hands out the oldest error first, then "No error.".
+        // A failing call is logged; ErrorQuery hands out the oldest error first, then "No error.".
         [Fact]
         public void ModuleErrorQueryReturnsLoggedErrorsInOrder()
         {
@@ -48,7 +48,7 @@ namespace Core.Tests.Module
             AssertQueue(module, "Armed", "Triggered");
         }
 
-        // J17: two modules of one model, found by model, "Model-N" and index; one merged error queue; Close closes both.
+        // Two modules of one model, found by model, "Model-N" and index; one merged error queue; Close closes both.
         [Fact]
         public void MultiModuleInstrumentFindsMergesAndCloses()
         {
@@ -77,7 +77,7 @@ namespace Core.Tests.Module
             Assert.True(first.PxiSessions == null && second.PxiSessions == null);
         }
 
-        // J27: test points read from a config stream, measured through the module's analog bus.
+        // Test points read from a config stream, measured through the module's analog bus.
         [Fact]
         public void ABusTestPointsMeasureThroughModule()
         {

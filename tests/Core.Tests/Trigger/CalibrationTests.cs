@@ -60,7 +60,7 @@ namespace Core.Tests.Trigger
             return DateTime.Today.AddDays(daysFromToday + interval).ToShortDateString();
         }
 
-        // J16: a module's status and due date follow its verify date and interval.
+        // A module's status and due date follow its verify date and interval.
         [Fact]
         public void ModuleStatusFollowsVerifyDateAndInterval()
         {

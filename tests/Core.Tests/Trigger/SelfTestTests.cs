@@ -35,7 +35,7 @@ namespace Core.Tests.Trigger
             }
         }
 
-        // J15 failure paths: a record outside its limits fails the run with its code, an
+        // Failure paths: a record outside its limits fails the run with its code, an
         // informational one is only reported; the log is saved under the module's names.
         [Fact]
         public void ManagerRunsSelfTestAndGivesResults()

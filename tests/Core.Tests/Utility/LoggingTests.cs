@@ -24,7 +24,7 @@ namespace Core.Tests.Utility
                 // Reading the root logger first registers the short class names.
                 Assert.NotNull(LogManager.RootLogger);
                 LoggerFactory.CreateLoggers(new StringReader(
-                    "# J1 configuration\n" +
+                    "# logging configuration\n" +
                     "Layout;Name=j1-layout;Class=SimpleLayout\n" +
                     "Appender;Name=j1-memory;Class=MemoryAppender;Layout=j1-layout;Length=16\n" +
                     "Appender;Name=j1-file;Class=FileAppender;Layout=j1-layout;FileName=" + file + "\n" +
