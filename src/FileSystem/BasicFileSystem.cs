@@ -494,26 +494,19 @@ namespace Keysight.ModularInstruments.Core.FileSystem
             //-------------------------------------------------------------------------------------
             if (header.mVersion != BACKINGSTORE_VERSION_FOR_TRUSS_CLASSIC)
             {
-                try
-                {
-                    BackingStoreHeader newHeader = new BackingStoreHeader();
-                    newHeader.mVersion = header.mVersion;
-                    // Rebuilds the full buffer with its header, because the C++ deserializer
-                    // expects the header that the caller stripped off.
-                    newHeader.mLength = header.mLength + SIZEOF_BACKINGSTORE_HEADER;
-                    byte[] forCppContent = new byte[newHeader.mLength];
-                    WriteBackingStoreHeader(newHeader, forCppContent);
-                    Array.Copy(content, 0, forCppContent, SIZEOF_BACKINGSTORE_HEADER, content.Length);   // copy filesystem back in after the header
+                BackingStoreHeader newHeader = new BackingStoreHeader();
+                newHeader.mVersion = header.mVersion;
+                // Rebuilds the full buffer with its header, because the C++ deserializer
+                // expects the header that the caller stripped off.
+                newHeader.mLength = header.mLength + SIZEOF_BACKINGSTORE_HEADER;
+                byte[] forCppContent = new byte[newHeader.mLength];
+                WriteBackingStoreHeader(newHeader, forCppContent);
+                Array.Copy(content, 0, forCppContent, SIZEOF_BACKINGSTORE_HEADER, content.Length);   // copy filesystem back in after the header
 
-                    Dictionary<IDirectoryItem, byte[]> cppCatalog = UnmanagedBasicFileSystem.Deserialize(forCppContent, true);
-                    if ((cppCatalog != null) && (cppCatalog.Count > 0))
-                    {
-                        return cppCatalog;
-                    }
-                }
-                catch
+                Dictionary<IDirectoryItem, byte[]> cppCatalog = UnmanagedBasicFileSystem.Deserialize(forCppContent, true);
+                if ((cppCatalog != null) && (cppCatalog.Count > 0))
                 {
-                    throw;
+                    return cppCatalog;
                 }
             }
 
