@@ -88,11 +88,9 @@ namespace Keysight.ModularInstruments.Core.Flash
             FlashReadDmaBuffer = flashDmaBuf;
             SupportsDma = supportsDma;
             BusyBit = flashBusy;
-            // ErrorBit is still null at this point, so this block never runs and ErrorBit stays
-            // unset by this constructor.
+            ErrorBit = flashError;
             if (ErrorBit != null)
             {
-                ErrorBit = flashError;
                 ErrorBit.Write(1);
             }
 

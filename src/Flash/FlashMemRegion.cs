@@ -236,15 +236,18 @@ namespace Keysight.ModularInstruments.Core.Flash
         {
             bool blockOutOfRange = false;
 
-            // A region that lies entirely in the first-size blocks, or entirely past them, has no
-            // size change. MaxValue then sends every address down the first-size branch.
+            // A region that lies entirely in the first-size blocks has no size change. MaxValue
+            // then sends every address down the first-size branch.
             if (startBlock + numBlocks <= this.mFlash.Block1Count)
             {
                 blockOutOfRange = true;
             }
             else if (startBlock > (this.Flash.Block1Count - 1))
             {
-                blockOutOfRange = true;
+                // A region entirely past the first-size blocks changes size at its own start.
+                this.mBlockNum_BlockSizeTransition = startBlock;
+                this.mAddRegion_BlockSizeTransition = 0;
+                return;
             }
 
             if (blockOutOfRange)
@@ -317,11 +320,16 @@ namespace Keysight.ModularInstruments.Core.Flash
                 // For example, address 600000 with 262144-byte blocks gives an offset of 75712
                 // within block 2.
                 this.currentBlockNum = (regionAddr - this.nextBlockAddr) / this.mFlash.Block1Size;
+                this.blockSize = this.mFlash.Block1Size;
             }
             else
             {
+                // Second-size blocks are counted from the transition, after the region's
+                // first-size blocks.
                 this.nextBlockAddr = (regionAddr - this.mAddRegion_BlockSizeTransition) % this.mFlash.Block2Size;
-                this.currentBlockNum = ((regionAddr - this.nextBlockAddr) / this.mFlash.Block2Size) + this.mBlockNum_BlockSizeTransition;
+                this.currentBlockNum = ((regionAddr - this.mAddRegion_BlockSizeTransition - this.nextBlockAddr) / this.mFlash.Block2Size)
+                    + this.mBlockNum_BlockSizeTransition - this.startBlock;
+                this.blockSize = this.mFlash.Block2Size;
             }
         }
         #region General
@@ -440,10 +448,10 @@ namespace Keysight.ModularInstruments.Core.Flash
                 this.nextBlockAddr -= this.blockSize;
                 this.currentBlockNum++;
 
-                if (this.currentBlockNum >= this.mBlockNum_BlockSizeTransition)
+                if (this.startBlock + this.currentBlockNum >= this.mBlockNum_BlockSizeTransition)
                 {
-                    // Once the block number reaches the transition, later blocks use the second
-                    // size. If there is no transition, the MaxValue sentinel keeps the first size.
+                    // Once the absolute block number reaches the transition, later blocks use the
+                    // second size. If there is no transition, the MaxValue sentinel keeps the size.
                     this.blockSize = this.mFlash.Block2Size;
                 }
 

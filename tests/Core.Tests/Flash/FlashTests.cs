@@ -105,7 +105,25 @@ namespace Core.Tests.Flash
             using (var stream = new FlashStream(flash, 126, 2, FileAccess.Read))
             {
                 Assert.Equal(0x8000 + 0x20000, stream.Length);
+                Assert.Equal(0x8100, stream.Seek(0x8100, SeekOrigin.Begin));    // in the region's second block
             }
+
+            // Advancing from the first-size block into the second-size one takes the larger size.
+            var region = flash.OpenRegion(126, 2);
+            Assert.True(region.IncNextRegionReadWriteAddress(0x8000));
+            Assert.False(region.IncNextRegionReadWriteAddress(0x8000));
+            Assert.Equal(1u, region.currentBlockNum);
+            region.SetRegionAddress(0x100);     // back in the first-size block
+            Assert.True(region.IncNextRegionReadWriteAddress(0x7F00));
+            region = flash.OpenRegion(126, 2);
+            region.SetRegionAddress(0x8100);
+            Assert.False(region.IncNextRegionReadWriteAddress(0x8000));
+
+            // A region wholly in second-size blocks.
+            region = flash.OpenRegion(128, 2);
+            region.SetRegionAddress(0x20010);
+            Assert.Equal(1u, region.currentBlockNum);
+            Assert.Equal(0x10u, region.nextBlockAddr);
         }
 
         [Fact]
@@ -175,6 +193,7 @@ namespace Core.Tests.Flash
                 new BitField("FlashError", 1, 1, regs[2]), new BitField("FlashBusy", 0, 1, regs[2]),
                 new Reg32T<CommonPluginFlashCmdBF>(regs[0]), new Reg<int>(regs[1]));
             var info = new BoardInfo(null, null, flash);
+            Assert.Equal(2, session.In32((short)AddressSpace.Bar0, 0x28) & 2);    // the error bit's clear pulse
 
             var deviceRegisters = new byte[128];
             for (int i = 0; i < deviceRegisters.Length; i++)
