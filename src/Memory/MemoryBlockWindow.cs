@@ -83,13 +83,12 @@ namespace Keysight.ModularInstruments.Core.Memory
         /// </summary>
         public void ConfigureReadOperation(long Address, out int windowOffset)
         {
-            // Stays 0 when there are no extended address bits, meaning the address is used as a
-            // direct window offset.
-            windowOffset = 0;
+            // Without extended address bits no page is written, but the offset within the window
+            // is the same as with them.
+            int extendedAddress;
+            this.ComputeByteAddresses(Address, out extendedAddress, out windowOffset);
             if (mExtendedAddressBits != null)
             {
-                int extendedAddress;
-                this.ComputeByteAddresses(Address, out extendedAddress, out windowOffset);
                 this.mExtendedAddressBits.Value = extendedAddress;
                 this.mExtendedAddressBits.Apply(false);
             }

@@ -51,6 +51,18 @@ namespace Core.Tests.Modulation
         }
 
         [Fact]
+        public void WindowWithoutPageBitsReportsTheOffsetWithinTheWindow()
+        {
+            var session = new MockSession();
+            var window = new MemoryBlockWindow("Window", 0x4000, null, session, AddressSpace.Dram, 0x800, 0x1000);
+            var port = new SimplePeerToPeerPort(session, Dram, 0, 0, new IMemoryBlock[] { window }) { Role = PeerToPeerPortRoleEnum.DataTransmitterMaster };
+            var args = new SimplePeerToPeerArgs { Memory = "Window", Address = 0x1100, NumBytes = 0x1000 };
+            port.Prepare(args);
+            Assert.Equal(new object[] { session.SessionID, AddressSpace.Dram, 0x900 }, args.Results);
+            Assert.Equal(0xF00, args.NumBytes);
+        }
+
+        [Fact]
         public void UnknownMemoryAndSlaveStartsAreRefused()
         {
             var port = Port(new MockSession(), PeerToPeerPortRoleEnum.DataTransmitterSlave);
