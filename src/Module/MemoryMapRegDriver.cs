@@ -581,9 +581,8 @@ namespace Keysight.ModularInstruments.Core.Module
 			Buffer.BlockCopy(tempBuffer, 0, data8, startIndex, numBytes);
 		}
 		public virtual void ArrayRead(int barOffset, ref int[] data32, int startIndex, int numWords) {
-			// The caller's array is replaced by the returned one. startIndex is not used, so the
-			// data always starts at index 0 and its length is numWords.
-			data32 = mActiveSession.MoveIn32(mAddressSpace, barOffset, numWords);
+			int[] tempBuffer = mActiveSession.MoveIn32(mAddressSpace, barOffset, numWords);
+			Array.Copy(tempBuffer, 0, data32, startIndex, numWords);
 		}
 		public virtual void ArrayRead(AddressSpace bar, int barOffset, ref byte[] data8, int startIndex, int numBytes) {
 			int num32Bits = this.BytesTo32BitWords(numBytes);

@@ -313,13 +313,12 @@ namespace Keysight.ModularInstruments.Core.Module
         }
 
         /// <summary>
-        /// Replaces the caller's array with a new one from the session. startIndex is not used, and
-        /// the caller's old contents are not filled in.
+        /// Reads numWords words into the caller's array from startIndex on; the rest of it is kept.
         /// </summary>
         public virtual void ArrayRead(int barOffset, ref int[] data32, int startIndex, int numWords)
         {
-            // No block copy needed
-            data32 = mActiveSession.MoveIn32(mAddressSpace, barOffset, numWords);
+            int[] inData = mActiveSession.MoveIn32(mAddressSpace, barOffset, numWords);
+            Array.Copy(inData, 0, data32, startIndex, numWords);
         }
         public virtual void ArrayRead(AddressSpace PxiBar, int barOffset, ref byte[] data8, int startIndex, int numBytes)
         {

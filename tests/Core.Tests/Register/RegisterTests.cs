@@ -123,6 +123,19 @@ namespace Core.Tests.Register
         }
 
         [Fact]
+        public void WordArrayReadFillsTheCallersArrayFromItsStartIndex()
+        {
+            MockSession session = new MockSession();
+            session.MoveOut32(Bar0, 0x100, 2, new[] { 5, 6 });
+            int[] words = { 1, 2, 3, 4 };
+            new PCIeRegDriver(new ISession[] { session }, AddressSpace.Bar0).ArrayRead(0x100, ref words, 1, 2);
+            Assert.Equal(new[] { 1, 5, 6, 4 }, words);
+            words = new[] { 1, 2, 3, 4 };
+            new MemoryMapRegDriver(new ISession[] { session }, AddressSpace.Bar0).ArrayRead(0x100, ref words, 2, 2);
+            Assert.Equal(new[] { 1, 2, 5, 6 }, words);
+        }
+
+        [Fact]
         public void TypedFieldsAndVerifyBitFields()
         {
             IRegister[] regs = CreateRegisters(new MockSession());
