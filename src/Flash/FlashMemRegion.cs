@@ -484,9 +484,8 @@ namespace Keysight.ModularInstruments.Core.Flash
         public void UpdateProgramTime(double newBytesProgrammedTime)
         {
             this.programTimeTotal_sec += newBytesProgrammedTime;
-            // The divisor subtracts the absolute start address from a region-relative pointer, so
-            // it is only a byte count when the region starts at address 0.
-            this.programTimePerByte_sec = this.programTimeTotal_sec / (this.mAddrRegion_NextReadWrite - this.mAddrRegion_Start);
+            // The region-relative pointer is the byte count from the region's start.
+            this.programTimePerByte_sec = this.programTimeTotal_sec / this.mAddrRegion_NextReadWrite;
         }
 
         #endregion

@@ -124,6 +124,8 @@ namespace Core.Tests.Flash
             region.SetRegionAddress(0x20010);
             Assert.Equal(1u, region.currentBlockNum);
             Assert.Equal(0x10u, region.nextBlockAddr);
+            region.UpdateProgramTime(0.5);      // over the 0x20010 bytes from the region's start
+            Assert.Equal(0.5 / 0x20010, region.programTimePerByte_sec);
         }
 
         [Fact]
